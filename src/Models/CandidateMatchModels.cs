@@ -1,0 +1,1 @@
+namespace GalnoNor.Optimizer.Models;
