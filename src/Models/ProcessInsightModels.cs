@@ -83,3 +83,14 @@ public sealed class ProcessAggregateImpactResult
     /// </summary>
     public string CoverageNote { get; set; } = string.Empty;
 }
+
+/// <summary>
+/// Combined figures for one scope of processes; CountText says how many processes were counted.
+/// </summary>
+public sealed class ProcessAggregateMetrics
+{
+    public double CombinedCpuPercent { get; set; }
+    public long CombinedWorkingSetBytes { get; set; }
+    public long CombinedSampleIoBytes { get; set; }
+    public string CountText { get; set; } = string.Empty;
+}
