@@ -1,12 +1,5 @@
 namespace GalnoNor.Optimizer.Models;
 
-public enum DriverRecommendationDecisionAuditKind
-{
-    NoteAdded = 0,
-    NoteUpdated = 1,
-    NoteCleared = 2
-}
-
 /// <summary>
 /// Mirrors DriverRecommendationMonitoringAction, with the same values.
 /// </summary>

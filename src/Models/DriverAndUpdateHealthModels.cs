@@ -4,6 +4,9 @@ using System.Linq;
 
 namespace GalnoNor.Optimizer.Models;
 
+/// <summary>
+/// Other is zero, so any unset category reads as Other.
+/// </summary>
 public enum WindowsUpdateCategoryKind
 {
     Other,
@@ -12,22 +15,6 @@ public enum WindowsUpdateCategoryKind
     Quality,
     Definition,
     Feature
-}
-
-public enum DriverAndUpdateGuidancePriority
-{
-    Information,
-    Recommended,
-    Review,
-    Optional
-}
-
-public enum DriverAndUpdateGuidanceConfidence
-{
-    NotApplicable,
-    Limited,
-    Moderate,
-    High
 }
 
 public sealed class NormalizedDriverInventoryItem

@@ -299,12 +299,6 @@ public sealed class DriverRecommendationFollowUpsResult
         .ToList();
 }
 
-public enum DriverRecommendationFollowUpMonitoringAction
-{
-    Create,
-    Resolve
-}
-
 public sealed class DriverRecommendationFollowUpMonitoringCandidate
 {
     public DriverRecommendationFollowUpMonitoringAction Action { get; set; }
@@ -346,15 +340,6 @@ public sealed class DriverRecommendationFollowUpMonitoringEvaluation
     /// True when any Create or Resolve candidate exists.
     /// </summary>
     public bool HasActions => Candidates.Count > 0;
-}
-
-public enum DriverRecommendationFollowUpMonitoringPublishState
-{
-    NothingToDo,
-    Active,
-    NotificationsUnavailable,
-    Blocked,
-    Failed
 }
 
 public sealed class DriverRecommendationFollowUpMonitoringPublishResult

@@ -4,6 +4,9 @@ using System.Linq;
 
 namespace GalnoNor.Optimizer.Models;
 
+/// <summary>
+/// After Unknown, ordered by shrinking free space. Stored as numbers in the storage history.
+/// </summary>
 public enum StorageSpaceState
 {
     Unknown,

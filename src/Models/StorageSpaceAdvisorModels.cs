@@ -11,13 +11,3 @@ public enum RecoveryAvailability
     /// </summary>
     AlreadyUndone = 4
 }
-
-public enum StorageSpaceState
-{
-    Healthy = 0,
-    Watch = 1,
-    /// <summary>
-    /// Ordered by shrinking free space.
-    /// </summary>
-    Low = 2
-}

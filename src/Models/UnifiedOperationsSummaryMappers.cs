@@ -11,16 +11,3 @@ public enum TechnicianReviewCaseStatus
     Completed,
     Canceled
 }
-
-/// <summary>
-/// Other is zero, so any unset category reads as Other.
-/// </summary>
-public enum WindowsUpdateCategoryKind
-{
-    Other,
-    Driver,
-    Security,
-    Quality,
-    Definition,
-    Feature
-}
