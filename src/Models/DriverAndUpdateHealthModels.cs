@@ -17,6 +17,63 @@ public enum WindowsUpdateCategoryKind
     Feature
 }
 
+/// <summary>
+/// One raw present-driver record from the Windows signed-driver inventory.
+/// </summary>
+public sealed class DriverInventoryItem
+{
+    public string Name { get; set; } = string.Empty;
+
+    public string DeviceId { get; set; } = string.Empty;
+
+    /// <summary>
+    /// Multiple hardware IDs are joined with '|'.
+    /// </summary>
+    public string HardwareIds { get; set; } = string.Empty;
+
+    /// <summary>
+    /// Multiple compatible IDs are joined with '|'.
+    /// </summary>
+    public string CompatibleIds { get; set; } = string.Empty;
+
+    public string DeviceClass { get; set; } = string.Empty;
+
+    public string Manufacturer { get; set; } = string.Empty;
+
+    public string DriverProvider { get; set; } = string.Empty;
+
+    public string DriverVersion { get; set; } = string.Empty;
+
+    public DateTimeOffset? DriverDate { get; set; }
+
+    public string InfName { get; set; } = string.Empty;
+
+    /// <summary>
+    /// Null when Windows did not report whether the driver is signed.
+    /// </summary>
+    public bool? IsSigned { get; set; }
+}
+
+/// <summary>
+/// A present device that Windows reports with a ConfigManager problem code.
+/// </summary>
+public sealed class DriverProblemItem
+{
+    public string Name { get; set; } = string.Empty;
+
+    public string DeviceClass { get; set; } = string.Empty;
+
+    public string Manufacturer { get; set; } = string.Empty;
+
+    public int ConfigManagerErrorCode { get; set; }
+
+    public DriverUpdateHealthState State { get; set; }
+
+    public string StatusText { get; set; } = "Unknown";
+
+    public string Detail { get; set; } = string.Empty;
+}
+
 public sealed class NormalizedDriverInventoryItem
 {
     public string Name { get; set; } = string.Empty;
@@ -475,6 +532,26 @@ public sealed class DriverAndUpdateSourceStatus
     public bool IsAvailable { get; set; }
 
     public string StatusText { get; set; } = string.Empty;
+}
+
+/// <summary>
+/// One evidence signal considered for the proposed Driver & Update System Health category.
+/// </summary>
+public sealed class DriverAndUpdateIntegrationSignal
+{
+    public string Id { get; set; } = string.Empty;
+
+    public string Title { get; set; } = string.Empty;
+
+    public DriverUpdateHealthState State { get; set; }
+
+    public string StatusText { get; set; } = "Unknown";
+
+    public string Summary { get; set; } = string.Empty;
+
+    public string EvidenceSource { get; set; } = string.Empty;
+
+    public DriverAndUpdateIntegrationDisposition Disposition { get; set; }
 }
 
 public sealed class DriverAndUpdateSystemHealthPreview

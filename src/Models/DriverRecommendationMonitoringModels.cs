@@ -89,3 +89,13 @@ public sealed class DriverRecommendationMonitoringPublishResult
     public bool PublishingAvailable =>
         State == DriverRecommendationMonitoringPublishState.Active;
 }
+
+/// <summary>
+/// Names for DriverRecommendationMonitoringAction values as the monitoring pipeline treats them:
+/// a Create candidate creates the alert or updates the one with the same dedupe key.
+/// </summary>
+public static class DriverRecommendationMonitoringActionKind
+{
+    public const DriverRecommendationMonitoringAction CreateOrUpdate = DriverRecommendationMonitoringAction.Create;
+    public const DriverRecommendationMonitoringAction Resolve = DriverRecommendationMonitoringAction.Resolve;
+}

@@ -53,6 +53,25 @@ public sealed class SystemHealthResult
 }
 
 /// <summary>
+/// One evidence area of the System Health summary.
+/// </summary>
+public sealed class SystemHealthCategoryResult
+{
+    public string Id { get; set; } = string.Empty;
+    public string Title { get; set; } = string.Empty;
+    public SystemHealthState State { get; set; }
+    public string StatusText { get; set; } = "Unknown";
+    public string Summary { get; set; } = string.Empty;
+    public string Detail { get; set; } = string.Empty;
+    public string EvidenceSource { get; set; } = string.Empty;
+    /// <summary>
+    /// Null when the area has no sample count to report.
+    /// </summary>
+    public int? SampleCount { get; set; }
+    public DateTimeOffset? EvidenceAt { get; set; }
+}
+
+/// <summary>
 /// Proactive monitoring decision preview: the in-memory list of create and
 /// resolve candidates for one evaluation.
 /// </summary>
@@ -120,4 +139,20 @@ public sealed class SystemHealthHistorySummary
     public string OverallDirectionText { get; set; } = "Insufficient history";
     public string OverallSummary { get; set; } = "More System Health history is needed before GalnoNor can describe a trend.";
     public List<SystemHealthMetricTrend> Metrics { get; set; } = new();
+}
+
+/// <summary>
+/// One create or resolve decision for a category that crossed the Attention boundary.
+/// </summary>
+public sealed class SystemHealthProactiveAlertCandidate
+{
+    public SystemHealthProactiveAlertAction Action { get; set; }
+    public SystemHealthProactiveAlertSeverity Severity { get; set; }
+    public string CategoryId { get; set; } = string.Empty;
+    public string CategoryTitle { get; set; } = string.Empty;
+    public string AlertKey { get; set; } = string.Empty;
+    public string Title { get; set; } = string.Empty;
+    public string Message { get; set; } = string.Empty;
+    public SystemHealthState PreviousState { get; set; }
+    public SystemHealthState CurrentState { get; set; }
 }

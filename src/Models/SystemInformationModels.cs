@@ -177,6 +177,48 @@ public sealed class GraphicsAdapterInfo
         : $"Driver {DriverVersion}";
 }
 
+/// <summary>
+/// An active network adapter as reported by Windows. No item template is used for the list, so
+/// ToString is the displayed text.
+/// </summary>
+public sealed class NetworkAdapterInfo
+{
+    public string Name { get; set; } = "Unknown";
+    public string Description { get; set; } = string.Empty;
+    public string MacAddress { get; set; } = string.Empty;
+    /// <summary>
+    /// Zero means the link speed was not reported.
+    /// </summary>
+    public ulong LinkSpeedBitsPerSecond { get; set; }
+
+    public string LinkSpeedText => LinkSpeedBitsPerSecond switch
+    {
+        0 => "Speed not reported",
+        >= 1_000_000_000 => $"{LinkSpeedBitsPerSecond / 1_000_000_000.0:0.#} Gbps",
+        _ => $"{LinkSpeedBitsPerSecond / 1_000_000.0:0.#} Mbps"
+    };
+
+    /// <summary>
+    /// Name, then description when it differs, MAC address when known, and link speed.
+    /// </summary>
+    public override string ToString()
+    {
+        var parts = new List<string> { string.IsNullOrWhiteSpace(Name) ? "Unknown" : Name.Trim() };
+        if (!string.IsNullOrWhiteSpace(Description) && !Description.Trim().Equals(parts[0], StringComparison.OrdinalIgnoreCase))
+        {
+            parts.Add(Description.Trim());
+        }
+
+        if (!string.IsNullOrWhiteSpace(MacAddress))
+        {
+            parts.Add(MacAddress.Trim());
+        }
+
+        parts.Add(LinkSpeedText);
+        return string.Join(" • ", parts);
+    }
+}
+
 public static class SystemInformationFormatting
 {
     /// <summary>

@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+
 namespace GalnoNor.Optimizer.Models;
 
 public sealed class TechnicianReviewCase
@@ -67,6 +69,19 @@ public sealed class TechnicianReviewCase
             return string.Join(Environment.NewLine + Environment.NewLine, pieces);
         }
     }
+}
+
+/// <summary>
+/// One technician finding, read from the case's technician_findings JSON array.
+/// </summary>
+public sealed class TechnicianReviewFinding
+{
+    public string Severity { get; set; } = string.Empty;
+    public string Title { get; set; } = string.Empty;
+    public string Detail { get; set; } = string.Empty;
+
+    [JsonPropertyName("recommended_action")]
+    public string RecommendedAction { get; set; } = string.Empty;
 }
 
 public sealed class TechnicianReviewSubmissionResult
