@@ -43,3 +43,48 @@ public enum ExactPartCandidateStatus
     NeedsVerification = 1,
     BlockedFromExactRecommendation = 2
 }
+
+/// <summary>
+/// Alternate name some callers use for the Ready state of <see cref="ExactPartCandidateStatus"/>.
+/// </summary>
+public static class ExactPartCandidateRequirementStatus
+{
+    public const ExactPartCandidateStatus ReadyForSearch = ExactPartCandidateStatus.ReadyForCandidateSearch;
+}
+
+/// <summary>
+/// What an exact replacement part for one hardware area would have to satisfy, and whether the
+/// verification gate allows searching for one.
+/// </summary>
+public sealed class ExactPartCandidateRequirement
+{
+    public string Category { get; set; } = string.Empty;
+
+    public string UpgradeReason { get; set; } = string.Empty;
+
+    public string CurrentHardware { get; set; } = string.Empty;
+
+    public string TargetRequirement { get; set; } = string.Empty;
+
+    public string VerifiedFacts { get; set; } = string.Empty;
+
+    public string RequiredVerification { get; set; } = string.Empty;
+
+    public string SearchGuard { get; set; } = string.Empty;
+
+    public int VerificationChecksCompleted { get; set; }
+
+    public int VerificationChecksRequired { get; set; }
+
+    public string VerificationSource { get; set; } = string.Empty;
+
+    public ExactPartCandidateStatus Status { get; set; } = ExactPartCandidateStatus.BlockedFromExactRecommendation;
+
+    public string StatusText =>
+        Status switch
+        {
+            ExactPartCandidateStatus.ReadyForCandidateSearch => "Ready for candidate search",
+            ExactPartCandidateStatus.NeedsVerification => "Needs verification",
+            _ => "Blocked from exact recommendation"
+        };
+}

@@ -1,0 +1,80 @@
+namespace GalnoNor.Optimizer.Models;
+
+public enum CandidateDecisionHistoryStorageDiagnosticSeverity
+{
+    Information = 0,
+    Warning = 1,
+    Error = 2
+}
+
+/// <summary>
+/// A problem found while reading saved decision packages (unreadable folder, damaged files...).
+/// </summary>
+public sealed class CandidateDecisionHistoryStorageDiagnostic
+{
+    public CandidateDecisionHistoryStorageDiagnosticSeverity Severity { get; set; } =
+        CandidateDecisionHistoryStorageDiagnosticSeverity.Warning;
+
+    public string Title { get; set; } = string.Empty;
+
+    public string Message { get; set; } = string.Empty;
+}
+
+/// <summary>
+/// One saved decision package that is compatible with the current hardware fingerprint.
+/// </summary>
+public sealed class CandidateDecisionHistoryStoredPackage
+{
+    public string PackageJson { get; set; } = string.Empty;
+}
+
+/// <summary>
+/// Saved decision packages for the current hardware fingerprint, plus any storage diagnostic.
+/// </summary>
+public sealed class CandidateDecisionHistoryLoadResult
+{
+    public List<CandidateDecisionHistoryStoredPackage> CompatiblePackages { get; set; } = new();
+
+    public CandidateDecisionHistoryStorageDiagnostic? StorageDiagnostic { get; set; }
+
+    /// <summary>
+    /// True when stored filename metadata disagreed with the package content.
+    /// </summary>
+    public bool HasMetadataMismatches { get; set; }
+
+    /// <summary>
+    /// True when the same per-record candidate id appeared in different packages.
+    /// </summary>
+    public bool HasAmbiguousCandidateIds { get; set; }
+}
+
+/// <summary>
+/// Thrown when a candidate decision package cannot be exported; ExportResult carries the partial
+/// export outcome when one exists.
+/// </summary>
+public sealed class CandidateDecisionPackageExportException : Exception
+{
+    public CandidateDecisionPackageExportException(string message)
+        : base(message)
+    {
+    }
+
+    public CandidateDecisionPackageExportException(
+        string message,
+        GalnoNor.Optimizer.Services.CandidateDecisionPackageExportResult? exportResult,
+        Exception? innerException = null)
+        : base(message, innerException)
+    {
+        ExportResult = exportResult;
+    }
+
+    public GalnoNor.Optimizer.Services.CandidateDecisionPackageExportResult? ExportResult { get; }
+}
+
+/// <summary>
+/// Button payload carrying the confirmed claims of one historical source for prefill.
+/// </summary>
+public sealed class PackageCandidateClaimClipboardData
+{
+    public IReadOnlyList<object> Claims { get; set; } = Array.Empty<object>();
+}
