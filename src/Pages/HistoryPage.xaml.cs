@@ -887,7 +887,7 @@ public sealed partial class HistoryPage : Page
             item.OverallOutcome == VerificationOutcome.VerifiedActionOnly);
 
         // Regressed, Failed and restart-deferred outcomes are counted together as needing
-        // follow-up. Other outcomes, such as NotStarted, are not counted in any of the four
+        // follow-up. Other outcomes, such as Unknown, are not counted in any of the four
         // totals.
         var followUp = sessions.Count(item =>
             item.OverallOutcome is VerificationOutcome.Regressed
@@ -997,8 +997,8 @@ public sealed partial class HistoryPage : Page
         VerifiedOptimizationState state)
     {
         // Any recorded outcome, or a pending restart, uses the shared presentation text. Only
-        // NotStarted outcomes fall back to a label for the current state.
-        if (outcome != VerificationOutcome.NotStarted || state == VerifiedOptimizationState.RestartRequired)
+        // Unknown outcomes fall back to a label for the current state.
+        if (outcome != VerificationOutcome.Unknown || state == VerifiedOptimizationState.RestartRequired)
         {
             return VerificationPresentationService.CustomerOutcome(
                 outcome,
