@@ -1,0 +1,142 @@
+using GalnoNor.Optimizer.Models;
+using GalnoNor.Optimizer.Services;
+using Xunit;
+
+namespace GalnoNor.Optimizer.Tests;
+
+public sealed class HistoryTests : IDisposable
+{
+    private readonly string _dir = Path.Combine(Path.GetTempPath(), "galnonor-history-" + Guid.NewGuid().ToString("N"));
+
+    public HistoryTests() => Directory.CreateDirectory(_dir);
+
+    public void Dispose() => Directory.Delete(_dir, true);
+
+    private static readonly DateTime T0 = new(2026, 3, 1, 10, 0, 0);
+
+    private void WriteStartupHistory(params (string Name, int Minute, bool Undone)[] records)
+    {
+        var json = "[" + string.Join(",", records.Select(r =>
+            $"{{\"OperationId\":\"{Guid.NewGuid()}\",\"Timestamp\":\"{T0.AddMinutes(r.Minute):s}\",\"ItemId\":\"{r.Name}\",\"Name\":\"{r.Name}\",\"PreviousEnabled\":true,\"NewEnabled\":false,\"Undone\":{(r.Undone ? "true" : "false")}}}")) + "]";
+        File.WriteAllText(Path.Combine(_dir, "startup-history.json"), json);
+    }
+
+    [Fact]
+    public async Task AppendAndLoad_MergesStartupJournal_NewestFirstWithCounts()
+    {
+        var service = new GlobalHistoryService(_dir);
+        await service.AppendAsync(new GlobalHistoryEntry { Module = GlobalHistoryModule.Cleanup, Action = "Cleaned temp", Timestamp = T0.AddMinutes(5) });
+        await service.AppendAsync(new GlobalHistoryEntry { Module = GlobalHistoryModule.NetworkRepair, Action = "Flushed DNS", Timestamp = T0.AddMinutes(1) });
+        // The Startup journal is authoritative; a Startup entry appended to the global journal is not shown twice.
+        await service.AppendAsync(new GlobalHistoryEntry { Module = GlobalHistoryModule.Startup, Action = "Stray", Timestamp = T0 });
+        WriteStartupHistory(("OneDrive", 3, false), ("Teams", 7, true));
+
+        var snapshot = await service.LoadAsync(200);
+
+        Assert.Equal(new[] { "Disabled Teams", "Cleaned temp", "Disabled OneDrive", "Flushed DNS" }, snapshot.Entries.Select(e => e.Action));
+        Assert.Equal((4, 2, 1, 1), (snapshot.TotalActivities, snapshot.StartupChanges, snapshot.CleanupActions, snapshot.RepairActions));
+        Assert.Equal("Cleanup", snapshot.Entries[1].ModuleText);
+        Assert.True(snapshot.Entries[0].WasUndone);
+        // The newest Startup change is undone, so the undo target is the older OneDrive change.
+        Assert.True(snapshot.CanUndoLatestStartup);
+        Assert.Contains("Disabled OneDrive", snapshot.LatestStartupUndoDescription);
+
+        Assert.Single((await service.LoadAsync(0)).Entries);
+    }
+
+    [Fact]
+    public async Task Load_AllStartupChangesUndone_OffersNoUndo_AndCorruptJournalReadsEmpty()
+    {
+        File.WriteAllText(Path.Combine(_dir, "global-history.json"), "{not json");
+        WriteStartupHistory(("OneDrive", 3, true));
+
+        var snapshot = await new GlobalHistoryService(_dir).LoadAsync();
+
+        Assert.Single(snapshot.Entries);
+        Assert.False(snapshot.CanUndoLatestStartup);
+    }
+
+    [Fact]
+    public async Task BuildReport_ListsEveryEntryOrEmptyNotice()
+    {
+        var service = new GlobalHistoryService(_dir);
+        Assert.Contains("No recorded activity.", service.BuildReport(new GlobalHistorySnapshot()));
+
+        await service.AppendAsync(new GlobalHistoryEntry { Module = GlobalHistoryModule.FileFinder, Action = "Recycled 3 files", RollbackText = "Recycle Bin" });
+        var report = service.BuildReport(await service.LoadAsync());
+
+        Assert.Contains("Module: File Finder", report);
+        Assert.Contains("Action: Recycled 3 files", report);
+        Assert.Contains("Rollback: Recycle Bin", report);
+    }
+
+    [Fact]
+    public async Task VerifiedHistory_SaveOrUpdateReplacesSession_AndOrdersByLatestStage()
+    {
+        var service = new VerifiedOptimizationHistoryService(Path.Combine(_dir, "verified.json"));
+        var older = new VerifiedOptimizationSession { ActionTitle = "Older", CreatedAt = T0.AddHours(1) };
+        var session = new VerifiedOptimizationSession { ActionTitle = "Cleanup", CreatedAt = T0 };
+        await service.SaveOrUpdateAsync(session);
+        await service.SaveOrUpdateAsync(older);
+
+        session.State = VerifiedOptimizationState.Verified;
+        session.VerifiedAt = T0.AddHours(2);
+        await service.SaveOrUpdateAsync(session);
+
+        var recent = await service.GetRecentAsync(10);
+        Assert.Equal(new[] { "Cleanup", "Older" }, recent.Select(s => s.ActionTitle));
+        Assert.Equal(VerifiedOptimizationState.Verified, recent[0].State);
+        Assert.Single(await service.GetRecentAsync(1));
+    }
+
+    [Fact]
+    public void VerifiedReport_CountsOutcomes_AndNeverCallsRegressionImproved()
+    {
+        var regressed = new VerifiedOptimizationSession
+        {
+            ActionTitle = "Disable startup app",
+            OverallOutcome = VerificationOutcome.Regressed,
+            State = VerifiedOptimizationState.Verified,
+            MetricResults = { new VerifiedOptimizationMetricResult { Label = "Boot time", Unit = "s", Before = new() { NumericValue = 40 }, After = new() { NumericValue = 48 }, Outcome = VerificationOutcome.Regressed } }
+        };
+        var restart = new VerifiedOptimizationSession { OverallOutcome = VerificationOutcome.DeferredUntilRestart, RestartRequired = true };
+
+        var report = new VerifiedOptimizationReportService().BuildHistoryReport(new[] { regressed, restart });
+
+        Assert.Contains("Needs follow-up: 2", report);
+        Assert.Contains("Outcome: Could not verify", report);
+        Assert.Contains("Boot time: 40.00 s → 48.00 s • Regressed", report);
+        Assert.Contains("Outcome: Restart required", report);
+        Assert.DoesNotContain("Outcome: Improved", report);
+    }
+
+    [Theory]
+    [InlineData("flushed", "All sources", "All event types", 1)]
+    [InlineData("", "Verified Optimization", "All event types", 1)]
+    [InlineData("", "All sources", "Actions", 2)]
+    [InlineData("", "Unknown label", "", 3)]
+    public void UnifiedHistoryFilter_UsesUiLabels(string search, string source, string type, int expected)
+    {
+        var events = new[]
+        {
+            new UnifiedHistoryEvent { SourceKind = UnifiedHistorySourceKind.ActionJournal, EventKind = UnifiedHistoryEventKind.Action, Title = "Flushed DNS" },
+            new UnifiedHistoryEvent { SourceKind = UnifiedHistorySourceKind.ActionJournal, EventKind = UnifiedHistoryEventKind.Action, Title = "Cleaned temp" },
+            new UnifiedHistoryEvent { SourceKind = UnifiedHistorySourceKind.VerifiedOptimization, EventKind = UnifiedHistoryEventKind.Verification, Title = "Verified" }
+        };
+
+        Assert.Equal(expected, new UnifiedHistoryQueryService().Filter(events, search, source, type, "All time").Count);
+    }
+
+    [Theory]
+    [InlineData(RecoveryAvailability.DirectUndo, "UNDO AVAILABLE", true)]
+    [InlineData(RecoveryAvailability.GuidedRecovery, "RECOVERY PATH", true)]
+    [InlineData(RecoveryAvailability.ReviewOnly, "REVIEW ONLY", false)]
+    [InlineData(RecoveryAvailability.NotReversible, "NOT REVERSIBLE", false)]
+    [InlineData(RecoveryAvailability.AlreadyUndone, "UNDONE", false)]
+    public void RecoveryItem_AvailabilityDecidesBadgeAndRecoverable(RecoveryAvailability availability, string badge, bool recoverable)
+    {
+        var item = new RecoveryCenterItem { Availability = availability };
+
+        Assert.Equal((badge, recoverable), (item.BadgeText, item.IsRecoverable));
+    }
+}
