@@ -128,6 +128,11 @@ public sealed class PerformanceBaselineMetric
     public double NoiseThresholdPercent { get; set; }
     public double EarnedPoints { get; set; }
     public double MaxPoints { get; set; }
+    /// <summary>
+    /// The measured number behind ValueText (null when unavailable), compared with the baseline's.
+    /// </summary>
+    public double? Value { get; set; }
+    public PerformanceBaselineMetricDirection Direction { get; set; } = PerformanceBaselineMetricDirection.LowerIsBetter;
 
     public string ChangeBadge => ChangeState switch
     {

@@ -57,6 +57,35 @@ public sealed class PerformanceProcessSnapshot
     public string CpuText { get; set; } = string.Empty;
     public string MemoryText { get; set; } = string.Empty;
     public string IoText { get; set; } = string.Empty;
+
+    /// <summary>
+    /// File I/O bytes (read + write) observed during the sample interval.
+    /// </summary>
+    public long SampleIoBytes { get; set; }
+    /// <summary>
+    /// Product description from the executable's version resource; empty when it cannot be read.
+    /// </summary>
+    public string DisplayName { get; set; } = string.Empty;
+    /// <summary>
+    /// Detail figures; null when Windows did not let them be read for this process.
+    /// </summary>
+    public long? PrivateMemoryBytes { get; set; }
+    public long? VirtualMemoryBytes { get; set; }
+    public int? ThreadCount { get; set; }
+    public int? HandleCount { get; set; }
+    public double? TotalCpuSeconds { get; set; }
+    public int? BasePriority { get; set; }
+    public string PriorityClassLabel { get; set; } = "Not available";
+
+    /// <summary>
+    /// Bounded point-in-time cost of this process: CPU up to 35, memory up to 35, disk up to 20,
+    /// handles and threads up to 10; RiskContributionScore is their 0–100 sum.
+    /// </summary>
+    public int CpuRiskScore { get; set; }
+    public int MemoryRiskScore { get; set; }
+    public int DiskRiskScore { get; set; }
+    public int HandleThreadRiskScore { get; set; }
+    public int RiskContributionScore => CpuRiskScore + MemoryRiskScore + DiskRiskScore + HandleThreadRiskScore;
 }
 
 /// <summary>
@@ -300,4 +329,53 @@ public sealed class PerformanceDiagnosticReport
     public string Headline { get; set; } = string.Empty;
     public string Summary { get; set; } = string.Empty;
     public string PlainText { get; set; } = string.Empty;
+}
+
+/// <summary>
+/// Averages, peaks and direction over the newest saved history samples (the trend window).
+/// </summary>
+public sealed class PerformanceTrendSummary
+{
+    public int TotalSamples { get; set; }
+    public int WindowSamples { get; set; }
+    public DateTime? WindowStart { get; set; }
+    public DateTime? WindowEnd { get; set; }
+    public double AverageCpuPercent { get; set; }
+    public double PeakCpuPercent { get; set; }
+    public double AverageMemoryPercent { get; set; }
+    public double PeakMemoryPercent { get; set; }
+    public double PeakProcessIoBytesPerSecond { get; set; }
+    public string CpuTrendText { get; set; } = string.Empty;
+    public string MemoryTrendText { get; set; } = string.Empty;
+    /// <summary>
+    /// Newest minus oldest system-drive free bytes in the window; null with fewer than two samples.
+    /// </summary>
+    public long? FreeSpaceChangeBytes { get; set; }
+}
+
+/// <summary>
+/// Saved monitor history as shown in the Performance history dialog.
+/// </summary>
+public sealed class PerformanceMonitorHistory
+{
+    /// <summary>
+    /// Saved samples from the last hour.
+    /// </summary>
+    public List<PerformanceHistoryEntry> RecentSamples { get; set; } = new();
+    public PerformanceMonitorLongRunAggregate LongRun { get; set; } = new();
+    /// <summary>
+    /// Incidents of sustained pressure that have ended.
+    /// </summary>
+    public List<PerformanceIncidentRecord> Events { get; set; } = new();
+}
+
+public sealed class PerformanceMonitorLongRunAggregate
+{
+    public int SampleCount { get; set; }
+    public DateTime? FirstSampleAt { get; set; }
+    public DateTime? LastSampleAt { get; set; }
+    public double AverageCpuPercent { get; set; }
+    public double PeakCpuPercent { get; set; }
+    public double AverageMemoryPercent { get; set; }
+    public double PeakMemoryPercent { get; set; }
 }

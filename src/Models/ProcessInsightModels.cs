@@ -36,6 +36,14 @@ public sealed class ProcessIntelligenceResult
     public bool StartupEnabled { get; set; }
     public string StartupStatusText { get; set; } = "No matching startup entry found";
     public string SummaryText { get; set; } = string.Empty;
+    /// <summary>
+    /// Plain-language guidance: the name users see, what GalnoNor observed, and the suggested
+    /// read-only next step; Limitations lists the lookups Windows did not allow.
+    /// </summary>
+    public string UserImpact { get; set; } = string.Empty;
+    public string GalnoNorView { get; set; } = string.Empty;
+    public string Action { get; set; } = string.Empty;
+    public List<string> Limitations { get; set; } = new();
 }
 
 /// <summary>
@@ -64,6 +72,8 @@ public sealed class ProcessRelationshipResult
     public string PatternText { get; set; } = "Relationship pattern unavailable";
     public string StartText { get; set; } = "Start time unavailable";
     public string SummaryText { get; set; } = string.Empty;
+
+    public bool HasRelationships => ParentAvailable || ChildProcessCount > 0 || SameNameInstanceCount > 1;
 }
 
 /// <summary>
@@ -82,6 +92,11 @@ public sealed class ProcessAggregateImpactResult
     /// Says which processes the figures could and could not cover.
     /// </summary>
     public string CoverageNote { get; set; } = string.Empty;
+
+    /// <summary>
+    /// True when the same-name family or the process tree holds more than the selected process.
+    /// </summary>
+    public bool HasMeaningfulAggregate { get; set; }
 }
 
 /// <summary>

@@ -444,7 +444,7 @@ public sealed partial class PerformancePage : Page
 
         ApplyGalnoNorPerformanceButtonBranding(
             fileLocationButton,
-            isPrimary: false);
+            primary: false);
 
         // The identity is rebuilt at click time from the newest snapshot, not from the one the
         // dialog was opened with. The process may have exited or its PID may have been reused
@@ -467,7 +467,7 @@ public sealed partial class PerformancePage : Page
 
         ApplyGalnoNorPerformanceButtonBranding(
             taskManagerButton,
-            isPrimary: false);
+            primary: false);
 
         // Same click-time identity refresh as the file-location button, for the same reason.
         taskManagerButton.Click += (_, _) =>

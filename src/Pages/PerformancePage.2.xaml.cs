@@ -22,7 +22,7 @@ namespace GalnoNor.Optimizer.Pages
             // changed mid-session.
             if (!_entitlementService.HasFullAccess(GalnoNorFeature.MonitoringAlerts))
             {
-                await ShowPerformanceMonitoringUpgradeDialogAsync();
+                await ShowLiveMonitoringUpgradeAsync();
                 return;
             }
 

@@ -590,7 +590,7 @@ public sealed partial class PerformancePage : Page
                 : $"{PerformanceIncidentService.FormatDuration(analytics.TotalDurationLast30Days)} total • avg {PerformanceIncidentService.FormatDuration(analytics.AverageDurationLast30Days)}"));
         // Children[^1] is the card just added; attached Grid properties must be set after adding
         // it. Cards fill column 0/1 and row 0/1, giving a 2x2 layout.
-        Grid.SetColumn(summaryGrid.Children[^1], 1);
+        Grid.SetColumn((FrameworkElement)summaryGrid.Children[^1], 1);
 
         summaryGrid.Children.Add(CreateIncidentInsightCard(
             "MOST FREQUENT CONTRIBUTOR",
@@ -600,7 +600,7 @@ public sealed partial class PerformancePage : Page
             analytics.MostFrequentContributorCount30Days >= 2
                 ? $"{analytics.MostFrequentContributorCount30Days} incidents in 30 days • recurring"
                 : "Possible recurring app/family pattern"));
-        Grid.SetRow(summaryGrid.Children[^1], 1);
+        Grid.SetRow((FrameworkElement)summaryGrid.Children[^1], 1);
 
         summaryGrid.Children.Add(CreateIncidentInsightCard(
             "HIGHEST RECORDED PEAK",
@@ -610,8 +610,8 @@ public sealed partial class PerformancePage : Page
             analytics.HighestCpuPeakAt is null
                 ? "No incident peak recorded"
                 : $"{analytics.HighestCpuPeakAt:g} • memory peak {analytics.HighestMemoryPeakPercent:0.0}%"));
-        Grid.SetColumn(summaryGrid.Children[^1], 1);
-        Grid.SetRow(summaryGrid.Children[^1], 1);
+        Grid.SetColumn((FrameworkElement)summaryGrid.Children[^1], 1);
+        Grid.SetRow((FrameworkElement)summaryGrid.Children[^1], 1);
 
         // Same priority as the pattern InfoBar on the page: recurring contributor first, then no
         // incidents, otherwise recovered-only history.

@@ -2,6 +2,7 @@ using Microsoft.UI;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
+using GalnoNor.Optimizer.Helpers;
 using GalnoNor.Optimizer.Models;
 using GalnoNor.Optimizer.Services;
 using System.Threading.Tasks;
@@ -99,13 +100,13 @@ public sealed partial class PerformancePage : Page
         // The three lookups run one after another, and the dialog is built only after all of them
         // finish. If any lookup throws, the exception leaves this method and no dialog is shown.
         ProcessIntelligenceResult intelligence =
-            await _processCatalogService.GetIntelligenceAsync(process);
+            await _processIntelligenceService.AnalyzeAsync(process.ProcessId, process.Name);
 
         ProcessRelationshipResult relationship =
-            await _processCatalogService.GetRelationshipsAsync(process);
+            await _processRelationshipService.AnalyzeAsync(process.ProcessId, process.Name);
 
         ProcessAggregateImpactResult aggregateImpact =
-            await _processCatalogService.GetAggregateImpactAsync(process);
+            await _processAggregateImpactService.AnalyzeAsync(_latestSnapshot, process);
 
         var panel = new StackPanel
         {
@@ -114,7 +115,7 @@ public sealed partial class PerformancePage : Page
 
         panel.Children.Add(new TextBlock
         {
-            Text = process.ProcessName,
+            Text = process.Name,
             FontSize = 24,
             FontWeight = Microsoft.UI.Text.FontWeights.SemiBold,
             TextWrapping = TextWrapping.WrapWholeWords
@@ -182,8 +183,8 @@ public sealed partial class PerformancePage : Page
 
         // Cells are placed as (row, column). Rows 0 to 5 are used, and row 5 fills only column 0.
         // Null counts show "Not available" rather than an empty cell.
-        AddDetailRow(detailGrid, 0, 0, "PID", process.ProcessId?.ToString() ?? "Not available");
-        AddDetailRow(detailGrid, 0, 1, "Classification", process.ClassificationSummary);
+        AddDetailRow(detailGrid, 0, 0, "PID", process.ProcessId.ToString());
+        AddDetailRow(detailGrid, 0, 1, "Classification", intelligence.ClassificationText);
         // All three memory values use FormatMemory, so they share one format.
         AddDetailRow(detailGrid, 1, 0, "Memory", FormatMemory(process.MemoryBytes));
         AddDetailRow(detailGrid, 1, 1, "Private Memory", FormatMemory(process.PrivateMemoryBytes));
@@ -229,7 +230,7 @@ public sealed partial class PerformancePage : Page
                         },
                         new TextBlock
                         {
-                            Text = $"{relationship.Title}: {relationship.Summary}",
+                            Text = $"{relationship.PatternText}: {relationship.SummaryText}",
                             TextWrapping = TextWrapping.WrapWholeWords,
                             Opacity = 0.82
                         },
@@ -245,8 +246,8 @@ public sealed partial class PerformancePage : Page
             });
         }
 
-        // The combined-impact card appears only for a meaningful aggregate. It reads
-        // RelatedApp.DisplayName, so it depends on that flag to guard access to RelatedApp.
+        // The combined-impact card appears only for a meaningful aggregate, that is when the
+        // same-name family or the process tree holds more than the selected process.
         if (aggregateImpact.HasMeaningfulAggregate)
         {
             detailChildren.Add(new Border
@@ -269,20 +270,20 @@ public sealed partial class PerformancePage : Page
                         },
                         new TextBlock
                         {
-                            Text = $"{aggregateImpact.RelatedApp.DisplayName}: {aggregateImpact.Summary}",
+                            Text = $"{aggregateImpact.ProcessName}: {aggregateImpact.SummaryText}",
                             TextWrapping = TextWrapping.WrapWholeWords,
                             Opacity = 0.82
                         },
                         new TextBlock
                         {
-                            Text = $"Matched members: {aggregateImpact.Detail}",
+                            Text = $"Matched members: {aggregateImpact.SameNameFamily.CountText}",
                             TextWrapping = TextWrapping.WrapWholeWords,
                             Opacity = 0.62,
                             FontSize = 12
                         },
                         new TextBlock
                         {
-                            Text = aggregateImpact.Guidance,
+                            Text = aggregateImpact.CoverageNote,
                             TextWrapping = TextWrapping.WrapWholeWords,
                             Opacity = 0.62,
                             FontSize = 12

@@ -105,3 +105,165 @@ public sealed partial class PerformancePage : Page
         await CapturePerformanceAsync("Manual", true, "Refreshing Performance", true, "Performance refreshed");
     }
 }
+
+/// <summary>
+/// Small helpers the process dialogs call: identity refresh, safe actions, detail rows and the
+/// risk-contribution texts.
+/// </summary>
+public sealed partial class PerformancePage : Page
+{
+    /// <summary>
+    /// The same PID and name in the newest snapshot when present, otherwise the process as it was
+    /// when the dialog opened.
+    /// </summary>
+    private static PerformanceProcessSnapshot CreateProcessIdentitySnapshot(
+        PerformanceProcessSnapshot process,
+        PerformanceSnapshot? latestSnapshot)
+    {
+        return latestSnapshot?.AllProcesses.FirstOrDefault(item =>
+                   item.ProcessId == process.ProcessId &&
+                   string.Equals(item.Name, process.Name, StringComparison.OrdinalIgnoreCase))
+               ?? process;
+    }
+
+    private static Task OpenProcessFileLocationAsync(PerformanceProcessSnapshot process, InfoBar actionStatus)
+    {
+        TryOpenProcessFileLocation(process.ProcessId, process.Name, actionStatus);
+        return Task.CompletedTask;
+    }
+
+    private static Task OpenTaskManagerForProcessAsync(PerformanceProcessSnapshot process, InfoBar actionStatus)
+    {
+        TryOpenTaskManager(actionStatus);
+        return Task.CompletedTask;
+    }
+
+    private async Task ShowErrorDialogAsync(string title, string message)
+    {
+        var dialog = new ContentDialog
+        {
+            XamlRoot = XamlRoot,
+            Title = title,
+            Content = new TextBlock { Text = message, TextWrapping = TextWrapping.Wrap },
+            CloseButtonText = "Close"
+        };
+
+        ApplyGalnoNorPerformanceDialogBranding(dialog);
+        await dialog.ShowAsync();
+    }
+
+    private static InfoBar CreateInlineInfoBar(string title, string message)
+    {
+        return new InfoBar
+        {
+            IsOpen = true,
+            IsClosable = false,
+            Severity = InfoBarSeverity.Informational,
+            Title = title,
+            Message = message
+        };
+    }
+
+    private static void AddDetailRow(Grid grid, int row, int column, string label, string value)
+    {
+        while (grid.RowDefinitions.Count <= row)
+        {
+            grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        }
+
+        var cell = new StackPanel { Spacing = 2 };
+        cell.Children.Add(CreateProcessDetailLabel(label.ToUpperInvariant()));
+        cell.Children.Add(new TextBlock { Text = value, TextWrapping = TextWrapping.Wrap });
+        Grid.SetRow(cell, row);
+        Grid.SetColumn(cell, column);
+        grid.Children.Add(cell);
+    }
+
+    private static string FormatMemory(long? bytes) =>
+        bytes is { } value ? PerformanceMonitorService.FormatBytes(value) : "Not available";
+
+    private static string FormatCpuSeconds(double? seconds) =>
+        seconds is { } value ? PerformanceMonitorService.FormatUptime(TimeSpan.FromSeconds(value)) : "Not available";
+
+    /// <summary>
+    /// Collapses runs of whitespace; blank text becomes "Not available".
+    /// </summary>
+    private static string NormalizeDisplayText(string? text) =>
+        string.IsNullOrWhiteSpace(text)
+            ? "Not available"
+            : string.Join(' ', text.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries));
+
+    private static Grid MakeBreakdownRow(string label, string value)
+    {
+        var row = new Grid();
+        row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        row.Children.Add(new TextBlock { Text = label, Opacity = 0.78 });
+        var valueText = new TextBlock { Text = value, FontWeight = Microsoft.UI.Text.FontWeights.SemiBold };
+        Grid.SetColumn(valueText, 1);
+        row.Children.Add(valueText);
+        return row;
+    }
+
+    private static TextBlock MakeReasonBlock(IEnumerable<string> reasons)
+    {
+        var lines = reasons.ToList();
+        return new TextBlock
+        {
+            Text = lines.Count == 0 ? "No single resource stands out." : string.Join(Environment.NewLine, lines.Select(line => "• " + line)),
+            TextWrapping = TextWrapping.Wrap,
+            FontSize = 12
+        };
+    }
+
+    private static string ComputeRiskText(PerformanceProcessSnapshot process)
+    {
+        var level = process.RiskContributionScore switch
+        {
+            >= 60 => "High",
+            >= 30 => "Moderate",
+            _ => "Low"
+        };
+        return $"{level} current contribution • {process.RiskContributionScore}/100 • {process.CpuText} CPU • {process.MemoryText} memory";
+    }
+
+    /// <summary>
+    /// One reason per component that earned at least half of its points.
+    /// </summary>
+    private static IEnumerable<string> ComputeRiskReasons(PerformanceProcessSnapshot process)
+    {
+        if (process.CpuRiskScore * 2 >= 35)
+        {
+            yield return $"High CPU share ({process.CpuText}).";
+        }
+
+        if (process.MemoryRiskScore * 2 >= 35)
+        {
+            yield return $"Large working set ({process.MemoryText}).";
+        }
+
+        if (process.DiskRiskScore * 2 >= 20)
+        {
+            yield return $"Heavy file I/O ({process.IoText}).";
+        }
+
+        if (process.HandleThreadRiskScore * 2 >= 10)
+        {
+            yield return $"Many handles or threads ({process.HandleCount?.ToString() ?? "?"} handles, {process.ThreadCount?.ToString() ?? "?"} threads).";
+        }
+    }
+
+    /// <summary>
+    /// 1-based position of the process by contribution score in the latest census.
+    /// </summary>
+    private int RiskRank(PerformanceProcessSnapshot process)
+    {
+        var census = _latestSnapshot?.AllProcesses;
+        if (census is null || census.Count == 0)
+        {
+            return 1;
+        }
+
+        return census.Count(item => item.RiskContributionScore > process.RiskContributionScore) + 1;
+    }
+}
