@@ -90,3 +90,15 @@ public sealed class GuidedFixRunResult
 
     public string Summary { get; set; } = string.Empty;
 }
+
+/// <summary>
+/// One saved Guided Fix run; the run result itself carries no time.
+/// </summary>
+public sealed class GuidedFixHistoryEntry
+{
+    public Guid Id { get; set; } = Guid.NewGuid();
+
+    public DateTimeOffset CompletedAt { get; set; }
+
+    public GuidedFixRunResult Result { get; set; } = new();
+}
