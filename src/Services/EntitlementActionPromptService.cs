@@ -102,6 +102,19 @@ public static class EntitlementActionPromptService
         return false;
     }
 
+    /// <summary>
+    /// Reads, without any prompt, whether the current plan grants full access to the standard and
+    /// the advanced automation rules. Both come from the same entitlement rules as the prompt.
+    /// </summary>
+    public static async Task<(bool StandardUnlocked, bool AdvancedUnlocked)> GetCurrentAccessAsync()
+    {
+        await SubscriptionService.Instance.InitializeAsync();
+        var entitlements = FeatureEntitlementService.Instance;
+        return (
+            entitlements.HasFullAccess(GalnoNorFeature.AutomationRules),
+            entitlements.HasFullAccess(GalnoNorFeature.AdvancedAutomationRules));
+    }
+
 
     /// <summary>
     /// Unlisted features fall through to a general plan summary; the Pro switch is used only when
