@@ -108,11 +108,11 @@ namespace GalnoNor.Optimizer.Pages
                     RenderHealthHistory(trendSummary, comparison, recentHistory, chartHistory, snapshotRecorded, storageReady);
                     var evidenceIntelligence = _healthEvidenceIntelligenceService.Build(
                         assessment: Services.GalnoNorAssessmentCoordinator.Instance.CurrentAssessment,
-                        historySummary: trendSummary,
-                        latestComparison: comparison,
-                        recentHistory: recentHistory,
-                        recovery: null,
-                        systemHealthGeneratedAt: result.EvaluatedAt);
+                        trend: trendSummary,
+                        comparison: comparison,
+                        history: recentHistory,
+                        verifiedHistory: null,
+                        fallbackEvidenceAt: result.EvaluatedAt);
                     // The view model is only updated on the success path. When history fails,
                     // EvidenceStatusText and TrendStatusText keep their previous values, and those
                     // values are repeated in the InfoBar message.

@@ -76,7 +76,7 @@ public sealed class MonitoringUnifiedActionAdapterService
             Severity = MapSeverity(alert.Severity),
             State = MapState(alert.LifecycleState),
             ActionKind = alert.IsResolved
-                ? UnifiedActionKind.ReviewResolved
+                ? UnifiedActionKind.InformationOnly
                 : UnifiedActionKind.Review,
 
             Title = alert.Title ?? string.Empty,

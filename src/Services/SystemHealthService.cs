@@ -81,7 +81,7 @@ public sealed class SystemHealthService
         var reliability = await _windowsReliabilityService.CollectAsync(
             progress,
             cancellationToken,
-            days: 30);
+            lookbackDays: 30);
         cancellationToken.ThrowIfCancellationRequested();
 
         progress?.Report("Collecting battery and device health evidence...");
