@@ -395,7 +395,15 @@ public sealed class SystemInformationService
             return;
         }
 
-        var partition = Query($"SELECT DiskNumber FROM MSFT_Partition WHERE DriveLetter = '{letter}'", StorageNamespace).FirstOrDefault();
+        // DriveLetter is a CIM char16, so the partitions are matched here rather than in the query.
+        var partition = Query("SELECT DiskNumber, DriveLetter FROM MSFT_Partition", StorageNamespace)
+            .FirstOrDefault(item => char.ToUpperInvariant(item["DriveLetter"] switch
+            {
+                char value => value,
+                ushort value => (char)value,
+                string { Length: 1 } value => value[0],
+                _ => '\0'
+            }) == char.ToUpperInvariant(letter[0]));
         if (partition is null)
         {
             return;
