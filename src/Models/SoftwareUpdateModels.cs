@@ -27,10 +27,10 @@ public sealed class SoftwareUpdateScanResult
     public int VerifiedSourceCount => Updates.FindAll(item => item.SourceVerified).Count;
 
     /// <summary>
-    /// Only Critical and Important count; any other relevance level is left out of this total.
+    /// Only High and Moderate count; any other relevance level is left out of this total.
     /// </summary>
     public int SecurityRelevantCount => Updates.FindAll(item =>
-        item.SecurityRelevance is SoftwareUpdateSecurityRelevance.Critical or SoftwareUpdateSecurityRelevance.Important).Count;
+        item.SecurityRelevance is SoftwareUpdateSecurityRelevance.High or SoftwareUpdateSecurityRelevance.Moderate).Count;
 }
 
 public sealed class SoftwareUpdateOperationResult

@@ -87,7 +87,7 @@ namespace GalnoNor.Optimizer.Pages
 
             // The confidence reason is only added when confidence applies. A reason attached to a
             // NotApplicable item is never shown.
-            if (item.Confidence != DriverRevisionConfidence.NotApplicable)
+            if (item.Confidence != DriverAndUpdateGuidanceConfidence.NotApplicable)
             {
                 parts.Add($"Confidence: {item.ConfidenceText}");
 
@@ -404,7 +404,7 @@ RecommendationLifecycleEmptyText.Visibility = Visibility.Visible;
                 return;
             }
 
-            await ShowRecommendationFollowUpDialogAsync(recommendationKey, button.XamlRoot);
+            await ShowFollowUpDialogAsync(recommendationKey, button.XamlRoot);
         }
 
         private async void RecommendationFollowUpClearButton_Click(object sender, RoutedEventArgs e)
@@ -456,7 +456,7 @@ RecommendationLifecycleEmptyText.Visibility = Visibility.Visible;
             }
 
             var displayName = ResolveRecommendationDisplayName(recommendationKey);
-            await ShowDecisionNoteDialogAsync(recommendationKey, displayName, button.XamlRoot);
+            await ShowSavedDecisionNoteDialogAsync(recommendationKey, displayName, button.XamlRoot);
         }
 
         private async void RecommendationDecisionNoteClearButton_Click(object sender, RoutedEventArgs e)

@@ -60,7 +60,7 @@ public sealed class DriverRecommendationUnifiedActionAdapterService
         // A blank RecommendationKey gets a fresh GUID on every build. Its Id and DedupeKey then
         // change between calls and will not match a previous build of the same item.
         var sourceId = NormalizeId(item.RecommendationKey);
-        var state = item.IsDismissed ? UnifiedActionState.Dismissed : UnifiedActionState.Open;
+        var state = item.IsDismissed ? UnifiedActionState.Dismissed : UnifiedActionState.Active;
 
         // Id and DedupeKey are the same string, so two items with the same trimmed key collide.
         return new UnifiedActionItem

@@ -612,8 +612,8 @@ public sealed class DriverRecommendationWorkflowService
 
         foreach (var change in tracking.Changes)
         {
-            // NoChange rows are skipped only when there are no current offers at all.
-            if (change.Kind == DriverRecommendationChangeKind.NoChange && tracking.CurrentOfferCount == 0)
+            // Unchanged rows are skipped only when there are no current offers at all.
+            if (change.Kind == DriverRecommendationChangeKind.Unchanged && tracking.CurrentOfferCount == 0)
             {
                 continue;
             }
