@@ -78,7 +78,7 @@ namespace GalnoNor.Optimizer.Services
 
                 using var request = new HttpRequestMessage(
                     HttpMethod.Post,
-                    TrackEventUrl);
+                    GalnoNorBackendEndpoint.Resolve(TrackEventUrl));
 
                 request.Headers.Authorization =
                     new AuthenticationHeaderValue(

@@ -228,7 +228,7 @@ public sealed class InstallationTrackingService
     {
         try
         {
-            using var request = new HttpRequestMessage(HttpMethod.Post, TrackingUrl);
+            using var request = new HttpRequestMessage(HttpMethod.Post, GalnoNorBackendEndpoint.Resolve(TrackingUrl));
             // The key goes in without header validation; the request body is built from an
             // anonymous object so only these fields are serialized.
             request.Headers.TryAddWithoutValidation("apikey", SupabasePublishableKey);

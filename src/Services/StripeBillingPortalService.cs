@@ -48,7 +48,7 @@ namespace GalnoNor.Optimizer.Services
                     return BillingPortalLaunchResult.Failure("Sign in to your GalnoNor account before managing billing.");
                 }
 
-                using var request = new HttpRequestMessage(HttpMethod.Post, BillingPortalUrl);
+                using var request = new HttpRequestMessage(HttpMethod.Post, GalnoNorBackendEndpoint.Resolve(BillingPortalUrl));
                 request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
                 // The portal endpoint receives the user's bearer token plus the publishable key
                 // header, and the request has no body.

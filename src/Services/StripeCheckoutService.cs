@@ -58,7 +58,7 @@ namespace GalnoNor.Optimizer.Services
                 var requestedTier = tier == SubscriptionTier.Plus ? "plus" : "pro";
                 var normalizedSource = NormalizeUpgradeSource(upgradeSource);
 
-                using var request = new HttpRequestMessage(HttpMethod.Post, CreateCheckoutUrl);
+                using var request = new HttpRequestMessage(HttpMethod.Post, GalnoNorBackendEndpoint.Resolve(CreateCheckoutUrl));
                 request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
                 request.Headers.TryAddWithoutValidation("apikey", SupabasePublishableKey);
                 // The request body always asks for a monthly interval. The property names here

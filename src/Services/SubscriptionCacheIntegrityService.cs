@@ -15,9 +15,21 @@ namespace GalnoNor.Optimizer.Services
         private const string CredentialResource = "GalnoNor.Optimizer.SubscriptionCacheIntegrity";
         private const string CredentialUser = "hmac-key";
 
+        private readonly Func<byte[]> _keyProvider;
+
+        public SubscriptionCacheIntegrityService()
+            : this(GetOrCreateKey)
+        {
+        }
+
+        internal SubscriptionCacheIntegrityService(Func<byte[]> keyProvider)
+        {
+            _keyProvider = keyProvider;
+        }
+
         public string CreateSignature(SubscriptionState state)
         {
-            using var hmac = new HMACSHA256(GetOrCreateKey());
+            using var hmac = new HMACSHA256(_keyProvider());
             var bytes = Encoding.UTF8.GetBytes(BuildCanonicalState(state));
             return Convert.ToBase64String(hmac.ComputeHash(bytes));
         }
