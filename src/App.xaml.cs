@@ -1,3 +1,5 @@
+using GalnoNor.Optimizer.Services;
+using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
 
 namespace GalnoNor.Optimizer;
@@ -18,7 +20,27 @@ public partial class App : Application
 
     protected override void OnLaunched(LaunchActivatedEventArgs args)
     {
+        GalnoNorDiagnosticLogService.Initialize();
+
+        // The sign-in start (WindowsStartupService's Run value) opens minimised and is not an
+        // interactive launch.
+        var backgroundStart = WindowsStartupService.IsBackgroundStartupLaunch();
+        _ = new SubscriptionBootstrapService().RefreshAsync();
+        if (!backgroundStart)
+        {
+            _ = InstallationTrackingService.Instance.RecordInteractiveLaunchAsync();
+        }
+
         CurrentWindow = new MainWindow();
+        if (UserPreferenceService.Instance.ShouldShowOnboarding)
+        {
+            CurrentWindow.NavigateToOnboarding();
+        }
+
         CurrentWindow.Activate();
+        if (backgroundStart && CurrentWindow.AppWindow.Presenter is OverlappedPresenter presenter)
+        {
+            presenter.Minimize();
+        }
     }
 }

@@ -19,6 +19,12 @@ public sealed partial class MainWindow : Window
         ["AdvancedTools"] = typeof(AdvancedToolsPage),
         ["PcInsights"] = typeof(PcInsightsPage),
         ["ProtectionUpdates"] = typeof(ProtectionUpdatesPage),
+        ["Settings"] = typeof(SettingsPage),
+        ["Diagnostics"] = typeof(DiagnosticsPage),
+        ["UserGuide"] = typeof(UserGuidePage),
+        ["Onboarding"] = typeof(OnboardingPage),
+        ["SystemInfo"] = typeof(SystemInfoPage),
+        ["Repair"] = typeof(RepairPage),
     };
 
     /// <summary>
@@ -59,6 +65,8 @@ public sealed partial class MainWindow : Window
     public void NavigateToHistoryRecovery() => Navigate("HistoryRecovery");
 
     public void NavigateToActionCenter() => Navigate("ActionCenter");
+
+    public void NavigateToOnboarding() => Navigate("Onboarding");
 
     public void NavigateToMonitoring() => Navigate("Monitoring");
 
