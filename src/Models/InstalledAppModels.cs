@@ -62,6 +62,13 @@ public sealed class InstalledAppItem
     public string RecommendationReason { get; set; } = string.Empty;
     public string UsageEvidenceText { get; set; } = string.Empty;
     public string ExpectedResult { get; set; } = string.Empty;
+    public InstalledAppRecommendationKind Recommendation { get; set; }
+    /// <summary>
+    /// Where the uninstall entry lives, e.g. "HKLM|Registry64|{GUID}"; the uninstall re-reads it.
+    /// </summary>
+    public string RegistryEntryId { get; set; } = string.Empty;
+    public string UninstallCommand { get; set; } = string.Empty;
+    public bool IsWindowsInstaller { get; set; }
 
     public string VersionText => string.IsNullOrWhiteSpace(Version) ? "Version not reported" : "Version " + Version;
 
@@ -110,6 +117,10 @@ public sealed class InstalledAppItem
 /// </summary>
 public sealed class InstalledAppUninstallResult
 {
+    public string AppName { get; set; } = string.Empty;
+    public bool UninstallerStarted { get; set; }
+    public int? ExitCode { get; set; }
+    public string Summary { get; set; } = string.Empty;
     public InstalledAppUninstallVerificationState VerificationState { get; set; }
 
     /// <summary>
@@ -129,6 +140,21 @@ public sealed class InstalledAppUninstallResult
 public sealed class InstalledAppHistoryEntry
 {
     public DateTimeOffset CompletedAt { get; set; } = DateTimeOffset.Now;
+    public string AppName { get; set; } = string.Empty;
+    public string Action { get; set; } = string.Empty;
+    public string Summary { get; set; } = string.Empty;
+    public string VerificationOutcome { get; set; } = string.Empty;
+}
+
+/// <summary>
+/// What Analyze Before Uninstall found; nothing is changed by the analysis.
+/// </summary>
+public sealed class InstalledAppUninstallAnalysis
+{
+    public string AppName { get; set; } = string.Empty;
+    public bool CanUninstall { get; set; }
+    public List<string> Findings { get; set; } = new();
+    public string Summary => string.Join(Environment.NewLine, Findings);
 }
 
 public sealed class InstalledAppsRegressionResult

@@ -108,16 +108,16 @@ public sealed class FeatureEntitlement
     public string UpgradeMessage { get; set; } = string.Empty;
 
     /// <summary>
-    /// Limited access still counts as usable; only Blocked prevents use.
+    /// Limited access still counts as usable; only Locked prevents use.
     /// </summary>
-    public bool CanUse => AccessLevel != FeatureAccessLevel.Blocked;
+    public bool CanUse => AccessLevel != FeatureAccessLevel.Locked;
 
     public bool HasFullAccess => AccessLevel == FeatureAccessLevel.Included;
 
     public bool IsLimited => AccessLevel == FeatureAccessLevel.Limited;
 
     /// <summary>
-    /// True for Limited as well as Blocked, so partial access still offers an upgrade.
+    /// True for Limited as well as Locked, so partial access still offers an upgrade.
     /// </summary>
     public bool RequiresUpgrade => AccessLevel != FeatureAccessLevel.Included;
 }

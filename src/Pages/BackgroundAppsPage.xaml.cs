@@ -84,7 +84,7 @@ public sealed partial class BackgroundAppsPage : Page
 
         var apps = _scan.Apps.AsEnumerable();
         if (!ShowAllToggle.IsOn)
-            apps = apps.Where(x => !x.IsProtected && !x.IsIgnored && x.Recommendation != BackgroundAppRecommendation.None);
+            apps = apps.Where(x => !x.IsProtected && !x.IsIgnored && x.Recommendation != BackgroundAppRecommendationKind.Information);
         // ToList takes a snapshot, so the list does not re-run the query when the toggle changes.
         // Toggling calls ApplyFilter again instead.
         AppsList.ItemsSource = apps.ToList();

@@ -269,7 +269,7 @@ public sealed class BackgroundAppAdvisorService
         SaveIgnored(values);
         return new BackgroundAppActionResult
         {
-            Action = ignored ? BackgroundAppActionKind.Ignore : BackgroundAppActionKind.Restore,
+            Action = ignored ? BackgroundAppActionKind.Ignore : BackgroundAppActionKind.Unignore,
             AppName = app.Name,
             Success = true,
             Verified = true,
