@@ -301,7 +301,11 @@ public sealed class InstalledAppsService
     }
 
     private static bool IsMsiExec(string fileName)
-        => Path.GetFileNameWithoutExtension((fileName ?? string.Empty).Trim().Trim('"')).Equals("msiexec", StringComparison.OrdinalIgnoreCase);
+    {
+        var name = (fileName ?? string.Empty).Trim().Trim('"');
+        name = name[(name.LastIndexOfAny(['\\', '/']) + 1)..];
+        return name.Equals("msiexec", StringComparison.OrdinalIgnoreCase) || name.Equals("msiexec.exe", StringComparison.OrdinalIgnoreCase);
+    }
 
     private static bool IsRecent(DateTime? installDate)
         => installDate is not null && installDate.Value.Date >= DateTime.Today.AddDays(-RecentInstallDays);
