@@ -22,6 +22,17 @@ public partial class App : Application
     {
         GalnoNorDiagnosticLogService.Initialize();
 
+        // The Login Monitor's sign-in run shows no window: it captures, verifies and exits.
+        if (LoginStartupMonitorService.IsLoginCaptureLaunch())
+        {
+            _ = RunWithoutWindowAsync("LoginCapture", async () =>
+            {
+                var session = await new LoginStartupMonitorService().CaptureLoginSessionAsync();
+                await new StartupPostLoginVerificationService().ProcessRealLoginCaptureAsync(session);
+            });
+            return;
+        }
+
         // The sign-in start (WindowsStartupService's Run value) opens minimised and is not an
         // interactive launch.
         var backgroundStart = WindowsStartupService.IsBackgroundStartupLaunch();
@@ -41,6 +52,22 @@ public partial class App : Application
         if (backgroundStart && CurrentWindow.AppWindow.Presenter is OverlappedPresenter presenter)
         {
             presenter.Minimize();
+        }
+    }
+
+    private static async Task RunWithoutWindowAsync(string source, Func<Task> work)
+    {
+        try
+        {
+            await work();
+        }
+        catch (Exception ex)
+        {
+            GalnoNorDiagnosticLogService.LogException(source, ex);
+        }
+        finally
+        {
+            Current.Exit();
         }
     }
 }

@@ -25,6 +25,7 @@ public sealed partial class MainWindow : Window
         ["Onboarding"] = typeof(OnboardingPage),
         ["SystemInfo"] = typeof(SystemInfoPage),
         ["Repair"] = typeof(RepairPage),
+        ["InstalledApps"] = typeof(InstalledAppsPage),
     };
 
     /// <summary>
