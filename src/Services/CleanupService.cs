@@ -134,10 +134,10 @@ public sealed class CleanupService
         await Services.SubscriptionService.Instance.InitializeAsync();
         List<CleanupCategoryResult> selected = categories.Where(category => category.IsSelected && category.HasEligibleItems).ToList();
 
-        Models.GalnoNorFeatureEntitlement basic = FeatureEntitlementService.Instance.Evaluate(Models.GalnoNorFeature.BasicCleanup);
+        Models.FeatureEntitlement basic = FeatureEntitlementService.Instance.Evaluate(Models.GalnoNorFeature.BasicCleanup);
         // Both entitlement checks run before Task.Run starts. A denied request touches no files
         // and writes no history.
-        if (basic.AccessLevel == Models.GalnoNorAccessLevel.Unavailable)
+        if (basic.AccessLevel == Models.FeatureAccessLevel.Locked)
         {
             return CreateEntitlementDeniedResult(selected, "Cleanup is not available for the current plan. Nothing was changed.");
         }

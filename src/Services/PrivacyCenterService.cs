@@ -388,7 +388,7 @@ namespace GalnoNor.Optimizer.Services
             {
                 Id = "windows-advertising-id",
                 Category = PrivacyFindingCategory.WindowsPrivacy,
-                Priority = advertisingEnabled == 0 ? PrivacyFindingPriority.Healthy : PrivacyFindingPriority.Attention,
+                Priority = advertisingEnabled == 0 ? PrivacyFindingPriority.Informational : PrivacyFindingPriority.Attention,
                 Risk = PrivacyFindingRisk.Low,
                 Title = "Windows advertising personalization",
                 WhatHappened = advertisingEnabled == 0
@@ -414,7 +414,7 @@ namespace GalnoNor.Optimizer.Services
             {
                 Id = "windows-tailored-experiences",
                 Category = PrivacyFindingCategory.WindowsPrivacy,
-                Priority = tailoredEnabled == 0 ? PrivacyFindingPriority.Healthy : PrivacyFindingPriority.Attention,
+                Priority = tailoredEnabled == 0 ? PrivacyFindingPriority.Informational : PrivacyFindingPriority.Attention,
                 Risk = PrivacyFindingRisk.Low,
                 Title = "Tailored experiences",
                 WhatHappened = tailoredEnabled == 0
@@ -449,7 +449,7 @@ namespace GalnoNor.Optimizer.Services
                 {
                     Id = "permission-" + capability,
                     Category = PrivacyFindingCategory.AppPermissions,
-                    Priority = allowedSubKeys > 0 ? PrivacyFindingPriority.ActionRecommended : PrivacyFindingPriority.Healthy,
+                    Priority = allowedSubKeys > 0 ? PrivacyFindingPriority.Recommended : PrivacyFindingPriority.Informational,
                     Risk = PrivacyFindingRisk.ReviewRequired,
                     Title = $"{label} access",
                     WhatHappened = $"Windows reports {value.ToLowerInvariant()} {label.ToLowerInvariant()} access with {allowedSubKeys:N0} detected app permission record(s) currently allowed.",
@@ -479,7 +479,7 @@ namespace GalnoNor.Optimizer.Services
             {
                 Id = "windows-activity-traces",
                 Category = PrivacyFindingCategory.ActivityTraces,
-                Priority = totalTraceRecords > 0 ? PrivacyFindingPriority.ReviewRecommended : PrivacyFindingPriority.Healthy,
+                Priority = totalTraceRecords > 0 ? PrivacyFindingPriority.Optional : PrivacyFindingPriority.Informational,
                 Risk = PrivacyFindingRisk.Moderate,
                 Title = "Recent Windows activity traces",
                 WhatHappened = totalTraceRecords > 0
