@@ -590,7 +590,7 @@ public sealed partial class PerformancePage : Page
                 : $"{PerformanceIncidentService.FormatDuration(analytics.TotalDurationLast30Days)} total • avg {PerformanceIncidentService.FormatDuration(analytics.AverageDurationLast30Days)}"));
         // Children[^1] is the card just added; attached Grid properties must be set after adding
         // it. Cards fill column 0/1 and row 0/1, giving a 2x2 layout.
-        Grid.SetColumn(summaryGrid.Children[^1], 1);
+        Grid.SetColumn((FrameworkElement)summaryGrid.Children[^1], 1);
 
         summaryGrid.Children.Add(CreateIncidentInsightCard(
             "MOST FREQUENT CONTRIBUTOR",
@@ -600,7 +600,7 @@ public sealed partial class PerformancePage : Page
             analytics.MostFrequentContributorCount30Days >= 2
                 ? $"{analytics.MostFrequentContributorCount30Days} incidents in 30 days • recurring"
                 : "Possible recurring app/family pattern"));
-        Grid.SetRow(summaryGrid.Children[^1], 1);
+        Grid.SetRow((FrameworkElement)summaryGrid.Children[^1], 1);
 
         summaryGrid.Children.Add(CreateIncidentInsightCard(
             "HIGHEST RECORDED PEAK",
@@ -610,8 +610,8 @@ public sealed partial class PerformancePage : Page
             analytics.HighestCpuPeakAt is null
                 ? "No incident peak recorded"
                 : $"{analytics.HighestCpuPeakAt:g} • memory peak {analytics.HighestMemoryPeakPercent:0.0}%"));
-        Grid.SetColumn(summaryGrid.Children[^1], 1);
-        Grid.SetRow(summaryGrid.Children[^1], 1);
+        Grid.SetColumn((FrameworkElement)summaryGrid.Children[^1], 1);
+        Grid.SetRow((FrameworkElement)summaryGrid.Children[^1], 1);
 
         // Same priority as the pattern InfoBar on the page: recurring contributor first, then no
         // incidents, otherwise recovered-only history.
@@ -929,130 +929,6 @@ public sealed partial class PerformancePage : Page
             : "Top Processes by CPU";
 
         await ShowProcessDetailsAsync(process, listContext);
-    }
-
-    private async Task ShowProcessDetailsAsync(
-        PerformanceProcessSnapshot process,
-        string listContext)
-    {
-        // Show Analyze button only if process belongs to a known application family
-        var isKnownFamily = _applicationFamilyConsolidationService.TryGetFamilyName(
-            process.Name,
-            out _);
-
-        var details = new StackPanel
-        {
-            Spacing = 8,
-            MinWidth = 360
-        };
-
-        details.Children.Add(new TextBlock
-        {
-            Text = process.Name,
-            FontSize = 20,
-            FontWeight = FontWeights.SemiBold
-        });
-
-        details.Children.Add(new TextBlock
-        {
-            Text = listContext,
-            Opacity = 0.7
-        });
-
-        details.Children.Add(new TextBlock
-        {
-            Text = $"PID: {process.ProcessId}"
-        });
-
-        details.Children.Add(new TextBlock
-        {
-            Text =
-                $"{process.CpuPercent:0.0}% CPU • " +
-                $"{PerformanceMonitorService.FormatBytes(process.MemoryBytes)} memory"
-        });
-
-        // Starts closed and is opened by the file-location and Task Manager actions to report
-        // their result inside this dialog.
-        var actionStatus = new InfoBar
-        {
-            IsOpen = false,
-            IsClosable = true,
-            Margin = new Thickness(0, 8, 0, 0)
-        };
-
-        var deepAnalysisButton = new Button
-        {
-            Content = AppIcons.LabeledContent(
-                AppIcons.Analytics,
-                "Analyze",
-                color: Colors.Gray),
-            HorizontalAlignment = HorizontalAlignment.Stretch,
-            Visibility = isKnownFamily
-                ? Visibility.Visible
-                : Visibility.Collapsed
-        };
-
-        deepAnalysisButton.Click += (_, _) =>
-        {
-            MainWindow.Current?.NavigateToDeepProcessAnalysis(process.Name);
-        };
-
-        details.Children.Add(deepAnalysisButton);
-
-        var fileLocationButton = new Button
-        {
-            Content = AppIcons.LabeledContent(
-                AppIcons.OpenFolder,
-                "Open File Location",
-                color: Colors.Gray),
-            HorizontalAlignment = HorizontalAlignment.Stretch
-        };
-
-        fileLocationButton.Click += (_, _) =>
-        {
-            TryOpenProcessFileLocation(
-                process.ProcessId,
-                process.Name,
-                actionStatus);
-        };
-
-        details.Children.Add(fileLocationButton);
-
-        var taskManagerButton = new Button
-        {
-            Content = AppIcons.LabeledContent(
-                AppIcons.View,
-                "Open Task Manager Processes",
-                color: Colors.Gray),
-            HorizontalAlignment = HorizontalAlignment.Stretch
-        };
-
-        taskManagerButton.Click += (_, _) =>
-        {
-            TryOpenTaskManager(actionStatus);
-        };
-
-        details.Children.Add(taskManagerButton);
-
-        details.Children.Add(new TextBlock
-        {
-            Text = "Open File Location shows where this process is running from. Deep Analysis provides safer context for this known application family.",
-            Opacity = 0.68,
-            TextWrapping = TextWrapping.Wrap
-        });
-
-        details.Children.Add(actionStatus);
-
-        var dialog = new ContentDialog
-        {
-            Title = "Process Details",
-            Content = details,
-            CloseButtonText = "Close",
-            DefaultButton = ContentDialogButton.Close,
-            XamlRoot = XamlRoot
-        };
-
-        await dialog.ShowAsync();
     }
 
     /// <summary>
