@@ -104,6 +104,146 @@ public class CleanupTests
         });
     }
 
+    [Fact]
+    public async Task CleanupScan_PreselectsOnlyRecommendedCategoriesWithOldEnoughFiles()
+    {
+        await WithTempHomeAsync(async home =>
+        {
+            Write(home, "tmp/old.tmp", 700, DateTime.UtcNow.AddDays(-2));
+            Write(home, "tmp/fresh.tmp", 300);
+
+            var scan = await new CleanupService().ScanAsync();
+
+            var userTemp = Assert.Single(scan.Categories, item => item.Id == "user-temp");
+            Assert.Equal([700L], userTemp.Candidates.Select(item => item.Length));
+            Assert.True(userTemp.IsSelected);
+            Assert.False(Assert.Single(scan.Categories, item => item.Id == "crash-dumps").IsSelected);
+            Assert.False(Assert.Single(scan.Categories, item => item.IsRecycleBin).IsSelected);
+        });
+    }
+
+    [Fact]
+    public async Task CleanupExecution_DeletesOnlyUnchangedFilesUnderApprovedRoots()
+    {
+        await WithTempHomeAsync(async home =>
+        {
+            var old = DateTime.UtcNow.AddDays(-3);
+            Write(home, "junk/a.tmp", 100, old);
+            Write(home, "junk/changed.tmp", 50, old);
+            Write(home, "elsewhere/b.tmp", 70, old);
+            var root = Path.Combine(home, "junk");
+            CleanupFileCandidate Candidate(string path, DateTime time) => new() { Path = Path.Combine(home, path), Length = 1, LastWriteTimeUtc = time };
+            var category = new CleanupCategoryResult
+            {
+                Id = "test", Name = "Test", IsSelected = true, FileCount = 4, ApprovedRoots = [root],
+                Candidates = [Candidate("junk/a.tmp", old), Candidate("junk/changed.tmp", old.AddMinutes(-1)),
+                              Candidate("junk/gone.tmp", old), Candidate("elsewhere/b.tmp", old)]
+            };
+
+            var result = await new CleanupService().CleanAsync([category]);
+
+            Assert.Equal((1, 100L), (result.FilesDeleted, result.ReclaimedBytes));
+            Assert.Equal((1, 1, 1), (result.FilesSkippedChangedSinceScan, result.FilesSkippedMissing, result.FilesSkippedSafetyCheck));
+            Assert.False(Assert.Single(result.CategoryResults).Completed);
+            Assert.True(File.Exists(Path.Combine(home, "elsewhere", "b.tmp")));
+            Assert.Equal(100, new CleanupService().GetCleanupHistory(1).Single().ReclaimedBytes);
+        });
+    }
+
+    [Fact]
+    public async Task CleanupExecution_RecycleBinNeedsAdvancedCleanupOnFree()
+    {
+        await WithTempHomeAsync(async home =>
+        {
+            Write(home, "junk/a.tmp", 10, DateTime.UtcNow.AddDays(-3));
+            var file = new CleanupCategoryResult { Id = "t", IsSelected = true, FileCount = 1, ApprovedRoots = [Path.Combine(home, "junk")] };
+            file.Candidates.Add(new CleanupFileCandidate { Path = Path.Combine(home, "junk", "a.tmp"), LastWriteTimeUtc = File.GetLastWriteTimeUtc(Path.Combine(home, "junk", "a.tmp")) });
+            var bin = new CleanupCategoryResult { Id = "recycle-bin", IsRecycleBin = true, IsSelected = true, FileCount = 3 };
+
+            var result = await new CleanupService().CleanAsync([file, bin]);
+
+            Assert.Equal(0, result.CategoriesAttempted);
+            Assert.Contains("Advanced Cleanup", Assert.Single(result.Errors));
+            Assert.True(File.Exists(Path.Combine(home, "junk", "a.tmp")));
+        });
+    }
+
+    [Fact]
+    public async Task FileFinder_FlagsLargeOldInstallerAndDuplicateFilesOutsideProtectedData()
+    {
+        await WithTempHomeAsync(async home =>
+        {
+            var twoYearsAgo = DateTime.UtcNow.AddYears(-2);
+            Write(home, "Downloads/big.bin", 5000);
+            Write(home, "Downloads/setup.msi", 10);
+            Write(home, "Desktop/old.bin", 3000, twoYearsAgo);
+            Write(home, "Desktop/old-small.bin", 100, twoYearsAgo);
+            Write(home, "Music/a.dat", 1500);
+            Write(home, "Pictures/b.dat", 1500);
+            Write(home, ".local/share/GalnoNor/state.bin", 9000, twoYearsAgo);
+            var options = new FileFinderScanOptions { LargeFileThresholdBytes = 4000, MinimumOldFileBytes = 2000, MinimumDuplicateBytes = 1000 };
+
+            var scan = await new FileFinderService().ScanAsync(options);
+
+            Assert.Equal(["a.dat", "b.dat", "big.bin", "old.bin", "setup.msi"], scan.Items.Select(item => item.FileName).Order());
+            Assert.Equal(6, scan.FilesInspected);
+            Assert.True(scan.Items.Single(item => item.FileName == "big.bin").IsLarge);
+            Assert.True(scan.Items.Single(item => item.FileName == "old.bin").IsOld);
+            Assert.True(scan.Items.Single(item => item.FileName == "setup.msi").IsInstallerCandidate);
+            Assert.Equal((1, 1500L), (scan.DuplicateGroupCount, scan.DuplicateReclaimableBytes));
+            Assert.DoesNotContain(scan.Items, item => item.IsSelected);
+        });
+    }
+
+    [Fact]
+    public async Task FileFinder_RecycleNeedsFullAccessOnFree()
+    {
+        await WithTempHomeAsync(async home =>
+        {
+            Write(home, "Downloads/big.bin", 5000);
+            var service = new FileFinderService();
+            var scan = await service.ScanAsync(new FileFinderScanOptions { LargeFileThresholdBytes = 4000 });
+
+            var result = await service.MoveSelectedToRecycleBinAsync(scan, scan.Items);
+
+            Assert.Equal(0, result.RecycledCount);
+            Assert.False(result.Success);
+            Assert.True(File.Exists(Path.Combine(home, "Downloads", "big.bin")));
+        });
+    }
+
+    [Fact]
+    public void SafetyHarnesses_AllRulesPass()
+    {
+        var fileFinder = new FileFinderRegressionHarnessService().Run();
+        var browser = new BrowserPrivacyRegressionHarnessService().Run();
+
+        Assert.Empty(fileFinder.Results.Where(item => !item.Passed).Select(item => item.Title));
+        Assert.Empty(browser.Results.Where(item => !item.Passed).Select(item => item.Title));
+    }
+
+    [Fact]
+    public async Task BrowserScan_CountsOnlySafeCacheFoldersAndSkipsSensitiveNames()
+    {
+        await WithTempHomeAsync(async home =>
+        {
+            // The service joins Windows-style relative paths; on Linux that is one folder name.
+            var profile = Path.Combine(home, ".local/share", @"Google\Chrome\User Data", "Default");
+            Write(profile, "Cache/data_1", 400);
+            Write(profile, "Code Cache/js/index", 100);
+            Write(profile, "Cache/Cookies", 999);
+            Write(profile, "Cookies", 999);
+            Write(profile, "History", 999);
+
+            var scan = await new BrowserPrivacyCleanupService().ScanAsync();
+
+            var chrome = Assert.Single(scan.Profiles);
+            Assert.Equal((500L, 2), (chrome.SafeCacheBytes, chrome.SafeCacheFileCount));
+            Assert.Equal(2, chrome.CacheRoots.Count);
+            Assert.True(chrome.IsSelected);
+        });
+    }
+
     internal static void Write(string folder, string relativePath, int length, DateTime? lastWriteUtc = null)
     {
         var path = Path.Combine(folder, relativePath);
