@@ -22,52 +22,43 @@ public sealed class HistoryTests : IDisposable
     }
 
     [Fact]
-    public async Task AppendAndLoad_MergesStartupJournal_NewestFirstWithCounts()
+    public async Task Load_MergesModuleHistories_NewestFirstWithCountsAndStartupUndo()
     {
-        var service = new GlobalHistoryService(_dir);
-        await service.AppendAsync(new GlobalHistoryEntry { Module = GlobalHistoryModule.Cleanup, Action = "Cleaned temp", Timestamp = T0.AddMinutes(5) });
-        await service.AppendAsync(new GlobalHistoryEntry { Module = GlobalHistoryModule.NetworkRepair, Action = "Flushed DNS", Timestamp = T0.AddMinutes(1) });
-        // The Startup journal is authoritative; a Startup entry appended to the global journal is not shown twice.
-        await service.AppendAsync(new GlobalHistoryEntry { Module = GlobalHistoryModule.Startup, Action = "Stray", Timestamp = T0 });
+        await new NetworkRepairHistoryService(_dir).AddAsync(
+            new NetworkRepairActionResult { Action = NetworkRepairActionKind.FlushDns, Success = true, CompletedAt = T0.AddMinutes(1), Summary = "DNS cache flushed." },
+            "Ethernet", null, null);
+        await new RepairHistoryService(_dir).AddAsync(new RepairSequenceResult { Completed = true, CompletedAt = T0.AddMinutes(5) }, "Windows Integrity Repair");
+        File.WriteAllText(Path.Combine(_dir, "cleanup-history.json"), $"[{{\"CompletedAt\":\"{T0.AddMinutes(9):s}\",\"ReclaimedBytes\":0,\"FilesDeleted\":4,\"FilesSkipped\":1}}]");
         WriteStartupHistory(("OneDrive", 3, false), ("Teams", 7, true));
+        var service = new GlobalHistoryService(_dir);
 
         var snapshot = await service.LoadAsync(200);
+        // Fixed-path module histories (File Finder, Installed/Background Apps) live outside _dir.
+        var entries = snapshot.Entries.Where(e => e.Timestamp >= T0 && e.Timestamp <= T0.AddMinutes(9)).ToList();
 
-        Assert.Equal(new[] { "Disabled Teams", "Cleaned temp", "Disabled OneDrive", "Flushed DNS" }, snapshot.Entries.Select(e => e.Action));
-        Assert.Equal((4, 2, 1, 1), (snapshot.TotalActivities, snapshot.StartupChanges, snapshot.CleanupActions, snapshot.RepairActions));
-        Assert.Equal("Cleanup", snapshot.Entries[1].ModuleText);
-        Assert.True(snapshot.Entries[0].WasUndone);
+        Assert.Equal(new[] { "Cleaned 4 file(s)", "Disabled Teams", "Windows Integrity Repair", "Disabled OneDrive", "Flush DNS Cache on Ethernet" }, entries.Select(e => e.Action));
+        Assert.Equal((2, 1, 2), (snapshot.StartupChanges, snapshot.CleanupActions, snapshot.RepairActions));
+        Assert.Equal(("Network Repair", "Completed", "DNS cache flushed."), (entries[4].ModuleText, entries[4].ResultText, entries[4].Summary));
+        Assert.True(entries[1].WasUndone);
         // The newest Startup change is undone, so the undo target is the older OneDrive change.
         Assert.True(snapshot.CanUndoLatestStartup);
         Assert.Contains("Disabled OneDrive", snapshot.LatestStartupUndoDescription);
-
+        Assert.Contains("Action: Cleaned 4 file(s)", service.BuildReport(snapshot));
         Assert.Single((await service.LoadAsync(0)).Entries);
     }
 
     [Fact]
-    public async Task Load_AllStartupChangesUndone_OffersNoUndo_AndCorruptJournalReadsEmpty()
+    public async Task Load_AllStartupChangesUndone_OffersNoUndo_AndCorruptModuleFileReadsEmpty()
     {
-        File.WriteAllText(Path.Combine(_dir, "global-history.json"), "{not json");
+        File.WriteAllText(Path.Combine(_dir, "cleanup-history.json"), "{not json");
         WriteStartupHistory(("OneDrive", 3, true));
-
-        var snapshot = await new GlobalHistoryService(_dir).LoadAsync();
-
-        Assert.Single(snapshot.Entries);
-        Assert.False(snapshot.CanUndoLatestStartup);
-    }
-
-    [Fact]
-    public async Task BuildReport_ListsEveryEntryOrEmptyNotice()
-    {
         var service = new GlobalHistoryService(_dir);
+
+        var snapshot = await service.LoadAsync();
+
+        Assert.Single(snapshot.Entries, e => e.Timestamp == T0.AddMinutes(3));
+        Assert.False(snapshot.CanUndoLatestStartup);
         Assert.Contains("No recorded activity.", service.BuildReport(new GlobalHistorySnapshot()));
-
-        await service.AppendAsync(new GlobalHistoryEntry { Module = GlobalHistoryModule.FileFinder, Action = "Recycled 3 files", RollbackText = "Recycle Bin" });
-        var report = service.BuildReport(await service.LoadAsync());
-
-        Assert.Contains("Module: File Finder", report);
-        Assert.Contains("Action: Recycled 3 files", report);
-        Assert.Contains("Rollback: Recycle Bin", report);
     }
 
     [Fact]
