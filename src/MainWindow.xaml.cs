@@ -26,6 +26,13 @@ public sealed partial class MainWindow : Window
         ["SystemInfo"] = typeof(SystemInfoPage),
         ["Repair"] = typeof(RepairPage),
         ["InstalledApps"] = typeof(InstalledAppsPage),
+        ["Storage"] = typeof(StoragePage),
+        ["FileFinder"] = typeof(FileFinderPage),
+        ["BrowserPrivacy"] = typeof(BrowserPrivacyPage),
+        ["BackgroundApps"] = typeof(BackgroundAppsPage),
+        ["SoftwareUpdates"] = typeof(SoftwareUpdatesPage),
+        ["PerformanceBaseline"] = typeof(PerformanceBaselinePage),
+        ["RecoveryCenter"] = typeof(RecoveryCenterPage),
     };
 
     /// <summary>
@@ -35,6 +42,8 @@ public sealed partial class MainWindow : Window
     {
         ["Cleanup"] = "Cleanup",
         ["Storage"] = "Storage",
+        ["Storage Analyzer"] = "Storage",
+        ["Storage Analyzer & Drive Health"] = "Storage",
         ["Startup"] = "Startup",
         ["Performance"] = "Performance",
         ["System Health"] = "SystemHealth",
