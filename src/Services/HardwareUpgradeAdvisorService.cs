@@ -778,9 +778,9 @@ public sealed class HardwareUpgradeAdvisorService
             MemorySustainedNow = enoughSamples &&
                                  pressure.Memory.Level == PerformancePressureLevel.SustainedHigh,
             CpuElevatedNow = enoughSamples &&
-                             pressure.Cpu.Level >= PerformancePressureLevel.ElevatedAverage,
+                             pressure.Cpu.Level >= PerformancePressureLevel.Elevated,
             MemoryElevatedNow = enoughSamples &&
-                                pressure.Memory.Level >= PerformancePressureLevel.ElevatedAverage
+                                pressure.Memory.Level >= PerformancePressureLevel.Elevated
         };
 
         // Set after construction because the summary reads the other evidence fields.
