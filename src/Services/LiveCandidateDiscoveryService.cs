@@ -72,7 +72,7 @@ public sealed class LiveCandidateDiscoveryService
                 diagnosticSummary = requestDocument.RootElement.Clone()
             };
 
-            using var request = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Post, DiscoverCandidatesUrl);
+            using var request = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Post, GalnoNorBackendEndpoint.Resolve(DiscoverCandidatesUrl));
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
             // The publishable key goes in the apikey header alongside the user's bearer token.
             // Both headers are sent on every call.

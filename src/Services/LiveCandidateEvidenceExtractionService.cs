@@ -87,7 +87,7 @@ public sealed class LiveCandidateEvidenceExtractionService
 
         try
         {
-            using var request = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Post, ExtractionUrl);
+            using var request = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Post, GalnoNorBackendEndpoint.Resolve(ExtractionUrl));
             // The bearer token carries the signed-in user and apikey carries the publishable key.
             // The request shape matches the other live services.
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);

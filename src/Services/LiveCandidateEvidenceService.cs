@@ -73,7 +73,7 @@ public sealed class LiveCandidateEvidenceService
 
         try
         {
-            using var request = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Post, EvidenceUrl);
+            using var request = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Post, GalnoNorBackendEndpoint.Resolve(EvidenceUrl));
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
             // The publishable key is sent as a separate apikey header next to the user's access
             // token.

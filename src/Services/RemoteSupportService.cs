@@ -195,7 +195,7 @@ public sealed class RemoteSupportService
 
         try
         {
-            using var request = new HttpRequestMessage(HttpMethod.Post, $"{SupabaseUrl}/rest/v1/{SupportTableName}");
+            using var request = new HttpRequestMessage(HttpMethod.Post, GalnoNorBackendEndpoint.Resolve($"{SupabaseUrl}/rest/v1/{SupportTableName}"));
             ApplyHeaders(request, token);
             // return=representation makes the backend answer with the inserted row as a JSON
             // array, which ParseSingleCase reads; without it the body is empty and Case stays null
@@ -254,7 +254,7 @@ public sealed class RemoteSupportService
 
         try
         {
-            using var request = new HttpRequestMessage(HttpMethod.Get, endpoint);
+            using var request = new HttpRequestMessage(HttpMethod.Get, GalnoNorBackendEndpoint.Resolve(endpoint));
             ApplyHeaders(request, token);
 
             using var response = await _httpClient.SendAsync(request, cancellationToken);
@@ -299,7 +299,7 @@ public sealed class RemoteSupportService
         const string payload = "{\"cancellation_requested\":true}";
         try
         {
-            using var request = new HttpRequestMessage(HttpMethod.Patch, endpoint);
+            using var request = new HttpRequestMessage(HttpMethod.Patch, GalnoNorBackendEndpoint.Resolve(endpoint));
             ApplyHeaders(request, token);
             request.Headers.TryAddWithoutValidation("Prefer", "return=representation");
             request.Content = new StringContent(payload, Encoding.UTF8, "application/json");

@@ -204,7 +204,7 @@ public sealed class TechnicianReviewService
         var requestUri = $"{SupabaseUrl}/rest/v1/{ReviewTableName}";
         try
         {
-            using var request = new HttpRequestMessage(HttpMethod.Post, requestUri);
+            using var request = new HttpRequestMessage(HttpMethod.Post, GalnoNorBackendEndpoint.Resolve(requestUri));
             ApplyHeaders(request, accessToken);
             request.Headers.TryAddWithoutValidation("Prefer", "return=representation");
             request.Content = new StringContent(JsonSerializer.Serialize(payload), Encoding.UTF8, "application/json");
@@ -269,7 +269,7 @@ public sealed class TechnicianReviewService
 
         try
         {
-            using var request = new HttpRequestMessage(HttpMethod.Get, requestUri);
+            using var request = new HttpRequestMessage(HttpMethod.Get, GalnoNorBackendEndpoint.Resolve(requestUri));
             ApplyHeaders(request, accessToken);
 
             using var response = await _httpClient.SendAsync(request, cancellationToken);
@@ -320,7 +320,7 @@ public sealed class TechnicianReviewService
         var requestUri = $"{SupabaseUrl}/rest/v1/{ReviewTableName}?id=eq.{Uri.EscapeDataString(caseId.ToString())}&user_id=eq.{Uri.EscapeDataString(userId)}";
         try
         {
-            using var request = new HttpRequestMessage(new HttpMethod("PATCH"), requestUri);
+            using var request = new HttpRequestMessage(new HttpMethod("PATCH"), GalnoNorBackendEndpoint.Resolve(requestUri));
             ApplyHeaders(request, accessToken);
             request.Headers.TryAddWithoutValidation("Prefer", "return=representation");
             request.Content = new StringContent(JsonSerializer.Serialize(new { cancellation_requested = true }), Encoding.UTF8, "application/json");
