@@ -263,7 +263,7 @@ public sealed partial class HardwareUpgradeAdvisorPage : Microsoft.UI.Xaml.Contr
 
         // The candidate may have dropped out of the result since the button was rendered; the ID
         // match ignores case.
-        var candidate = _lastResult.CandidateRequirements.FirstOrDefault(item =>
+        var candidate = _candidateDiscoveryService.LoadItems(_lastResult).FirstOrDefault(item =>
             item.Id.Equals(candidateId, StringComparison.OrdinalIgnoreCase));
 
         if (candidate is null)
@@ -544,71 +544,6 @@ public sealed partial class HardwareUpgradeAdvisorPage : Microsoft.UI.Xaml.Contr
         RenderCandidateDiscovery(_lastResult);
     }
 
-    private async void ExportCandidateDecisionPackage_Click(object sender, RoutedEventArgs e)
-    {
-        if (_lastResult is null)
-        {
-            return;
-        }
-
-        try
-        {
-            // The exporter is built per click from the page's current services, so it reads their
-            // state at the time of export.
-            var exporter = new CandidateDecisionPackageService(
-                _candidateDiscoveryService,
-                _candidateEvidenceService,
-                _candidateEvidenceExtractionService,
-                _candidateEvidenceConfirmationService,
-                _candidateMatchService);
-
-            // The preview only supplies the suggested file name; the file itself is written by a
-            // separate ExportToFile call.
-            var preview = exporter.BuildPackage(_lastResult);
-            var savePicker = new Windows.Storage.Pickers.FileSavePicker
-            {
-                SuggestedFileName = CandidateDecisionPackageService.BuildSuggestedFileName(
-                    preview,
-                    preview.ExportedAt)
-            };
-            savePicker.FileTypeChoices.Add("GalnoNor Candidate Decision Package", new[] { ".json" });
-            // WinUI 3 desktop pickers must be tied to a window handle before use; without this the
-            // picker cannot open.
-            WinRT.Interop.InitializeWithWindow.Initialize(
-                savePicker,
-                WinRT.Interop.WindowNative.GetWindowHandle(App.CurrentWindow));
-
-            var outputFile = await savePicker.PickSaveFileAsync();
-            // A cancelled picker returns null and ends the export with no message and no file.
-            if (outputFile is null)
-            {
-                return;
-            }
-
-            var package = exporter.ExportToFile(_lastResult, outputFile.Path);
-            AdvisorStatusInfoBar.Severity = InfoBarSeverity.Success;
-            AdvisorStatusInfoBar.Title = "Candidate decision package exported";
-            AdvisorStatusInfoBar.Message =
-                $"Saved {package.Candidates.Count} self-contained candidate decision record{(package.Candidates.Count == 1 ? string.Empty : "s")} and prepared the secondary official-catalog recommendation-only payload. Generated locally at {package.Provenance.GeneratedAt:g}; nothing was uploaded and no upgrade action was taken.";
-            AdvisorStatusInfoBar.IsOpen = true;
-        }
-        catch (CandidateDecisionPackageExportException exportException)
-        {
-            await ShowCandidateExportErrorAsync(
-                exportException.ExportResult == CandidateDecisionPackageExportResult.SourceUnavailable
-                    ? "Candidate decision package not exported"
-                    : "Candidate decision package export failed",
-                exportException.Message);
-        }
-        catch (Exception ex)
-        {
-            await ShowCandidateExportErrorAsync(
-                "Candidate decision package export failed",
-                "An unexpected error occurred while reading recommendation evidence, preparing the SHA-256 sidecar, or saving the selected package path. Please retry; no upgrade action was taken. " +
-                ex.Message);
-        }
-    }
-
     private async void CompareCandidateDecisionHistory_Click(
         object sender,
         RoutedEventArgs e)
@@ -690,7 +625,7 @@ public sealed partial class HardwareUpgradeAdvisorPage : Microsoft.UI.Xaml.Contr
                 packages.Select(package => package.PackageJson).ToArray(),
                 currentSerializedPackage: currentPackageJson,
                 currentPackageHash: currentPackageHash,
-                currentComparisonHash: _lastResult.ResultHash);
+                currentComparisonHash: currentPackageHash);
             // Picks the snapshot group with the highest PackageCount; null when there are no
             // groups.
             var latestSnapshot = comparison.SnapshotGroups.Values.MaxBy(group => group.PackageCount);
@@ -1140,7 +1075,7 @@ public sealed partial class HardwareUpgradeAdvisorPage : Microsoft.UI.Xaml.Contr
                 details.Children.Add(new TextBlock
                 {
                     Text = BuildCandidatePackageComparison(
-                        _lastResult.CandidateRequirements.FirstOrDefault(existingCandidate =>
+                        _candidateDiscoveryService.LoadItems(_lastResult).FirstOrDefault(existingCandidate =>
                             _candidateEvidenceConfirmationService.IsSelectedClaimSafeForCandidate(
                                 selectedOption.Claims,
                                 existingCandidate)),

@@ -15,25 +15,6 @@ namespace GalnoNor.Optimizer.Pages;
 
 public sealed partial class HardwareUpgradeAdvisorPage : Page
 {
-    /// <summary>
-    /// Bundles the controls for one claim row so a single shared Click handler can read that row's
-    /// gate choice and attestation, and update its status text.
-    /// </summary>
-    private sealed class EvidenceConfirmationActionContext
-    {
-        public CandidateDiscoveryItem Candidate { get; set; } = null!;
-
-        public CandidateEvidenceClaim Claim { get; set; } = null!;
-
-        public ComboBox GatePicker { get; set; } = null!;
-
-        public CheckBox AttestationCheckBox { get; set; } = null!;
-
-        public TextBlock StatusText { get; set; } = null!;
-
-        public Button ConfirmButton { get; set; } = null!;
-    }
-
     private async void CopyCandidateDiscoveryPrompt_Click(object sender, RoutedEventArgs e)
     {
         // Without a loaded result or a string category in the Tag there is nothing to build a
@@ -449,79 +430,6 @@ public sealed partial class HardwareUpgradeAdvisorPage : Page
         // Re-renders after the dialog closes, so confirmations made inside it show up in the
         // candidate list. This runs whether or not anything was confirmed.
         RenderCandidateDiscovery(_lastResult);
-    }
-
-    private async void ConfirmEvidenceMapping_Click(object sender, RoutedEventArgs e)
-    {
-        if (_lastResult == null ||
-            sender is not Button button ||
-            button.Tag is not EvidenceConfirmationActionContext context)
-        {
-            return;
-        }
-
-        // Rejects three cases: no selection, a non-string Tag, and a tag that does not parse to a
-        // gate.
-        if (context.GatePicker.SelectedItem is not ComboBoxItem selectedItem ||
-            selectedItem.Tag is not string selectedGateValue ||
-            !Enum.TryParse(selectedGateValue, out CandidateEvidenceGate selectedGate))
-        {
-            ShowCandidateDiscoveryError(
-                "Select the exact compatibility requirement supported by this extracted fact.");
-            return;
-        }
-
-        // IsChecked is nullable, and only an explicit true counts. Unchecked and indeterminate
-        // both block the confirmation.
-        if (context.AttestationCheckBox.IsChecked != true)
-        {
-            ShowCandidateDiscoveryError(
-                "Check the explicit verification attestation before confirming this mapping.");
-            return;
-        }
-
-        // The button's prior enabled state and content are captured so the finally block puts them
-        // back even when Confirm throws.
-        bool originalIsEnabled = context.ConfirmButton.IsEnabled;
-        object originalContent = context.ConfirmButton.Content;
-
-        context.ConfirmButton.IsEnabled = false;
-        context.ConfirmButton.Content = "Confirming...";
-
-        try
-        {
-            CandidateEvidenceGateConfirmation confirmation =
-                _candidateEvidenceConfirmationService.Confirm(
-                    _lastResult,
-                    context.Candidate,
-                    context.Claim,
-                    selectedGate);
-
-            // Only this row's status text is updated in place. The rest of the page is refreshed
-            // when the evidence dialog closes.
-            context.StatusText.Text =
-                "Compatibility mapping: " + confirmation.GateDisplay + " • " +
-                confirmation.StatusDisplay;
-
-            AdvisorStatusInfoBar.Severity = InfoBarSeverity.Success;
-            AdvisorStatusInfoBar.Title = "Compatibility mapping confirmed";
-            AdvisorStatusInfoBar.Message =
-                confirmation.GateDisplay + ": " +
-                (confirmation.OutcomeEffect == "Blocker"
-                    ? "Matching compatibility blockers were removed."
-                    : "Matching warnings were removed.") +
-                " Total eligibility remains unchanged until every required gate is confirmed.";
-            AdvisorStatusInfoBar.IsOpen = true;
-        }
-        catch (Exception ex)
-        {
-            ShowCandidateDiscoveryError(ex.Message);
-        }
-        finally
-        {
-            context.ConfirmButton.IsEnabled = originalIsEnabled;
-            context.ConfirmButton.Content = originalContent;
-        }
     }
 
     private void OpenEvidenceSource_Click(object sender, RoutedEventArgs e)
