@@ -1,0 +1,138 @@
+using System.IO.Compression;
+using System.Security.Cryptography;
+using GalnoNor.Optimizer.Models;
+using GalnoNor.Optimizer.Services;
+using Xunit;
+
+namespace GalnoNor.Optimizer.Tests;
+
+public sealed class HardwareAdvisorTests
+{
+    private const long GiB = 1024L * 1024 * 1024;
+
+    private static HardwareUpgradeAdvisorResult ReadyStorageResult(long systemDriveGiB = 256)
+    {
+        var result = new HardwareUpgradeAdvisorResult();
+        result.VerificationProfile.HardwareFingerprint = "fp-test-001";
+        result.Inventory.SystemDrive.TotalBytes = systemDriveGiB * GiB;
+        result.CandidateRequirements.Add(new ExactPartCandidateRequirement
+        {
+            Category = "Storage",
+            Status = ExactPartCandidateStatus.ReadyForCandidateSearch
+        });
+        return result;
+    }
+
+    // Services capture their data folder when constructed, so the variable only has to hold
+    // during construction.
+    private static T InTempData<T>(string folder, Func<T> create)
+    {
+        var previous = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        try
+        {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", folder);
+            return create();
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", previous);
+        }
+    }
+
+    [Theory]
+    [InlineData(256, true, true, true, CandidateMatchVerdict.Rejected)]
+    [InlineData(1000, true, false, true, CandidateMatchVerdict.NeedsMoreEvidence)]
+    [InlineData(1000, true, true, true, CandidateMatchVerdict.CompatibleCandidateForReview)]
+    public void StorageCandidate_VerdictFollowsCapacityThenConfirmations(
+        double capacityGb, bool formFactor, bool connector, bool fit, CandidateMatchVerdict expected)
+    {
+        var folder = Directory.CreateTempSubdirectory("hw-match").FullName;
+        var service = InTempData(folder, () => new CandidateMatchService());
+
+        var review = service.EvaluateStorageCandidate(
+            ReadyStorageResult(), " Acme ", " X1 ", capacityGb, formFactor, connector, fit, null);
+
+        Assert.Equal(expected, review.Verdict);
+        Assert.Equal("Acme", review.Manufacturer);
+        Assert.Equal("fp-test-001", review.HardwareFingerprint);
+    }
+
+    [Fact]
+    public void StorageCandidate_RefusedWhileRequirementIsNotReady()
+    {
+        var folder = Directory.CreateTempSubdirectory("hw-match").FullName;
+        var service = InTempData(folder, () => new CandidateMatchService());
+        var result = ReadyStorageResult();
+        result.CandidateRequirements[0].Status = ExactPartCandidateStatus.BlockedFromExactRecommendation;
+
+        Assert.Throws<InvalidOperationException>(() =>
+            service.EvaluateStorageCandidate(result, "Acme", "X1", 1000, true, true, true, null));
+    }
+
+    [Fact]
+    public void DecisionPackage_ExportWritesJsonSummaryAndMatchingHashIntoZip()
+    {
+        var folder = Directory.CreateTempSubdirectory("hw-package").FullName;
+        var (matchService, packageService) = InTempData(folder,
+            () => (new CandidateMatchService(), new CandidateDecisionPackageService()));
+        var result = ReadyStorageResult();
+        var candidate = new CandidateDiscoveryItem { Category = "Storage", Manufacturer = "Acme", Model = "X1" };
+
+        var missingReview = Assert.Throws<InvalidOperationException>(() => packageService.Export(result, candidate));
+        Assert.Contains("Evaluate this candidate", missingReview.Message);
+
+        var review = matchService.EvaluateStorageCandidate(result, "Acme", "X1", 1000, true, true, true, null);
+        review.DiscoveryItemId = candidate.Id;
+        matchService.SaveReview(result, review);
+
+        var export = packageService.Export(result, candidate);
+
+        Assert.StartsWith(folder, export.FolderPath);
+        using var zip = ZipFile.OpenRead(export.ZipPath);
+        Assert.Equal(
+            new[] { "candidate-decision-package.json", "candidate-decision-package.sha256.txt", "candidate-decision-summary.txt" },
+            zip.Entries.Select(entry => entry.Name).OrderBy(name => name, StringComparer.Ordinal));
+        var expectedHash = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(export.JsonPath)));
+        Assert.StartsWith(expectedHash, File.ReadAllText(export.HashPath), StringComparison.OrdinalIgnoreCase);
+    }
+
+    [Theory]
+    [InlineData(false, true, true, "Sign in")]
+    [InlineData(true, false, true, "requires GalnoNor Pro")]
+    [InlineData(true, true, true, "")]
+    public void RemoteSupportRequest_ChecksSignInThenPlanThenDescriptionThenConsent(
+        bool signedIn, bool pro, bool consent, string expected)
+    {
+        var message = RemoteSupportService.ValidateRequest(signedIn, pro, consent, "Laptop freezes after login");
+
+        if (expected.Length == 0) Assert.Equal(string.Empty, message);
+        else Assert.Contains(expected, message);
+        Assert.Contains("at least 10", RemoteSupportService.ValidateRequest(true, true, true, "  slow   "));
+    }
+
+    [Theory]
+    [InlineData("ready", "windows_quick_assist", "ABCD-1234", 10, "")]
+    [InlineData("scheduled", "windows_quick_assist", "ABCD-1234", 10, "not marked this Remote Support session ready")]
+    [InlineData("Ready", "windows_quick_assist", "ABCD-1234", 10, "not marked this Remote Support session ready")]
+    [InlineData("ready", "other_tool", "ABCD-1234", 10, "only launches the approved")]
+    [InlineData("ready", "windows_quick_assist", "AB;rm", 10, "missing or invalid")]
+    [InlineData("ready", "windows_quick_assist", "ABCD-1234", 0, "has expired")]
+    public void RemoteSupportLaunch_RequiresReadyQuickAssistCaseWithLiveSafeCode(
+        string status, string provider, string code, int minutesLeft, string expected)
+    {
+        var now = DateTimeOffset.UtcNow;
+        var supportCase = new RemoteSupportCase
+        {
+            Id = Guid.NewGuid(),
+            Status = RemoteSupportService.ParseStatus(status),
+            SessionProvider = provider,
+            SupportCode = code,
+            CodeExpiresAt = now.AddMinutes(minutesLeft)
+        };
+
+        var message = RemoteSupportService.ValidateSessionLaunch(supportCase, true, true, true, now);
+
+        if (expected.Length == 0) Assert.Equal(string.Empty, message);
+        else Assert.Contains(expected, message);
+    }
+}
