@@ -310,7 +310,7 @@ namespace GalnoNor.Optimizer.Pages
         {
             try
             {
-                await _actionCenterProvider.GetCurrentAsync(forceReload: false);
+                await _actionCenterProvider.GetCurrentAsync(forceRefresh: false);
             }
             catch
             {
@@ -342,7 +342,7 @@ namespace GalnoNor.Optimizer.Pages
             CurrentCommandCenterSnapshot = _commandCenterService.BuildSnapshot(
                 assessment,
                 actionCenterResult,
-                maxTopActions: 5);
+                topActionCount: 5);
             RenderCommandCenterSnapshot(CurrentCommandCenterSnapshot);
             if (assessment is not null)
             {
@@ -695,7 +695,7 @@ namespace GalnoNor.Optimizer.Pages
                     // configured, or the health title for any other state.
                     MonitoringHealthValueText.Text = health.HealthState == ScheduledTaskHealthState.Healthy
                         ? "Monitoring Healthy"
-                        : health.HealthState == ScheduledTaskHealthState.NotConfigured
+                        : health.HealthState == ScheduledTaskHealthState.Disabled
                             ? "Scheduled Monitoring Idle"
                             : health.HealthTitle;
                     MonitoringHealthDetailText.Text = health.HealthDetail;

@@ -156,7 +156,7 @@ public sealed partial class SmartScanPage : Page
                     StatusText.Text = message;
                 });
                 await _performanceBaselineService.CaptureAndCompareAsync(
-                    useFreshProcessSample: true,
+                    updateBaselineIfMissing: true,
                     progress: baselineProgress);
                 RefreshBaselineSummary();
                 baselineNote = " Performance baseline updated.";

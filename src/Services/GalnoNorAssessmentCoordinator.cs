@@ -653,12 +653,12 @@ public sealed class GalnoNorAssessmentCoordinator
             cancellationToken.ThrowIfCancellationRequested();
 
             // The newest saved samples come first. Performance pressure is evaluated from at most
-            // 200 of them and needs at least 5.
+            // 200 of them, over a window of the newest 5.
             var history = _performanceHistoryService.GetHistory(200)
                 .OrderByDescending(item => item.CapturedAt)
                 .ToList();
 
-            var pressure = _performancePressureService.Evaluate(history, minimumSamplesRequired: 5);
+            var pressure = _performancePressureService.Evaluate(history, windowSize: 5);
             cancellationToken.ThrowIfCancellationRequested();
 
             session.Performance = snapshot;
@@ -990,7 +990,7 @@ public sealed class GalnoNorAssessmentCoordinator
             var scheduleTask = _scheduledScanService.GetSettingsAsync();
             var alertSettingsTask = _scheduledScanService.GetAlertSettingsAsync();
             var taskHealthTask = _scheduledScanService.GetTaskHealthAsync();
-            var historyTask = _scheduledScanService.GetHistoryAsync(maxItems: 25);
+            var historyTask = _scheduledScanService.GetHistoryAsync(count: 25);
             var activeAlertsTask = ReadActiveMonitoringAlertCountAsync(cancellationToken);
 
             await Task.WhenAll(scheduleTask, alertSettingsTask, taskHealthTask, historyTask, activeAlertsTask);
