@@ -1,3 +1,5 @@
+using GalnoNor.Optimizer.Services;
+using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
 
 namespace GalnoNor.Optimizer;
@@ -18,7 +20,54 @@ public partial class App : Application
 
     protected override void OnLaunched(LaunchActivatedEventArgs args)
     {
+        GalnoNorDiagnosticLogService.Initialize();
+
+        // The Login Monitor's sign-in run shows no window: it captures, verifies and exits.
+        if (LoginStartupMonitorService.IsLoginCaptureLaunch())
+        {
+            _ = RunWithoutWindowAsync("LoginCapture", async () =>
+            {
+                var session = await new LoginStartupMonitorService().CaptureLoginSessionAsync();
+                await new StartupPostLoginVerificationService().ProcessRealLoginCaptureAsync(session);
+            });
+            return;
+        }
+
+        // The sign-in start (WindowsStartupService's Run value) opens minimised and is not an
+        // interactive launch.
+        var backgroundStart = WindowsStartupService.IsBackgroundStartupLaunch();
+        _ = new SubscriptionBootstrapService().RefreshAsync();
+        if (!backgroundStart)
+        {
+            _ = InstallationTrackingService.Instance.RecordInteractiveLaunchAsync();
+        }
+
         CurrentWindow = new MainWindow();
+        if (UserPreferenceService.Instance.ShouldShowOnboarding)
+        {
+            CurrentWindow.NavigateToOnboarding();
+        }
+
         CurrentWindow.Activate();
+        if (backgroundStart && CurrentWindow.AppWindow.Presenter is OverlappedPresenter presenter)
+        {
+            presenter.Minimize();
+        }
+    }
+
+    private static async Task RunWithoutWindowAsync(string source, Func<Task> work)
+    {
+        try
+        {
+            await work();
+        }
+        catch (Exception ex)
+        {
+            GalnoNorDiagnosticLogService.LogException(source, ex);
+        }
+        finally
+        {
+            Current.Exit();
+        }
     }
 }
