@@ -160,4 +160,18 @@ public class ScanTests
         Assert.Equal(first.Select(rule => rule.Id), second.Select(rule => rule.Id));
         Assert.Empty(new AutomationRuleService(folder).GetHistory(10));
     }
+
+    [Theory]
+    [InlineData(0, 1)]
+    [InlineData(5, 5)]
+    [InlineData(50, 10)]
+    public void Dashboard_TopActionsFollowActionCenterOrderWithinClamp(int requested, int expected)
+    {
+        var open = Enumerable.Range(0, 12).Select(i => new UnifiedActionItem { Id = "a" + i, Title = "Action " + i }).ToList();
+        var center = new UnifiedActionCenterResult { Actions = open, OpenActions = open };
+
+        var snapshot = new DashboardCommandCenterService().BuildSnapshot(null, center, requested);
+
+        Assert.Equal(open.Take(expected).Select(a => a.Title), snapshot.TopActions.Select(a => a.Title));
+    }
 }
