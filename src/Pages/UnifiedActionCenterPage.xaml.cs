@@ -1,3 +1,4 @@
+#if !DEBUG
 using GalnoNor.Optimizer.Services;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
@@ -96,3 +97,4 @@ private void RunBackgroundAppsButton_Click(object sender, RoutedEventArgs e)
         }
     }
 }
+#endif
