@@ -75,7 +75,24 @@ public sealed class HardEntitlementAuditHarnessService
 
     private static void RunMatrix(HardEntitlementAuditResult result)
     {
+#if DEBUG
+        // The per-tier rule table is private to FeatureEntitlementService; it is read as the service
+        // holds it, so every tier is compared without touching the stored subscription.
+        var rules = (System.Collections.IDictionary?)typeof(FeatureEntitlementService)
+            .GetField("_rules", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(FeatureEntitlementService.Instance);
+        SubscriptionTier[] tiers = [SubscriptionTier.Free, SubscriptionTier.Plus, SubscriptionTier.Pro];
+        foreach (var (feature, expected) in Expected)
+        {
+            var rule = rules?[feature];
+            var getAccess = rule?.GetType().GetMethod("GetAccess");
+            var actual = tiers.Select(tier => getAccess?.Invoke(rule, [tier]) is FeatureAccessLevel level ? level.ToString() : "missing").ToArray();
+            var fullTier = FeatureEntitlementService.Instance.GetRequiredTierForFullAccess(feature);
+            Add(result, "Entitlement Matrix", $"{feature} — full access from {fullTier}", actual.SequenceEqual(expected.Select(level => level.ToString())),
+                $"Expected Free/Plus/Pro {string.Join("/", expected)}; actual {string.Join("/", actual)}.");
+        }
+#else
         Add(result, "Entitlement Matrix", "DEBUG-only matrix", false, "Hard Entitlement Audit is intentionally disabled outside DEBUG builds.");
+#endif
     }
 
     private static void RunCompetitiveFeatureContractChecks(HardEntitlementAuditResult result)
