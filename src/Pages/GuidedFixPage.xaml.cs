@@ -137,7 +137,7 @@ public sealed partial class GuidedFixPage : Page
             {
                 StatusText.Text = "Scan complete. Measuring your PC Performance Baseline…";
                 var baselineProgress = new Progress<string>(message => StatusText.Text = message);
-                await _performanceBaselineService.CaptureAndCompareAsync(manual: true, baselineProgress, CancellationToken.None);
+                await _performanceBaselineService.CaptureAndCompareAsync(updateBaselineIfMissing: true, baselineProgress, CancellationToken.None);
                 RefreshBaselineSummary();
             }
             catch (Exception baselineException)
