@@ -132,6 +132,8 @@ public sealed class BrowserPrivacyScanResult
 /// </summary>
 public sealed class BrowserCleanupResult
 {
+    public DateTimeOffset CompletedAt { get; set; } = DateTimeOffset.Now;
+
     public string BrowserName { get; set; } = string.Empty;
 
     public string ProfileName { get; set; } = string.Empty;

@@ -105,6 +105,41 @@ public class CleanupTests
     }
 
     [Fact]
+    public async Task PrivacyCenter_ClearTracesDeletesTopLevelTraceFilesOnlyAndRecordsFixed()
+    {
+        await WithTempHomeAsync(async home =>
+        {
+            var recent = Path.Combine(home, ".config", "Microsoft", "Windows", "Recent");
+            Write(recent, "report.lnk", 10);
+            Write(recent, "AutomaticDestinations/a.automaticDestinations-ms", 20);
+            Write(recent, "Other/keep.lnk", 30);
+
+            var result = await new PrivacyCenterService().ClearActivityTracesAsync();
+
+            Assert.Equal(("Fixed", true), (result.VerificationOutcome, result.ActionCompleted));
+            Assert.StartsWith("2 trace record(s)", result.BeforeState);
+            Assert.True(File.Exists(Path.Combine(recent, "Other", "keep.lnk")));
+            Assert.Equal("windows-activity-traces", Assert.Single(await new PrivacyCenterHistoryService().GetRecentAsync(1)).FindingId);
+        });
+    }
+
+    [Fact]
+    public async Task PrivacyCenter_ExportZipsStateFilesUnderNumberedRoot()
+    {
+        await WithTempHomeAsync(async home =>
+        {
+            var state = Path.Combine(home, ".local", "share", "GalnoNor", "Optimizer");
+            Write(state, "settings.json", 20);
+            Write(state, "Logs/app.log", 30);
+
+            var path = await new PrivacyCenterService().ExportLocalDataAsync();
+
+            using var zip = System.IO.Compression.ZipFile.OpenRead(path);
+            Assert.Equal(["state-1/Logs/app.log", "state-1/settings.json"], zip.Entries.Select(item => item.FullName).Order());
+        });
+    }
+
+    [Fact]
     public async Task CleanupScan_PreselectsOnlyRecommendedCategoriesWithOldEnoughFiles()
     {
         await WithTempHomeAsync(async home =>
