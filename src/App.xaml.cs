@@ -1,6 +1,7 @@
 using GalnoNor.Optimizer.Services;
 using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
+using Microsoft.Windows.AppNotifications;
 
 namespace GalnoNor.Optimizer;
 
@@ -21,6 +22,14 @@ public partial class App : Application
     protected override void OnLaunched(LaunchActivatedEventArgs args)
     {
         GalnoNorDiagnosticLogService.Initialize();
+
+        // The Task Scheduler run shows no window: it scans, records its alerts (which reach Windows
+        // through GalnoNorNotificationService) and exits.
+        if (ScheduledScanService.IsScheduledScanLaunch())
+        {
+            _ = RunWithoutWindowAsync("ScheduledScan", () => new ScheduledScanService().RunScheduledScanAsync());
+            return;
+        }
 
         // The Login Monitor's sign-in run shows no window: it captures, verifies and exits.
         if (LoginStartupMonitorService.IsLoginCaptureLaunch())
@@ -43,6 +52,7 @@ public partial class App : Application
         }
 
         CurrentWindow = new MainWindow();
+        RegisterAppNotifications();
         if (UserPreferenceService.Instance.ShouldShowOnboarding)
         {
             CurrentWindow.NavigateToOnboarding();
@@ -52,6 +62,24 @@ public partial class App : Application
         if (backgroundStart && CurrentWindow.AppWindow.Presenter is OverlappedPresenter presenter)
         {
             presenter.Minimize();
+        }
+    }
+
+    /// <summary>
+    /// ScheduledScanService shows its notifications through AppNotificationManager, which needs the
+    /// app registered; their Open button leads to Scheduled Scans.
+    /// </summary>
+    private static void RegisterAppNotifications()
+    {
+        try
+        {
+            AppNotificationManager.Default.NotificationInvoked += (_, _) =>
+                CurrentWindow?.DispatcherQueue.TryEnqueue(() => CurrentWindow.NavigateToScheduledScans());
+            AppNotificationManager.Default.Register();
+        }
+        catch (Exception ex)
+        {
+            GalnoNorDiagnosticLogService.LogException("AppNotifications.Register", ex);
         }
     }
 

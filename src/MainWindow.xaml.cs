@@ -12,27 +12,48 @@ public sealed partial class MainWindow : Window
 {
     /// <summary>
     /// Route keys (menu Tags, hub buttons, NavigateToAdvancedTool callers) and the page each opens.
-    /// A page is added here when it enters the build.
     /// </summary>
     private static readonly Dictionary<string, Type> Routes = new(StringComparer.OrdinalIgnoreCase)
     {
-        ["AdvancedTools"] = typeof(AdvancedToolsPage),
+        ["Dashboard"] = typeof(DashboardPage),
+        ["SmartScan"] = typeof(SmartScanPage),
+        ["SmartScanDetails"] = typeof(SmartScanPage),
+        ["FixOptimize"] = typeof(FixOptimizePage),
         ["PcInsights"] = typeof(PcInsightsPage),
         ["ProtectionUpdates"] = typeof(ProtectionUpdatesPage),
+        ["HistoryRecovery"] = typeof(HistoryRecoveryPage),
+        ["AdvancedTools"] = typeof(AdvancedToolsPage),
+        ["ActionCenter"] = typeof(UnifiedActionCenterPage),
+        ["GuidedFix"] = typeof(GuidedFixPage),
+        ["Cleanup"] = typeof(CleanupPage),
+        ["Storage"] = typeof(StoragePage),
+        ["FileFinder"] = typeof(FileFinderPage),
+        ["BrowserPrivacy"] = typeof(BrowserPrivacyPage),
+        ["PrivacyCenter"] = typeof(PrivacyCenterPage),
+        ["Startup"] = typeof(StartupPage),
+        ["BackgroundApps"] = typeof(BackgroundAppsPage),
+        ["InstalledApps"] = typeof(InstalledAppsPage),
+        ["Performance"] = typeof(PerformancePage),
+        ["PerformanceBaseline"] = typeof(PerformanceBaselinePage),
+        ["SystemHealth"] = typeof(SystemHealthPage),
+        ["SystemInfo"] = typeof(SystemInfoPage),
+        ["Monitoring"] = typeof(MonitoringPage),
+        ["DriverAndUpdateHealth"] = typeof(DriverAndUpdateHealthPage),
+        ["SoftwareUpdates"] = typeof(SoftwareUpdatesPage),
+        ["Repair"] = typeof(RepairPage),
+        ["Maintenance"] = typeof(MaintenancePage),
+        ["ScheduledScans"] = typeof(ScheduledScansPage),
+        ["AutomationRules"] = typeof(AutomationRulesPage),
+        ["History"] = typeof(HistoryPage),
+        ["RecoveryCenter"] = typeof(RecoveryCenterPage),
+        ["TechnicianReview"] = typeof(TechnicianReviewPage),
+        ["RemoteSupport"] = typeof(RemoteSupportPage),
+        ["DeveloperDiagnostics"] = typeof(DeveloperDiagnosticsPage),
+        ["Upgrade"] = typeof(UpgradePage),
         ["Settings"] = typeof(SettingsPage),
         ["Diagnostics"] = typeof(DiagnosticsPage),
         ["UserGuide"] = typeof(UserGuidePage),
         ["Onboarding"] = typeof(OnboardingPage),
-        ["SystemInfo"] = typeof(SystemInfoPage),
-        ["Repair"] = typeof(RepairPage),
-        ["InstalledApps"] = typeof(InstalledAppsPage),
-        ["Storage"] = typeof(StoragePage),
-        ["FileFinder"] = typeof(FileFinderPage),
-        ["BrowserPrivacy"] = typeof(BrowserPrivacyPage),
-        ["BackgroundApps"] = typeof(BackgroundAppsPage),
-        ["SoftwareUpdates"] = typeof(SoftwareUpdatesPage),
-        ["PerformanceBaseline"] = typeof(PerformanceBaselinePage),
-        ["RecoveryCenter"] = typeof(RecoveryCenterPage),
     };
 
     /// <summary>
@@ -45,9 +66,15 @@ public sealed partial class MainWindow : Window
         ["Storage Analyzer"] = "Storage",
         ["Storage Analyzer & Drive Health"] = "Storage",
         ["Startup"] = "Startup",
+        ["Startup Manager"] = "Startup",
         ["Performance"] = "Performance",
         ["System Health"] = "SystemHealth",
+        ["Battery & Device Health"] = "SystemHealth",
+        ["Windows Reliability"] = "SystemHealth",
         ["Driver & Update Health"] = "DriverAndUpdateHealth",
+        ["Monitoring"] = "Monitoring",
+        ["Monitoring Center"] = "Monitoring",
+        ["Scheduled Scans"] = "ScheduledScans",
     };
 
     public static MainWindow? Current { get; private set; }
