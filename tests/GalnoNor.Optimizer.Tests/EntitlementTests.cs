@@ -184,4 +184,23 @@ public class EntitlementTests
 
         Assert.Contains("unfavorable direction", detail);
     }
+
+    [Fact]
+    public void Explanation_FromSmartScanTakesPolicyFromTargetAndReasonFromTitle()
+    {
+        var finding = new SmartScanFinding { Title = "Low storage", Summary = " C: has 4 GB free ", Detail = "  ", ReviewTarget = "Cleanup", EvidenceSource = " Storage Analyzer " };
+
+        var blank = UniversalExplanationService.Instance.FromSmartScan(finding);
+        finding.Detail = "Storage Analyzer ";
+        var detailed = UniversalExplanationService.Instance.FromSmartScan(finding);
+
+        Assert.Equal(UniversalRiskLevel.Low, blank.RiskLevel);
+        Assert.Equal(UniversalUndoState.NotReversible, blank.UndoState);
+        Assert.Equal("C: has 4 GB free", blank.WhatWeFound);
+        Assert.StartsWith("Low storage headroom", blank.WhyItMatters);
+        Assert.StartsWith("The selected rebuildable or privacy-cleanup data", blank.ExpectedResult);
+        Assert.Equal(["Storage Analyzer"], blank.EvidenceLines);
+        Assert.Equal("Storage Analyzer", detailed.WhyItMatters);
+        Assert.Equal(["Storage Analyzer"], detailed.EvidenceLines);
+    }
 }

@@ -135,4 +135,31 @@ public sealed class HardwareAdvisorTests
         if (expected.Length == 0) Assert.Equal(string.Empty, message);
         else Assert.Contains(expected, message);
     }
+
+    [Fact]
+    public void TechnicianReviewRows_MapToCasesAndSkipRowsWithoutId()
+    {
+        var id = Guid.NewGuid();
+        var json = """
+            [{"id":"ID1","category":"Startup","status":" In_Review ","cancellation_requested":"true",
+              "submitted_at":"2026-06-01T08:00:00","reviewed_at":null,"technician_summary":null,
+              "technician_findings":[{"severity":"High","title":"T","recommended_action":"Disable X"}]},
+             {"id":"0b6d2a8e-9c57-4a4e-9d0e-2f7f0f6d1c11","status":"closed","technician_findings":{"bad":1}},
+             {"id":"not-a-guid","status":"completed"}]
+            """.Replace("ID1", id.ToString());
+        var parse = typeof(TechnicianReviewService).GetMethod("ParseCases", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!;
+
+        var cases = (List<TechnicianReviewCase>)parse.Invoke(null, [json])!;
+
+        Assert.Equal(2, cases.Count);
+        Assert.Equal(id, cases[0].Id);
+        Assert.Equal(TechnicianReviewCaseStatus.InReview, cases[0].Status);
+        Assert.True(cases[0].CancellationRequested);
+        Assert.Equal(new DateTimeOffset(2026, 6, 1, 8, 0, 0, TimeSpan.Zero), cases[0].SubmittedAt);
+        Assert.Null(cases[0].ReviewedAt);
+        Assert.Equal(string.Empty, cases[0].TechnicianSummary);
+        Assert.Equal("Disable X", Assert.Single(cases[0].Findings).RecommendedAction);
+        Assert.Equal(TechnicianReviewCaseStatus.Unknown, cases[1].Status);
+        Assert.Empty(cases[1].Findings);
+    }
 }

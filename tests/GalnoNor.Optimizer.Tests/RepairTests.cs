@@ -235,4 +235,18 @@ public class RepairTests : IDisposable
         Assert.Equal(100, entry.Result.CleanupAfterBytes);
         Assert.NotEqual(default, entry.CompletedAt);
     }
+
+    // BuildPlanAsync runs the full machine assessment and publishes ScanState, so only the rule it
+    // uses to drop a storage-capacity finding already covered by a storage finding is run here.
+    [Theory]
+    [InlineData(SmartScanFindingCategory.Storage, "storage-capacity-c", "Drive", true)]
+    [InlineData(SmartScanFindingCategory.Storage, "s1", "System drive capacity is low", true)]
+    [InlineData(SmartScanFindingCategory.Storage, "s1", "Large downloads folder", false)]
+    [InlineData(SmartScanFindingCategory.Performance, "storage-capacity", "System Drive Capacity", false)]
+    public void GuidedFixPlan_DropsOnlyStorageCapacityDuplicates(SmartScanFindingCategory category, string id, string title, bool dropped)
+    {
+        var rule = typeof(GuidedFixService).GetMethod("IsDuplicateStorageCapacityFinding", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!;
+
+        Assert.Equal(dropped, rule.Invoke(null, [new SmartScanFinding { Category = category, Id = id, Title = title }]));
+    }
 }

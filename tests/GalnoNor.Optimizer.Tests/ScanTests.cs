@@ -174,4 +174,39 @@ public class ScanTests
 
         Assert.Equal(open.Take(expected).Select(a => a.Title), snapshot.TopActions.Select(a => a.Title));
     }
+
+    [Fact]
+    public void MaintenancePlan_OnlyValidatedCleanupIsAutomaticAndRecentHistoryCounts()
+    {
+        var assessment = new GalnoNorAssessmentSession
+        {
+            Cleanup = new CleanupScanResult
+            {
+                TotalEligibleBytes = 1,
+                Categories =
+                [
+                    new() { IsRecommended = true, BytesFound = 4096, FileCount = 2 },
+                    new() { IsRecommended = true, IsRecycleBin = true, BytesFound = 1 << 30, FileCount = 9 },
+                    new() { IsRecommended = false, BytesFound = 1 << 20, FileCount = 5 }
+                ]
+            },
+            Startup = new GalnoNorStartupAssessmentResult { Items = [new() { MeasuredImpactLevel = "high" }, new() { MeasuredImpactLevel = "High", IsEnabled = false }] },
+            Components = [new() { Kind = GalnoNorAssessmentComponentKind.Performance, State = GalnoNorAssessmentComponentState.Failed, ErrorMessage = "Counters unavailable" }]
+        };
+        var verified = new[]
+        {
+            new VerifiedOptimizationSession { RestartRequired = true, ActionCompletedAt = DateTimeOffset.Now.AddDays(-1) },
+            new VerifiedOptimizationSession { VerifiedAt = DateTimeOffset.Now.AddDays(-40) }
+        };
+        var runs = new[] { new AutomaticMaintenanceRunResult { CompletedAt = DateTimeOffset.Now, Success = false, Summary = "Locked file" } };
+
+        var plan = new MaintenanceIntelligenceService().Build(assessment, verified, runs);
+
+        Assert.Equal(["cleanup.recommended-safe", "startup.high-impact", "assessment.warning:Performance"], plan.Items.Take(3).Select(i => i.Id));
+        Assert.StartsWith("4 KB across 2 files.", plan.Items[0].Detail);
+        Assert.StartsWith("1 enabled startup item currently", plan.Items[1].Detail);
+        Assert.Equal("Counters unavailable", plan.Items[2].Detail);
+        Assert.Equal((1, 3, 1, 0), (plan.SafeAutomaticCount, plan.ReviewOnlyCount, plan.WaitingForRestartCount, plan.VerifiedCount));
+        Assert.Equal(MaintenancePlanDisposition.Informational, Assert.Single(new MaintenanceIntelligenceService().Build(null, null, null).Items).Disposition);
+    }
 }

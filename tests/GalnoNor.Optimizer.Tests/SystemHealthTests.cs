@@ -222,4 +222,31 @@ public class SystemHealthTests
     {
         Assert.Equal(expected, BatteryAndDeviceHealthService.RateDeviceProblemCode(code));
     }
+
+    [Fact]
+    public void EvidenceIntelligence_RatesFreshnessConfidencePersistenceAndRestart()
+    {
+        var now = new DateTimeOffset(2026, 6, 10, 12, 0, 0, TimeSpan.Zero);
+        GalnoNorAssessmentComponentStatus Component(GalnoNorAssessmentComponentKind kind, double? hoursAgo) =>
+            new() { Kind = kind, State = GalnoNorAssessmentComponentState.Completed, CompletedAt = hoursAgo is null ? null : now.AddHours(-hoursAgo.Value) };
+        SystemHealthHistorySnapshot Snapshot(int hoursAgo, SystemHealthState memory) => new()
+        {
+            CapturedAt = now.AddHours(-hoursAgo),
+            Categories = [new() { Id = "storage", Title = "Storage", State = SystemHealthState.Attention }, new() { Id = "memory", Title = "Memory", State = memory }]
+        };
+        var assessment = new GalnoNorAssessmentSession { Components = [Component(GalnoNorAssessmentComponentKind.Storage, 0), Component(GalnoNorAssessmentComponentKind.Startup, 30), Component(GalnoNorAssessmentComponentKind.Cleanup, null)] };
+        var trend = new SystemHealthHistorySummary { SnapshotCount = 3, HistorySpan = TimeSpan.FromHours(12), OverallDirectionText = "Stable" };
+        var comparison = new SystemHealthHistoryComparison { HasComparison = true, DirectionText = "Worse", Changes = [new()] };
+        var verified = new[] { new VerifiedOptimizationSession { RestartRequired = true, ActionCompletedAt = now.AddDays(-2) } };
+
+        var result = new HealthEvidenceIntelligenceService().Build(assessment, trend, comparison,
+            [Snapshot(12, SystemHealthState.Observe), Snapshot(0, SystemHealthState.Attention), Snapshot(6, SystemHealthState.Healthy)], verified, nowOverride: now);
+
+        Assert.Equal("1 live • 1 stale • 1 unavailable", result.FreshnessSummary);
+        Assert.Equal("Established evidence: 3 snapshots", result.ConfidenceLabel);
+        Assert.True(result.EvidenceChangedSinceLastScan);
+        Assert.Equal(1, result.PersistentProblemCount);
+        Assert.Contains(": Storage.", result.PersistentProblemSummary);
+        Assert.True(result.WaitingForRestart);
+    }
 }
