@@ -117,9 +117,15 @@ public sealed class CandidateDecisionHistoryService
 
     public string ComparisonFolderPath => _comparisonRoot;
 
+    /// <summary>
+    /// Every saved package for the current hardware fingerprint, whatever its candidate.
+    /// </summary>
+    public IReadOnlyList<CandidateDecisionHistoryEntry> LoadHistory(HardwareUpgradeAdvisorResult result) =>
+        LoadHistory(result, null);
+
     public IReadOnlyList<CandidateDecisionHistoryEntry> LoadHistory(
         HardwareUpgradeAdvisorResult result,
-        CandidateDiscoveryItem candidate)
+        CandidateDiscoveryItem? candidate)
     {
         var fingerprint = result.VerificationProfile.HardwareFingerprint;
         if (string.IsNullOrWhiteSpace(fingerprint))
@@ -153,6 +159,18 @@ public sealed class CandidateDecisionHistoryService
                 // both sides carry the same non-blank provider product ID. The second rule keeps
                 // history joined when the discovery item was re-created. Two blank provider IDs
                 // never count as a match.
+                if (candidate is null)
+                {
+                    entries.Add(new CandidateDecisionHistoryEntry
+                    {
+                        Package = package,
+                        JsonPath = jsonPath,
+                        FolderPath = Path.GetDirectoryName(jsonPath) ?? string.Empty,
+                        IntegrityStatus = VerifyPackageIntegrity(jsonPath)
+                    });
+                    continue;
+                }
+
                 var sameDiscoveryItem = package.Candidate.DiscoveryItemId.Equals(candidate.Id, StringComparison.OrdinalIgnoreCase);
                 var sameProviderProduct = !string.IsNullOrWhiteSpace(candidate.ProviderProductId)
                     && !string.IsNullOrWhiteSpace(package.Candidate.ProviderProductId)

@@ -29,6 +29,12 @@ public sealed class CandidateDecisionHistoryEntry
 
     public string DisplayText =>
         $"{Package.CreatedAt.LocalDateTime:g} • {Package.SnapshotStatus} • Integrity: {IntegrityStatus} • {ShortPackageId}";
+
+    public string Decision => string.IsNullOrWhiteSpace(Package.FinalPhase5HReview.Verdict)
+        ? "Not reviewed"
+        : Package.FinalPhase5HReview.Verdict;
+
+    public string LocalTimestampText => Package.CreatedAt.LocalDateTime.ToString("g");
 }
 
 public sealed class CandidateDecisionHistoryComparison
@@ -135,6 +141,9 @@ public sealed class CandidateDecisionPackageService
     private readonly CandidateEvidenceService _candidateEvidenceService = new();
     private readonly CandidateEvidenceExtractionService _candidateEvidenceExtractionService = new();
     private readonly CandidateEvidenceConfirmationService _candidateEvidenceConfirmationService = new();
+    private readonly CandidateDiscoveryService _candidateDiscoveryService = new();
+
+    private static readonly JsonSerializerOptions ReadOptions = new() { PropertyNameCaseInsensitive = true };
 
     /// <summary>
     /// Prefers the packaged app's local data folder. ApplicationData.Current throws when the
@@ -169,93 +178,9 @@ public sealed class CandidateDecisionPackageService
         ArgumentNullException.ThrowIfNull(result);
         ArgumentNullException.ThrowIfNull(candidate);
 
-        // A package without a fingerprint could not be tied to the analyzed machine, so export
-        // refuses instead of writing an anonymous record.
-        var hardwareFingerprint = result.VerificationProfile.HardwareFingerprint;
-        if (string.IsNullOrWhiteSpace(hardwareFingerprint))
-        {
-            throw new InvalidOperationException("Hardware fingerprint is unavailable. Run the Hardware Upgrade Advisor again.");
-        }
-
-        // IDs are matched case-insensitively. When several reviews exist for the candidate, only
-        // the most recently evaluated one goes into the package.
-        var review = _candidateMatchService.LoadReviews(result)
-            .Where(review => review.DiscoveryItemId.Equals(candidate.Id, StringComparison.OrdinalIgnoreCase))
-            .OrderByDescending(review => review.EvaluatedAt)
-            .FirstOrDefault();
-
-        if (review is null)
-        {
-            throw new InvalidOperationException(
-                "Evaluate this candidate before exporting a decision package. Decision packages require a saved candidate review.");
-        }
-
-        // These three loads supply both the package contents and the timestamps used by the
-        // staleness check below.
-        var officialEvidence = _candidateEvidenceService.LoadForCandidate(result, candidate);
-        var extractedFacts = _candidateEvidenceExtractionService.LoadForCandidate(result, candidate);
-        var confirmations = _candidateEvidenceConfirmationService.LoadForCandidate(result, candidate);
-
-        // The requirement is optional. When no requirement shares the candidate's category, the
-        // package stores null and the summary omits that section.
-        var requirement = result.CandidateRequirements
-            .FirstOrDefault(item => item.Category.Equals(candidate.Category, StringComparison.OrdinalIgnoreCase));
-
-        // Staleness rule: the review counts as current only if it was evaluated no earlier than
-        // every input it depends on. For example, a review at 10:00 with a confirmation at 10:05
-        // predates its inputs. An equal timestamp does not trigger the warning.
-        var latestDecisionInputAt = GetLatestDecisionInputAt(candidate, officialEvidence, extractedFacts, confirmations);
-        var staleConfirmationCount = confirmations.Count(item => !item.IsCurrent);
-        var reviewPredatesInputs = review.EvaluatedAt < latestDecisionInputAt;
-
-        var warnings = new List<string>();
-
-        if (staleConfirmationCount > 0)
-        {
-            warnings.Add($"{staleConfirmationCount} human-confirmed evidence mapping(s) are stale/review-required.");
-        }
-
-        if (reviewPredatesInputs)
-        {
-            warnings.Add(
-                "The saved candidate review predates newer discovery/evidence/confirmation input. Re-evaluate the candidate before treating the package as a current review snapshot.");
-        }
-
-        // Any warning at all downgrades the snapshot. Only a package with zero warnings is
-        // labelled a current audit snapshot.
-        var snapshotStatus = warnings.Count == 0
-            ? "Current audit snapshot"
-            : "Review required";
-
-        var package = new CandidateDecisionPackage
-        {
-            SchemaVersion = "galnonor-candidate-decision-package-v1",
-            PackageId = Guid.NewGuid().ToString("N"),
-            CreatedAt = DateTimeOffset.Now,
-            SourceApplication = "GalnoNor PC Optimizer",
-            HardwareFingerprint = hardwareFingerprint,
-            AdvisorAnalyzedAt = result.AnalyzedAt,
-            SnapshotStatus = snapshotStatus,
-            LatestDecisionInputAt = latestDecisionInputAt,
-            Warnings = warnings,
-            Candidate = CandidateDecisionPackageCandidate.From(candidate),
-            CandidateRequirement = requirement is null
-                ? null
-                : CandidateDecisionPackageRequirement.From(requirement),
-            VerificationProfile = CandidateDecisionPackageVerificationProfile.From(
-                result.VerificationProfile,
-                candidate.Category),
-            OfficialEvidence = officialEvidence
-                .Select(CandidateDecisionPackageEvidence.From)
-                .ToList(),
-            ExtractedFacts = extractedFacts
-                .Select(CandidateDecisionPackageClaim.From)
-                .ToList(),
-            HumanConfirmedMappings = confirmations
-                .Select(CandidateDecisionPackageConfirmation.From)
-                .ToList(),
-            FinalPhase5HReview = CandidateDecisionPackageReview.From(review)
-        };
+        var package = BuildPackage(result, candidate, out var staleConfirmationCount);
+        var snapshotStatus = package.SnapshotStatus;
+        var warnings = package.Warnings;
 
         // A blank or all-separator manufacturer becomes "candidate", and the segment is then
         // capped at 18 characters to keep folder names short. Example: "Western Digital Corp"
@@ -333,6 +258,226 @@ public sealed class CandidateDecisionPackageService
             StaleMappingCount = staleConfirmationCount,
             WarningCount = warnings.Count
         };
+    }
+
+    /// <summary>
+    /// Reads every saved decision package for the current hardware fingerprint. Unreadable files
+    /// are skipped and reported through StorageDiagnostic; the rest still load.
+    /// </summary>
+    public CandidateDecisionHistoryLoadResult LoadHistory(HardwareUpgradeAdvisorResult result)
+    {
+        ArgumentNullException.ThrowIfNull(result);
+        var fingerprint = result.VerificationProfile.HardwareFingerprint;
+        if (string.IsNullOrWhiteSpace(fingerprint))
+        {
+            throw new InvalidOperationException("Hardware fingerprint is unavailable. Run the Hardware Upgrade Advisor again.");
+        }
+
+        var loadResult = new CandidateDecisionHistoryLoadResult();
+        var unreadable = 0;
+        var identities = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        IEnumerable<string> files;
+        try
+        {
+            files = Directory.Exists(_rootFolder)
+                ? Directory.EnumerateFiles(_rootFolder, "candidate-decision-package.json", SearchOption.AllDirectories).ToList()
+                : [];
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            loadResult.StorageDiagnostic = new CandidateDecisionHistoryStorageDiagnostic
+            {
+                Severity = CandidateDecisionHistoryStorageDiagnosticSeverity.Error,
+                Title = "Saved decision packages could not be read",
+                Message = $"GalnoNor could not read the decision package folder {_rootFolder}: {ex.Message}"
+            };
+            return loadResult;
+        }
+
+        foreach (var jsonPath in files)
+        {
+            CandidateDecisionPackage? package;
+            string json;
+            try
+            {
+                json = File.ReadAllText(jsonPath, Encoding.UTF8);
+                package = JsonSerializer.Deserialize<CandidateDecisionPackage>(json, ReadOptions);
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
+            {
+                unreadable++;
+                continue;
+            }
+
+            if (package is null || string.IsNullOrWhiteSpace(package.PackageId))
+            {
+                unreadable++;
+                continue;
+            }
+
+            if (!string.Equals(package.HardwareFingerprint, fingerprint, StringComparison.Ordinal))
+                continue;
+
+            // Export names each folder "<time>-<manufacturer>-<first 8 of package id>"; a folder
+            // whose name disagrees with the package inside was renamed or copied and is not trusted.
+            var folderName = Path.GetFileName(Path.GetDirectoryName(jsonPath)) ?? string.Empty;
+            var idPrefix = package.PackageId.Length > 8 ? package.PackageId[..8] : package.PackageId;
+            if (!folderName.EndsWith("-" + idPrefix, StringComparison.OrdinalIgnoreCase))
+                loadResult.HasMetadataMismatches = true;
+
+            // One discovery item id naming two different candidates makes the id ambiguous.
+            var identity = $"{package.Candidate.Category}|{package.Candidate.Manufacturer}|{package.Candidate.Model}";
+            if (identities.TryGetValue(package.Candidate.DiscoveryItemId, out var known) &&
+                !string.Equals(known, identity, StringComparison.OrdinalIgnoreCase))
+                loadResult.HasAmbiguousCandidateIds = true;
+            identities[package.Candidate.DiscoveryItemId] = identity;
+
+            loadResult.CompatiblePackages.Add(new CandidateDecisionHistoryStoredPackage { PackageJson = json });
+        }
+
+        if (unreadable > 0)
+        {
+            loadResult.StorageDiagnostic = new CandidateDecisionHistoryStorageDiagnostic
+            {
+                Severity = CandidateDecisionHistoryStorageDiagnosticSeverity.Warning,
+                Title = "Some saved decision packages were skipped",
+                Message = $"{unreadable} saved decision package file{(unreadable == 1 ? " was" : "s were")} damaged or unreadable and left out."
+            };
+        }
+
+        return loadResult;
+    }
+
+    /// <summary>
+    /// The current advisor run as a JSON array of decision packages, one per discovery candidate
+    /// that has a saved review. Nothing is written to disk.
+    /// </summary>
+    public string Serialize(HardwareUpgradeAdvisorResult result) =>
+        JsonSerializer.Serialize(BuildCurrentPackages(result), JsonOptions);
+
+    /// <summary>
+    /// SHA-256 of the current run's decision content with package ids and times blanked, so two
+    /// runs with the same decisions and evidence give the same digest.
+    /// </summary>
+    public string GetPackageDigest(HardwareUpgradeAdvisorResult result)
+    {
+        var packages = BuildCurrentPackages(result);
+        foreach (var package in packages)
+        {
+            package.PackageId = string.Empty;
+            package.CreatedAt = default;
+            package.AdvisorAnalyzedAt = default;
+        }
+
+        return ComputeSha256(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(packages, JsonOptions)));
+    }
+
+    private List<CandidateDecisionPackage> BuildCurrentPackages(HardwareUpgradeAdvisorResult result)
+    {
+        var reviewed = _candidateMatchService.LoadReviews(result)
+            .Select(review => review.DiscoveryItemId)
+            .Where(id => !string.IsNullOrWhiteSpace(id))
+            .ToHashSet(StringComparer.OrdinalIgnoreCase);
+        return _candidateDiscoveryService.LoadItems(result)
+            .Where(item => reviewed.Contains(item.Id))
+            .Select(item => BuildPackage(result, item, out _))
+            .ToList();
+    }
+
+    private CandidateDecisionPackage BuildPackage(
+        HardwareUpgradeAdvisorResult result,
+        CandidateDiscoveryItem candidate,
+        out int staleConfirmationCount)
+    {
+        // A package without a fingerprint could not be tied to the analyzed machine, so export
+        // refuses instead of writing an anonymous record.
+        var hardwareFingerprint = result.VerificationProfile.HardwareFingerprint;
+        if (string.IsNullOrWhiteSpace(hardwareFingerprint))
+        {
+            throw new InvalidOperationException("Hardware fingerprint is unavailable. Run the Hardware Upgrade Advisor again.");
+        }
+
+        // IDs are matched case-insensitively. When several reviews exist for the candidate, only
+        // the most recently evaluated one goes into the package.
+        var review = _candidateMatchService.LoadReviews(result)
+            .Where(review => review.DiscoveryItemId.Equals(candidate.Id, StringComparison.OrdinalIgnoreCase))
+            .OrderByDescending(review => review.EvaluatedAt)
+            .FirstOrDefault();
+
+        if (review is null)
+        {
+            throw new InvalidOperationException(
+                "Evaluate this candidate before exporting a decision package. Decision packages require a saved candidate review.");
+        }
+
+        // These three loads supply both the package contents and the timestamps used by the
+        // staleness check below.
+        var officialEvidence = _candidateEvidenceService.LoadForCandidate(result, candidate);
+        var extractedFacts = _candidateEvidenceExtractionService.LoadForCandidate(result, candidate);
+        var confirmations = _candidateEvidenceConfirmationService.LoadForCandidate(result, candidate);
+
+        // The requirement is optional. When no requirement shares the candidate's category, the
+        // package stores null and the summary omits that section.
+        var requirement = result.CandidateRequirements
+            .FirstOrDefault(item => item.Category.Equals(candidate.Category, StringComparison.OrdinalIgnoreCase));
+
+        // Staleness rule: the review counts as current only if it was evaluated no earlier than
+        // every input it depends on. For example, a review at 10:00 with a confirmation at 10:05
+        // predates its inputs. An equal timestamp does not trigger the warning.
+        var latestDecisionInputAt = GetLatestDecisionInputAt(candidate, officialEvidence, extractedFacts, confirmations);
+        staleConfirmationCount = confirmations.Count(item => !item.IsCurrent);
+        var reviewPredatesInputs = review.EvaluatedAt < latestDecisionInputAt;
+
+        var warnings = new List<string>();
+
+        if (staleConfirmationCount > 0)
+        {
+            warnings.Add($"{staleConfirmationCount} human-confirmed evidence mapping(s) are stale/review-required.");
+        }
+
+        if (reviewPredatesInputs)
+        {
+            warnings.Add(
+                "The saved candidate review predates newer discovery/evidence/confirmation input. Re-evaluate the candidate before treating the package as a current review snapshot.");
+        }
+
+        // Any warning at all downgrades the snapshot. Only a package with zero warnings is
+        // labelled a current audit snapshot.
+        var snapshotStatus = warnings.Count == 0
+            ? "Current audit snapshot"
+            : "Review required";
+
+        var package = new CandidateDecisionPackage
+        {
+            SchemaVersion = "galnonor-candidate-decision-package-v1",
+            PackageId = Guid.NewGuid().ToString("N"),
+            CreatedAt = DateTimeOffset.Now,
+            SourceApplication = "GalnoNor PC Optimizer",
+            HardwareFingerprint = hardwareFingerprint,
+            AdvisorAnalyzedAt = result.AnalyzedAt,
+            SnapshotStatus = snapshotStatus,
+            LatestDecisionInputAt = latestDecisionInputAt,
+            Warnings = warnings,
+            Candidate = CandidateDecisionPackageCandidate.From(candidate),
+            CandidateRequirement = requirement is null
+                ? null
+                : CandidateDecisionPackageRequirement.From(requirement),
+            VerificationProfile = CandidateDecisionPackageVerificationProfile.From(
+                result.VerificationProfile,
+                candidate.Category),
+            OfficialEvidence = officialEvidence
+                .Select(CandidateDecisionPackageEvidence.From)
+                .ToList(),
+            ExtractedFacts = extractedFacts
+                .Select(CandidateDecisionPackageClaim.From)
+                .ToList(),
+            HumanConfirmedMappings = confirmations
+                .Select(CandidateDecisionPackageConfirmation.From)
+                .ToList(),
+            FinalPhase5HReview = CandidateDecisionPackageReview.From(review)
+        };
+
+        return package;
     }
 
     /// <summary>
@@ -594,6 +739,10 @@ public sealed class CandidateDecisionPackage
     public List<CandidateDecisionPackageConfirmation> HumanConfirmedMappings { get; set; } = [];
 
     public CandidateDecisionPackageReview FinalPhase5HReview { get; set; } = new();
+
+    [System.Text.Json.Serialization.JsonIgnore]
+    public string Summary =>
+        $"{Candidate.Category} • {Candidate.Manufacturer} {Candidate.Model} • {SnapshotStatus}";
 }
 
 public sealed class CandidateDecisionPackageCandidate

@@ -183,6 +183,140 @@ public sealed class CandidateEvidenceConfirmationService
         return string.Join(Environment.NewLine, lines);
     }
 
+    /// <summary>
+    /// True when a claim recorded in a saved decision package is still backed by a CURRENT
+    /// confirmation for the same discovery item, gate, fact and official-source hash.
+    /// </summary>
+    public bool HasUsableCurrentBinding(
+        HardwareUpgradeAdvisorResult result,
+        CandidateDecisionPackageComparisonCandidate candidate,
+        CandidateDecisionPackageComparisonClaim claim)
+    {
+        if (claim is null || string.IsNullOrWhiteSpace(candidate.DiscoveryItemId))
+            return false;
+
+        return LoadForCandidate(result, new CandidateDiscoveryItem { Id = candidate.DiscoveryItemId, Category = candidate.Category })
+            .Any(confirmation =>
+                confirmation.IsCurrent &&
+                confirmation.Gate == claim.Gate &&
+                confirmation.ClaimType.Equals(claim.FactKey, StringComparison.OrdinalIgnoreCase) &&
+                confirmation.SourceContentHash.Equals(claim.EvidenceHash, StringComparison.Ordinal));
+    }
+
+    /// <summary>
+    /// Historical claims may prefill a candidate only when there is at least one and every claim's
+    /// gate belongs to that candidate's category.
+    /// </summary>
+    public bool IsSelectedClaimSafeForCandidate(
+        IEnumerable<CandidateDecisionPackageComparisonClaim> claims,
+        CandidateDiscoveryItem candidate)
+    {
+        var list = claims.ToList();
+        var eligible = GetEligibleGates(candidate);
+        return list.Count > 0 && list.All(claim => eligible.Contains(claim.Gate));
+    }
+
+    /// <summary>
+    /// Shows the extracted claims of one official source for human review. Each ticked claim is
+    /// confirmed for the gate chosen beside it through ConfirmGate; nothing is confirmed without a
+    /// tick. The outcome is Confirmed when every gate of the category is then currently confirmed.
+    /// </summary>
+    public async Task<CandidateCompatibilityReview> ShowReviewDialogAsync(
+        Microsoft.UI.Xaml.Window? window,
+        HardwareUpgradeAdvisorResult result,
+        CandidateDiscoveryItem candidate,
+        IReadOnlyList<CandidateEvidenceClaim> claims)
+    {
+        var gates = GetEligibleGates(candidate);
+        if (gates.Count == 0 || claims.Count == 0)
+        {
+            return new CandidateCompatibilityReview
+            {
+                Outcome = CandidateCompatibilityReviewOutcome.NoClearEvidence,
+                Message = "No compatibility requirement of this candidate's category can be mapped to the extracted facts."
+            };
+        }
+
+        var rows = new List<(CandidateEvidenceClaim Claim, Microsoft.UI.Xaml.Controls.ComboBox Picker, Microsoft.UI.Xaml.Controls.CheckBox Confirm)>();
+        var panel = new Microsoft.UI.Xaml.Controls.StackPanel { Spacing = 12, MaxWidth = 560 };
+        panel.Children.Add(new Microsoft.UI.Xaml.Controls.TextBlock
+        {
+            Text = "Tick a fact only after opening the official source and checking it for this exact candidate, then choose the requirement it supports.",
+            TextWrapping = Microsoft.UI.Xaml.TextWrapping.Wrap
+        });
+        foreach (var claim in claims)
+        {
+            var picker = new Microsoft.UI.Xaml.Controls.ComboBox { Header = claim.ClaimDisplay, ItemsSource = gates.Select(GetGateDisplay).ToList() };
+            var recommended = GetRecommendedGate(candidate, claim);
+            picker.SelectedIndex = recommended is null ? -1 : gates.ToList().IndexOf(recommended.Value);
+            var confirm = new Microsoft.UI.Xaml.Controls.CheckBox { Content = "Verified on the official source: " + claim.SourceDisplay };
+            panel.Children.Add(picker);
+            panel.Children.Add(confirm);
+            rows.Add((claim, picker, confirm));
+        }
+
+        var dialog = new Microsoft.UI.Xaml.Controls.ContentDialog
+        {
+            Title = "Review compatibility evidence • " + candidate.CandidateDisplay,
+            Content = new Microsoft.UI.Xaml.Controls.ScrollViewer { Content = panel, MaxHeight = 520 },
+            PrimaryButtonText = "Confirm ticked facts",
+            CloseButtonText = "Cancel",
+            DefaultButton = Microsoft.UI.Xaml.Controls.ContentDialogButton.Close,
+            XamlRoot = window?.Content?.XamlRoot
+        };
+
+        if (await dialog.ShowAsync() != Microsoft.UI.Xaml.Controls.ContentDialogResult.Primary)
+        {
+            return new CandidateCompatibilityReview
+            {
+                Outcome = CandidateCompatibilityReviewOutcome.ReviewCancelled,
+                Message = "Review cancelled. Nothing was confirmed."
+            };
+        }
+
+        var confirmed = new List<string>();
+        var failures = new List<string>();
+        foreach (var row in rows.Where(row => row.Confirm.IsChecked == true))
+        {
+            if (row.Picker.SelectedIndex < 0)
+            {
+                failures.Add(row.Claim.ClaimDisplay + ": no requirement chosen");
+                continue;
+            }
+
+            try
+            {
+                var confirmation = ConfirmGate(result, candidate, row.Claim, gates[row.Picker.SelectedIndex]);
+                confirmed.Add($"{confirmation.GateDisplay}: {confirmation.ClaimDisplay}");
+            }
+            catch (InvalidOperationException ex)
+            {
+                failures.Add(row.Claim.ClaimDisplay + ": " + ex.Message);
+            }
+        }
+
+        var failureText = failures.Count == 0 ? string.Empty : "\nNot confirmed: " + string.Join("; ", failures);
+        if (confirmed.Count == 0)
+        {
+            return new CandidateCompatibilityReview
+            {
+                Outcome = CandidateCompatibilityReviewOutcome.Rejected,
+                Message = "No extracted fact was confirmed for a compatibility requirement." + failureText
+            };
+        }
+
+        var allGatesConfirmed = gates.All(gate => IsGateCurrentlyConfirmed(result, candidate, gate));
+        return new CandidateCompatibilityReview
+        {
+            Outcome = allGatesConfirmed
+                ? CandidateCompatibilityReviewOutcome.Confirmed
+                : CandidateCompatibilityReviewOutcome.PartiallyConfirmed,
+            Message = $"Confirmed {confirmed.Count} fact{(confirmed.Count == 1 ? string.Empty : "s")}: {string.Join("; ", confirmed)}."
+                + (allGatesConfirmed ? string.Empty : " Other compatibility requirements still need confirmation.")
+                + failureText
+        };
+    }
+
     public static IReadOnlyList<CandidateEvidenceGate> GetEligibleGates(CandidateDiscoveryItem candidate)
     {
         // Category names are compared ignoring case and must match these literals exactly. Any

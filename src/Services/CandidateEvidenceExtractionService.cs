@@ -82,6 +82,34 @@ public sealed class CandidateEvidenceExtractionService
             .ToList();
     }
 
+    /// <summary>
+    /// The saved extraction for one official source of one candidate, or null when none is saved.
+    /// </summary>
+    public CandidateEvidenceExtraction? LoadCurrent(
+        HardwareUpgradeAdvisorResult result,
+        CandidateDiscoveryItem candidate,
+        CandidateEvidenceItem evidence)
+    {
+        var claims = LoadForEvidence(result, evidence)
+            .Where(claim => claim.DiscoveryItemId.Equals(candidate.Id, StringComparison.OrdinalIgnoreCase))
+            .ToList();
+        if (claims.Count == 0)
+        {
+            return null;
+        }
+
+        var methods = claims.Select(claim => claim.ExtractionMethod).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+        return new CandidateEvidenceExtraction
+        {
+            EvidenceRecordId = evidence.Id,
+            Claims = claims,
+            // Claims without a source hash cannot be confirmed (ConfirmGate refuses them).
+            IsUsable = claims.Any(claim => !string.IsNullOrWhiteSpace(claim.SourceContentHash)),
+            ProviderDisplayName = string.Join(", ", methods),
+            ExtractionLimitations = "Extracted facts are suggestions read from the official source text; they are not compatibility confirmations."
+        };
+    }
+
     public IReadOnlyList<CandidateEvidenceClaim> ImportResultsJson(
         HardwareUpgradeAdvisorResult result,
         CandidateDiscoveryItem candidate,
@@ -331,4 +359,16 @@ public sealed class CandidateEvidenceExtractionService
 
         return fingerprint;
     }
+}
+
+/// <summary>
+/// The structured facts saved for one official source.
+/// </summary>
+public sealed class CandidateEvidenceExtraction
+{
+    public string EvidenceRecordId { get; set; } = string.Empty;
+    public IReadOnlyList<CandidateEvidenceClaim> Claims { get; set; } = Array.Empty<CandidateEvidenceClaim>();
+    public bool IsUsable { get; set; }
+    public string ProviderDisplayName { get; set; } = string.Empty;
+    public string ExtractionLimitations { get; set; } = string.Empty;
 }

@@ -179,6 +179,52 @@ public sealed class CandidateMatchService
     }
 
     /// <summary>
+    /// Evaluates a discovered candidate from its human-confirmed evidence alone: a gate counts as
+    /// checked only while a CURRENT confirmation exists for it. The review carries the discovery
+    /// provenance; it is not saved here.
+    /// </summary>
+    public CandidateMatchReview Evaluate(HardwareUpgradeAdvisorResult result, CandidateDiscoveryItem item)
+    {
+        ArgumentNullException.ThrowIfNull(result);
+        ArgumentNullException.ThrowIfNull(item);
+        var confirmations = new CandidateEvidenceConfirmationService();
+        bool Confirmed(CandidateEvidenceGate gate) => confirmations.IsGateCurrentlyConfirmed(result, item, gate);
+        const string notes = "Evaluated from human-confirmed official-source evidence mappings.";
+
+        CandidateMatchReview review;
+        if (item.Category.Equals("Storage", StringComparison.OrdinalIgnoreCase))
+        {
+            review = EvaluateStorageCandidate(
+                result, item.Manufacturer, item.Model, item.CapacityGb,
+                Confirmed(CandidateEvidenceGate.StorageFormFactor),
+                Confirmed(CandidateEvidenceGate.StorageConnector),
+                Confirmed(CandidateEvidenceGate.StorageFit),
+                notes);
+        }
+        else if (item.Category.Equals("Processor / Platform", StringComparison.OrdinalIgnoreCase))
+        {
+            review = EvaluateProcessorCandidate(
+                result, item.Manufacturer, item.Model,
+                Confirmed(CandidateEvidenceGate.ProcessorSupportList),
+                Confirmed(CandidateEvidenceGate.ProcessorBios),
+                Confirmed(CandidateEvidenceGate.ProcessorSocketChipset),
+                Confirmed(CandidateEvidenceGate.ProcessorCooling),
+                Confirmed(CandidateEvidenceGate.ProcessorPower),
+                notes);
+        }
+        else
+        {
+            throw new InvalidOperationException($"Candidate validation is not enabled for category '{item.Category}'.");
+        }
+
+        review.DiscoveryItemId = item.Id;
+        review.DiscoverySourceName = item.SourceName;
+        review.DiscoverySourceObservedAt = item.SourceObservedAt;
+        review.DiscoveryProductUrl = item.ProductUrl;
+        return review;
+    }
+
+    /// <summary>
     /// Puts the review at the front, sorts newest first by EvaluatedAt and keeps 100, which is more
     /// than LoadReviews returns. A different or missing stored fingerprint starts a fresh store,
     /// dropping earlier reviews.

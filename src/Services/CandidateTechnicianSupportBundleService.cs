@@ -30,6 +30,12 @@ public sealed class CandidateTechnicianSupportBundleService
 
     public string SupportBundleFolderPath => _supportBundleRoot;
 
+    private static List<string> ReadZipEntryNames(string zipPath)
+    {
+        using var archive = ZipFile.OpenRead(zipPath);
+        return archive.Entries.Select(entry => entry.FullName).ToList();
+    }
+
     public async Task<CandidateTechnicianSupportBundleResult> ExportAsync(
         HardwareUpgradeAdvisorResult result,
         CandidateDiscoveryItem candidate,
@@ -217,7 +223,9 @@ public sealed class CandidateTechnicianSupportBundleService
                 NewerIntegrityStatus = newer.IntegrityStatus,
                 ComparisonChangeCount = comparison.ChangeCount,
                 DiagnosticLogCount = includedLogCount,
-                FileCount = manifest.Files.Count
+                FileCount = manifest.Files.Count,
+                EntryNames = ReadZipEntryNames(zipPath),
+                SizeBytes = new FileInfo(zipPath).Length
             };
         }
         catch (Exception ex)
@@ -652,4 +660,7 @@ public sealed class CandidateTechnicianSupportBundleResult
     public int ComparisonChangeCount { get; set; }
     public int DiagnosticLogCount { get; set; }
     public int FileCount { get; set; }
+    public List<string> EntryNames { get; set; } = new();
+    public int EntryCount => EntryNames.Count;
+    public long SizeBytes { get; set; }
 }

@@ -33,6 +33,27 @@ public sealed class HardwareVerificationService
         _filePath = Path.Combine(stateDirectory, "hardware-verification.json");
     }
 
+    /// <summary>
+    /// What the advisor pipeline does by itself and what it leaves to a person.
+    /// </summary>
+    public IReadOnlyList<string> GetAutomationSplitSummary() => new[]
+    {
+        "Automatic: reads this PC's hardware inventory and measured performance history.",
+        "Automatic: searches configured official manufacturer domains and extracts structured fact suggestions.",
+        "Automatic: marks a human confirmation stale when the official source content hash changes.",
+        "Human: verifies physical fit, connectors, support lists and BIOS requirements, and maps each fact to a requirement."
+    };
+
+    /// <summary>
+    /// The limits of every advisor outcome.
+    /// </summary>
+    public IReadOnlyList<string> GetOutcomeBoundaryStatements() => new[]
+    {
+        "A compatible-for-review verdict is not a compatibility guarantee.",
+        "Search snippets and extracted facts are never compatibility proof on their own.",
+        "GalnoNor never buys, installs or changes hardware or system settings."
+    };
+
     public HardwareVerificationProfile LoadForInventory(SystemInformationResult inventory)
     {
         var fingerprint = BuildHardwareFingerprint(inventory);

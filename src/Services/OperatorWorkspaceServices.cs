@@ -373,6 +373,94 @@ public sealed class CandidateDiscoveryService
         return archivePath;
     }
 
+    public string ArchiveFolderPath => _archiveFolderPath;
+
+    public int ArchivedSnapshotCount =>
+        Directory.Exists(_archiveFolderPath)
+            ? Directory.EnumerateFiles(_archiveFolderPath, "candidate-discoveries-*.json").Count()
+            : 0;
+
+    /// <summary>
+    /// Archived discovery lists, newest first. A damaged archive is still listed, with its summary
+    /// saying it could not be read.
+    /// </summary>
+    public IReadOnlyList<ArchivedCandidateDiscoverySnapshot> GetArchivedSnapshots()
+    {
+        if (!Directory.Exists(_archiveFolderPath))
+            return Array.Empty<ArchivedCandidateDiscoverySnapshot>();
+
+        var snapshots = new List<ArchivedCandidateDiscoverySnapshot>();
+        foreach (var path in Directory.EnumerateFiles(_archiveFolderPath, "candidate-discoveries-*.json"))
+        {
+            CandidateDiscoveryStore? store = null;
+            try
+            {
+                store = JsonSerializer.Deserialize<CandidateDiscoveryStore>(File.ReadAllText(path, Encoding.UTF8), JsonOptions);
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
+            {
+            }
+
+            snapshots.Add(new ArchivedCandidateDiscoverySnapshot
+            {
+                FilePath = path,
+                ArchivedAt = store?.UpdatedAt ?? new DateTimeOffset(File.GetLastWriteTime(path)),
+                ItemCount = store?.Items.Count ?? 0,
+                Categories = store?.Items.Select(item => item.Category).Distinct(StringComparer.OrdinalIgnoreCase).ToList() ?? [],
+                IsReadable = store is not null
+            });
+        }
+
+        return snapshots.OrderByDescending(snapshot => snapshot.ArchivedAt).ToList();
+    }
+
+    /// <summary>
+    /// A prompt for a general AI assistant: the Ready-only discovery request plus the exact JSON
+    /// shape ImportResultsJson accepts.
+    /// </summary>
+    public string CreatePrompt(HardwareUpgradeAdvisorResult result, string category)
+    {
+        var requestJson = BuildDiscoveryRequestJson(result, category);
+        var example = JsonSerializer.Serialize(new CandidateDiscoveryImport
+        {
+            Category = category,
+            SourceName = "<name of the assistant or site used>",
+            ObservedAt = DateTimeOffset.Now,
+            Items =
+            {
+                new CandidateDiscoveryItem
+                {
+                    Id = string.Empty,
+                    Manufacturer = "<manufacturer>",
+                    Model = "<exact model / part number>",
+                    CapacityGb = category.Equals("Storage", StringComparison.OrdinalIgnoreCase) ? 1000 : 0,
+                    FormFactor = "<form factor>",
+                    ConnectorOrInterface = "<connector / interface>",
+                    PriceText = "<current price text>",
+                    ProductUrl = "<direct product detail URL>",
+                    SourceUrl = "<URL the facts came from>",
+                    Notes = "<confidence (high/medium/low) and why>"
+                }
+            }
+        }, JsonOptions);
+
+        return string.Join(Environment.NewLine, new[]
+        {
+            $"Find current {category} upgrade candidates for the PC described in the request below.",
+            "Rules:",
+            "- Stay inside the verified requirement; do not claim compatibility, GalnoNor validates every candidate separately.",
+            "- Give a direct product detail URL and the source URL for every item.",
+            "- State your confidence for each item in its notes.",
+            "- Answer with JSON only, in exactly the shape of the example; no other text.",
+            string.Empty,
+            "Request:",
+            requestJson,
+            string.Empty,
+            "Answer shape (example):",
+            example
+        });
+    }
+
     private static ExactPartCandidateRequirement RequireReadyRequirement(HardwareUpgradeAdvisorResult result, string category)
     {
         // The first requirement whose category matches case-insensitively wins, so duplicate
@@ -555,4 +643,24 @@ public sealed class CandidateDiscoveryService
         // half-written file. The temp path is fixed, so concurrent writers share it.
         File.Move(tempPath, _filePath, true);
     }
+}
+
+/// <summary>
+/// One archived discovery list file, as listed in the page's archive panel.
+/// </summary>
+public sealed class ArchivedCandidateDiscoverySnapshot
+{
+    public string FilePath { get; set; } = string.Empty;
+    public DateTimeOffset ArchivedAt { get; set; }
+    public int ItemCount { get; set; }
+    public List<string> Categories { get; set; } = [];
+    public bool IsReadable { get; set; } = true;
+
+    public string LocalTimestampText => ArchivedAt.LocalDateTime.ToString("g");
+
+    public string SummaryText => IsReadable
+        ? $"{ItemCount} archived discovery result{(ItemCount == 1 ? string.Empty : "s")}"
+        : "Archive file could not be read";
+
+    public string ResultClassText => Categories.Count == 0 ? "No categories" : string.Join(", ", Categories);
 }
