@@ -12,11 +12,146 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Collections.Generic;
 
 namespace GalnoNor.Optimizer.Pages
 {
     public sealed partial class HardwareUpgradeAdvisorPage : Page
     {
+        /// <summary>
+        /// Bound to the page's "Previous Difference Runs" panel by LoadDecisionHistoryPanel. The
+        /// fields are the panel's controls and the history that filled its pickers.
+        /// </summary>
+        private sealed partial class acf
+        {
+            internal HardwareUpgradeAdvisorPage hkj = null!;
+            internal ComboBox olderPicker = null!;
+            internal ComboBox newerPicker = null!;
+            internal TextBlock selectedStatus = null!;
+            internal StackPanel changesPanel = null!;
+            internal Button exportTechnicianBundleButton = null!;
+            internal Button openSupportBundleFolderButton = null!;
+            internal Button copySupportBundlePathButton = null!;
+            internal CandidateDiscoveryItem item = new();
+            internal IReadOnlyList<CandidateDecisionHistoryEntry> history = Array.Empty<CandidateDecisionHistoryEntry>();
+            internal string latestBundleZipPath = string.Empty;
+            internal string latestBundleOutputFolder = string.Empty;
+        }
+
+        private acf? _historyPanelActions;
+
+        private void ToggleHistoryButton_Click(object sender, RoutedEventArgs e)
+        {
+            bool isOpening = HistoryContentPanel.Visibility != Visibility.Visible;
+            if (isOpening)
+            {
+                LoadDecisionHistoryPanel();
+            }
+
+            HistoryContentPanel.Visibility = isOpening ? Visibility.Visible : Visibility.Collapsed;
+            HistoryToggleTextBlock.Text = isOpening ? "▴" : "▾";
+        }
+
+        /// <summary>
+        /// Lists every saved decision package for this PC and preselects the two newest for
+        /// comparison, as the per-candidate history dialog does.
+        /// </summary>
+        private void LoadDecisionHistoryPanel()
+        {
+            _historyPanelActions = null;
+            if (_lastResult is null)
+            {
+                HistorySummaryTextBlock.Text = "Run the hardware assessment first; saved decision packages are listed per hardware fingerprint.";
+                HistoryListView.ItemsSource = null;
+                return;
+            }
+
+            IReadOnlyList<CandidateDecisionHistoryEntry> history;
+            try
+            {
+                history = _candidateDecisionHistoryService.LoadHistory(_lastResult);
+            }
+            catch (Exception exception)
+            {
+                HistorySummaryTextBlock.Text = "Saved decision packages could not be read: " + exception.Message;
+                HistoryListView.ItemsSource = null;
+                return;
+            }
+
+            HistorySummaryTextBlock.Text = history.Count == 0
+                ? "No decision packages have been exported for this PC yet."
+                : $"{history.Count} saved decision package(s) for this PC, oldest first.";
+            HistoryListView.ItemsSource = history;
+            foreach (ComboBox picker in new[] { OlderPackageComboBox, NewerPackageComboBox })
+            {
+                picker.ItemsSource = history;
+                picker.DisplayMemberPath = nameof(CandidateDecisionHistoryEntry.DisplayText);
+            }
+
+            OlderPackageComboBox.SelectedIndex = history.Count >= 2 ? history.Count - 2 : history.Count - 1;
+            NewerPackageComboBox.SelectedIndex = history.Count - 1;
+            ExportTechnicianBundleButton.Visibility = Visibility.Visible;
+            ExportTechnicianBundleButton.IsEnabled = history.Count >= 2;
+
+            _historyPanelActions = new acf
+            {
+                hkj = this,
+                olderPicker = OlderPackageComboBox,
+                newerPicker = NewerPackageComboBox,
+                selectedStatus = ComparisonSelectedStatusTextBlock,
+                changesPanel = ComparisonChangesPanel,
+                exportTechnicianBundleButton = ExportTechnicianBundleButton,
+                openSupportBundleFolderButton = OpenTechnicianBundleFolderButton,
+                copySupportBundlePathButton = CopyTechnicianBundleButton,
+                history = history,
+            };
+        }
+
+        /// <summary>
+        /// The panel lists packages of every candidate, so the candidate a comparison or bundle is
+        /// filed under is the one recorded in the newer selected package.
+        /// </summary>
+        private acf? HistoryPanelActionsForSelection()
+        {
+            if (_historyPanelActions is not null &&
+                NewerPackageComboBox.SelectedItem is CandidateDecisionHistoryEntry newer)
+            {
+                var candidate = newer.Package.Candidate;
+                _historyPanelActions.item = new CandidateDiscoveryItem
+                {
+                    Id = candidate.DiscoveryItemId,
+                    Category = candidate.Category,
+                    Manufacturer = candidate.Manufacturer,
+                    Model = candidate.Model,
+                    SourceName = candidate.SourceName,
+                    ProviderProductId = candidate.ProviderProductId,
+                };
+            }
+
+            return _historyPanelActions;
+        }
+
+        private void OpenOlderPackageFolderButton_Click(object sender, RoutedEventArgs e) =>
+            _historyPanelActions?.OpenOlderPackageFolder(sender, e);
+
+        private void OpenNewerPackageFolderButton_Click(object sender, RoutedEventArgs e) =>
+            _historyPanelActions?.OpenNewerPackageFolder(sender, e);
+
+        private void OpenComparisonFolderButton_Click(object sender, RoutedEventArgs e) =>
+            _historyPanelActions?.OpenComparisonsFolder(sender, e);
+
+        private void CompareSelectedPackagesButton_Click(object sender, RoutedEventArgs e) =>
+            HistoryPanelActionsForSelection()?.CompareSelectedPackages(sender, e);
+
+        private void ExportTechnicianBundleButton_Click(object sender, RoutedEventArgs e) =>
+            HistoryPanelActionsForSelection()?.ExportTechnicianBundle(sender, e);
+
+        private void OpenTechnicianBundleFolderButton_Click(object sender, RoutedEventArgs e) =>
+            _historyPanelActions?.OpenSupportBundleFolder(sender, e);
+
+        private void CopyTechnicianBundleButton_Click(object sender, RoutedEventArgs e) =>
+            _historyPanelActions?.CopySupportBundlePath(sender, e);
+
         private sealed partial class acf
         {
             internal void OpenOlderPackageFolder(

@@ -133,9 +133,9 @@ public sealed partial class HardwareUpgradeAdvisorPage : Page
 
                 // When nothing is selected, an empty path is passed rather than skipping the call.
                 // Whatever happens with it is left to OpenPath.
-                openOlderButton.Click += (_, _) => AdvisorActionService.OpenPath(olderPicker.SelectedItem is CandidateDecisionHistoryEntry selected ? selected.PackagePath : string.Empty);
-                openNewerButton.Click += (_, _) => AdvisorActionService.OpenPath(newerPicker.SelectedItem is CandidateDecisionHistoryEntry selected ? selected.PackagePath : string.Empty);
-                openHistoryFolderButton.Click += (_, _) => AdvisorActionService.OpenPath(_candidateDecisionHistoryService.GetHistoryDirectoryPath());
+                openOlderButton.Click += (_, _) => AdvisorActionService.OpenPath(olderPicker.SelectedItem is CandidateDecisionHistoryEntry selected ? selected.JsonPath : string.Empty);
+                openNewerButton.Click += (_, _) => AdvisorActionService.OpenPath(newerPicker.SelectedItem is CandidateDecisionHistoryEntry selected ? selected.JsonPath : string.Empty);
+                openHistoryFolderButton.Click += (_, _) => AdvisorActionService.OpenPath(_candidateDecisionHistoryService.ComparisonFolderPath);
 
                 compareSelectedButton.Click += (_, _) =>
                 {
@@ -149,7 +149,7 @@ public sealed partial class HardwareUpgradeAdvisorPage : Page
                             throw new InvalidOperationException("Choose an older package and a newer package.");
                         }
 
-                        var selectedComparison = _candidateDecisionHistoryService.Compare(
+                        var selectedComparison = _candidateDecisionHistoryService.CompareSelected(
                             _lastResult,
                             item,
                             older,
@@ -289,28 +289,14 @@ public sealed partial class HardwareUpgradeAdvisorPage : Page
                             throw new InvalidOperationException("Choose an older package and a newer package.");
                         }
 
-                        // The comparison is recomputed from the current picker selection instead
-                        // of reusing the last Compare click. The bundle therefore always matches
-                        // the pickers, even if the user never pressed Compare.
-                        var comparisonForBundle = _candidateDecisionHistoryService.Compare(
+                        // The technician bundle service recomputes the comparison from the current
+                        // picker selection, so the bundle always matches the pickers, even if the
+                        // user never pressed Compare.
+                        var bundle = await _candidateTechnicianSupportBundleService.ExportAsync(
                             _lastResult,
                             item,
                             older,
                             newer);
-
-                        var bundleText = BuildTechnicianBundleText(
-                            _lastResult,
-                            item,
-                            comparisonForBundle,
-                            history);
-
-                        // "CandidateAdvisor" is passed to the support bundle service alongside the
-                        // candidate, the result and the built text.
-                        var bundle = _supportBundleService.CreateCandidateReviewBundle(
-                            item,
-                            _lastResult,
-                            bundleText,
-                            "CandidateAdvisor");
 
                         // The paths are stored and the follow-up buttons revealed before hashing
                         // and the summary dialog. If hashing fails afterwards, the bundle on disk

@@ -491,7 +491,7 @@ public sealed partial class HardwareUpgradeAdvisorPage : Page
             return;
         }
 
-        _candidateDiscoveryService.ArchiveAndClearResults(_lastResult);
+        _candidateDiscoveryService.ArchiveAndClearCurrent(_lastResult);
         RenderCandidateDiscovery(_lastResult);
 
         AdvisorStatusInfoBar.Severity = InfoBarSeverity.Informational;
@@ -697,8 +697,8 @@ public sealed partial class HardwareUpgradeAdvisorPage : Page
         {
             // Prefer a source flagged IsOfficial. If none is flagged, fall back to the first saved
             // source, which exists because the empty list was rejected above.
-            var source = sources.FirstOrDefault(source => source.IsOfficial) ?? sources[0];
-            var extraction = await _candidateEvidenceExtractionService.ExtractAsync(
+            var source = sources.FirstOrDefault(source => source.IsOfficialManufacturerSource) ?? sources[0];
+            var extraction = await _liveCandidateEvidenceExtractionService.ExtractAsync(
                 _lastResult,
                 item,
                 source);
@@ -711,7 +711,7 @@ public sealed partial class HardwareUpgradeAdvisorPage : Page
                 return;
             }
 
-            var claims = _candidateEvidenceExtractionService.LoadClaims(extraction.Json).ToList();
+            var claims = _candidateEvidenceExtractionService.ImportResultsJson(_lastResult, item, source, extraction.Json).ToList();
 
             // An extraction that yields no claims confirms nothing, so the review dialog is never
             // opened.
@@ -722,7 +722,7 @@ public sealed partial class HardwareUpgradeAdvisorPage : Page
                 return;
             }
 
-            result = _candidateEvidenceConfirmationService.ShowReviewDialog(
+            result = await _candidateEvidenceConfirmationService.ShowReviewDialogAsync(
                 ResolveEvidenceReviewWindow(),
                 _lastResult,
                 item,
@@ -781,12 +781,12 @@ public sealed partial class HardwareUpgradeAdvisorPage : Page
         // Re-evaluation runs only after at least some facts were human-confirmed. The saved review
         // becomes the item's latest verdict on the next render.
         var evaluationResult = _candidateMatchService.Evaluate(_lastResult, item);
-        _candidateMatchService.SaveReview(_lastResult, item, evaluationResult);
+        _candidateMatchService.SaveReview(_lastResult, evaluationResult);
 
         RenderCandidateDiscovery(_lastResult);
         // The combined confirmation and evaluation summary is shown through the discovery error
         // channel. It replaces the status message that was set just above.
         ShowCandidateDiscoveryError(
-            $"{result.Message}\n\n{evaluationResult.Summary}");
+            $"{result.Message}\n\n{evaluationResult.DecisionSummary}");
     }
 }

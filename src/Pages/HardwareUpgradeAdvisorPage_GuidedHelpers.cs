@@ -1,3 +1,6 @@
+using System;
+using System.IO;
+using System.Security.Cryptography;
 using System.Threading.Tasks;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
@@ -56,5 +59,51 @@ public sealed partial class HardwareUpgradeAdvisorPage
 
         // Primary means "Save Verification"; Cancel or dismissal returns None.
         return await dialog.ShowAsync();
+    }
+
+    private Style BadgedCompletionActionButtonStyle => (Style)Resources["BadgedCompletionActionButtonStyle"];
+
+    /// <summary>
+    /// The window that hosts the evidence review dialog: the app's main window.
+    /// </summary>
+    private static Window? ResolveEvidenceReviewWindow() => (Application.Current as App)?.MainWindow;
+
+    /// <summary>
+    /// Opens an official source in the browser. Only absolute http and https addresses are opened.
+    /// </summary>
+    private async Task LaunchUriAsync(string url)
+    {
+        if (!Uri.TryCreate(url.Trim(), UriKind.Absolute, out var uri) ||
+            (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps))
+        {
+            ShowCandidateDiscoveryError("The evidence source could not be opened: only http and https web addresses are supported.");
+            return;
+        }
+
+        if (!await Windows.System.Launcher.LaunchUriAsync(uri))
+        {
+            ShowCandidateDiscoveryError("The evidence source could not be opened: " + uri.AbsoluteUri);
+        }
+    }
+
+    /// <summary>
+    /// Lower-case hex SHA-256 of a file on disk.
+    /// </summary>
+    private static string ComputeSha256(string path)
+    {
+        using var stream = File.OpenRead(path);
+        return Convert.ToHexString(SHA256.HashData(stream)).ToLowerInvariant();
+    }
+
+    private async Task ShowCandidateExportErrorAsync(string title, string message)
+    {
+        await new ContentDialog
+        {
+            XamlRoot = XamlRoot,
+            Title = title,
+            Content = new TextBlock { Text = message, TextWrapping = TextWrapping.Wrap },
+            CloseButtonText = "Close",
+            DefaultButton = ContentDialogButton.Close
+        }.ShowAsync();
     }
 }
