@@ -103,8 +103,8 @@ public sealed partial class HardwareUpgradeAdvisorPage : Microsoft.UI.Xaml.Contr
         // Ordered by gate, then by fact key ignoring case, so facts for the same check sit
         // together and the list order is stable between openings.
         var facts = context.Extraction.Claims
-            .OrderBy(fact => fact.EvidenceGate)
-            .ThenBy(fact => fact.FactKey, StringComparer.OrdinalIgnoreCase)
+            .OrderBy(fact => CandidateEvidenceConfirmationService.GetRecommendedGate(context.Candidate, fact))
+            .ThenBy(fact => fact.ClaimType, StringComparer.OrdinalIgnoreCase)
             .ToList();
 
         var factsList = new StackPanel { Spacing = 10, MaxWidth = 520 };
@@ -121,13 +121,13 @@ public sealed partial class HardwareUpgradeAdvisorPage : Microsoft.UI.Xaml.Contr
                 {
                     new TextBlock
                     {
-                        Text = fact.FactDisplay,
+                        Text = fact.ClaimDisplay,
                         FontWeight = FontWeights.SemiBold,
                         TextWrapping = TextWrapping.Wrap
                     },
                     new TextBlock
                     {
-                        Text = $"{fact.ConfidenceDisplay} confidence • {fact.SupportDisplay}",
+                        Text = $"{fact.ExtractionMethod} • {fact.ConfirmationDisplay}",
                         Opacity = 0.78,
                         TextWrapping = TextWrapping.Wrap
                     }
@@ -166,7 +166,7 @@ public sealed partial class HardwareUpgradeAdvisorPage : Microsoft.UI.Xaml.Contr
         var extractionNextStepsStack = new StackPanel { Spacing = 2, MaxWidth = 520 };
         // Next steps come from the evidence record, not the extraction, so they are listed once
         // below the facts rather than once per fact.
-        foreach (var nextStep in context.Evidence.NextSteps)
+        foreach (var nextStep in CandidateEvidenceConfirmationService.GetEligibleGates(context.Candidate))
         {
             extractionNextStepsStack.Children.Add(
                 CreateExtractionNextStepRow(nextStep, context.Candidate, context));
@@ -175,7 +175,7 @@ public sealed partial class HardwareUpgradeAdvisorPage : Microsoft.UI.Xaml.Contr
         // The dialog result is not used; this dialog only hosts the per-fact mapping buttons.
         await ShowCandidateDialogAsync(
             "Review extracted candidate evidence",
-            $"{context.Extraction.ProviderDisplayName} extracted {context.Extraction.Claims.Count} structured facts from {context.Evidence.Source.DocumentTitle} for {candidateSummary}.\n\n{context.Extraction.ExtractionLimitations}\n\nMap each fact to the specific check that the official source supports. Mapping is not blanket approval: the mapped check still needs human attestation, and the decision remains human-confirmed rather than autonomous compatibility certification.",
+            $"{context.Extraction.ProviderDisplayName} extracted {context.Extraction.Claims.Count} structured facts from {context.Evidence.TitleDisplay} for {candidateSummary}.\n\n{context.Extraction.ExtractionLimitations}\n\nMap each fact to the specific check that the official source supports. Mapping is not blanket approval: the mapped check still needs human attestation, and the decision remains human-confirmed rather than autonomous compatibility certification.",
             new UIElement[]
             {
                 scrollViewer,
@@ -272,9 +272,9 @@ public sealed partial class HardwareUpgradeAdvisorPage : Microsoft.UI.Xaml.Contr
             return;
         }
 
-        var evidence = _liveCandidateEvidenceService.Load(_lastResult, candidate);
+        var evidence = _candidateEvidenceService.LoadForCandidate(_lastResult, candidate);
         var confirmations = _candidateEvidenceConfirmationService
-            .LoadConfirmations(_lastResult, candidate.Id);
+            .LoadForCandidate(_lastResult, candidate);
 
         var summary = new StackPanel { Spacing = 8 };
         summary.Children.Add(new TextBlock
@@ -284,7 +284,7 @@ public sealed partial class HardwareUpgradeAdvisorPage : Microsoft.UI.Xaml.Contr
         });
         // The automation split bullets come first, then the outcome-boundary statements in
         // smaller, fainter text.
-        foreach (var bullet in _verificationPipelineService.GetAutomationSplitSummary())
+        foreach (var bullet in _verificationService.GetAutomationSplitSummary())
         {
             summary.Children.Add(new TextBlock
             {
@@ -293,7 +293,7 @@ public sealed partial class HardwareUpgradeAdvisorPage : Microsoft.UI.Xaml.Contr
                 Opacity = 0.86
             });
         }
-        foreach (var bullet in _verificationPipelineService.GetOutcomeBoundaryStatements())
+        foreach (var bullet in _verificationService.GetOutcomeBoundaryStatements())
         {
             summary.Children.Add(new TextBlock
             {
@@ -329,7 +329,7 @@ public sealed partial class HardwareUpgradeAdvisorPage : Microsoft.UI.Xaml.Contr
             // elsewhere on the page.
             foreach (var confirmation in confirmations
                          .OrderBy(item => item.Gate)
-                         .ThenBy(item => item.ClaimFactKey))
+                         .ThenBy(item => item.ClaimType))
             {
                 var row = new Grid { ColumnSpacing = 8 };
                 row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
@@ -364,12 +364,12 @@ public sealed partial class HardwareUpgradeAdvisorPage : Microsoft.UI.Xaml.Contr
         var reviewableCount = 0;
         // Only evidence records flagged usable are considered; the others contribute neither rows
         // nor callouts.
-        foreach (var item in evidence.Where(item => item.IsUsable))
+        foreach (var item in evidence.Where(item => item.IsOfficialManufacturerSource))
         {
             // When the source provenance is no longer current, only the callout is shown. Its
             // extraction is not loaded, so stale facts are never offered for review.
             if (!IsCurrentProvenance(
-                    item.Source,
+                    item,
                     out _,
                     out _,
                     out _,
@@ -379,7 +379,7 @@ public sealed partial class HardwareUpgradeAdvisorPage : Microsoft.UI.Xaml.Contr
             {
                 content.Children.Add(new TextBlock
                 {
-                    Text = item.Source.Name + ": " + callout,
+                    Text = item.SourceName + ": " + callout,
                     TextWrapping = TextWrapping.Wrap,
                     Foreground = SourceCalloutForeground(calloutKind),
                     FontWeight = FontWeights.SemiBold
@@ -403,21 +403,21 @@ public sealed partial class HardwareUpgradeAdvisorPage : Microsoft.UI.Xaml.Contr
             // different record therefore still counts as pending.
             var pendingClaims = extraction.Claims
                 .Where(claim => !confirmations.Any(confirmation =>
-                    confirmation.EvidenceRecordId.Equals(
+                    confirmation.EvidenceItemId.Equals(
                         extraction.EvidenceRecordId,
                         StringComparison.Ordinal) &&
-                    confirmation.ClaimFactKey.Equals(
-                        claim.FactKey,
+                    confirmation.ClaimType.Equals(
+                        claim.ClaimType,
                         StringComparison.OrdinalIgnoreCase)))
-                .OrderBy(claim => claim.EvidenceGate)
-                .ThenBy(claim => claim.FactKey, StringComparer.OrdinalIgnoreCase)
+                .OrderBy(claim => CandidateEvidenceConfirmationService.GetRecommendedGate(candidate, claim))
+                .ThenBy(claim => claim.ClaimType, StringComparer.OrdinalIgnoreCase)
                 .ToList();
 
             // Running total across all evidence records; it decides whether the "no unreviewed
             // facts" line is shown.
             reviewableCount += pendingClaims.Count;
 
-            var nextSteps = item.NextSteps;
+            var nextSteps = CandidateEvidenceConfirmationService.GetEligibleGates(candidate);
             foreach (var claim in pendingClaims)
             {
                 var row = new Grid { ColumnSpacing = 8 };
@@ -426,7 +426,7 @@ public sealed partial class HardwareUpgradeAdvisorPage : Microsoft.UI.Xaml.Contr
 
                 var textBlock = new TextBlock
                 {
-                    Text = $"Needs review: {claim.FactDisplay}",
+                    Text = $"Needs review: {claim.ClaimDisplay}",
                     TextWrapping = TextWrapping.Wrap,
                     Foreground = (Brush)Application.Current.Resources[
                         "RapidTextMutedBrush"]
@@ -439,7 +439,7 @@ public sealed partial class HardwareUpgradeAdvisorPage : Microsoft.UI.Xaml.Contr
                     var nextStepStack = new StackPanel { Spacing = 2 };
                     nextStepStack.Children.Add(new TextBlock
                     {
-                        Text = claim.FactDisplay,
+                        Text = claim.ClaimDisplay,
                         Foreground = (Brush)Application.Current.Resources[
                             "RapidTextMutedBrush"],
                         TextWrapping = TextWrapping.Wrap
@@ -626,6 +626,7 @@ public sealed partial class HardwareUpgradeAdvisorPage : Microsoft.UI.Xaml.Contr
                 currentSerializedPackage: currentPackageJson,
                 currentPackageHash: currentPackageHash,
                 currentComparisonHash: currentPackageHash);
+            RememberDecisionHistoryCandidates(comparison);
             // Picks the snapshot group with the highest PackageCount; null when there are no
             // groups.
             var latestSnapshot = comparison.SnapshotGroups.Values.MaxBy(group => group.PackageCount);
@@ -887,9 +888,8 @@ public sealed partial class HardwareUpgradeAdvisorPage : Microsoft.UI.Xaml.Contr
 
         // The live matching result for the same identity; null when the current run has no such
         // candidate.
-        var current = _lastResult.MatchingResults.FirstOrDefault(item =>
-            item.Candidate is not null &&
-            BuildCandidateIdentityKey(item.Candidate).Equals(selectedHash, StringComparison.OrdinalIgnoreCase));
+        var current = _candidateDiscoveryService.LoadItems(_lastResult).FirstOrDefault(item =>
+            BuildCandidateIdentityKey(item).Equals(selectedHash, StringComparison.OrdinalIgnoreCase));
         const string currentRunDisplayName = "Current Advisor Run (not yet exported)";
         // TimelineSource prefers the package label unless it is the current-run name, then the
         // source package unless it has the current-run prefix, then the decision ID or label.
@@ -1489,4 +1489,346 @@ public sealed partial class HardwareUpgradeAdvisorPage : Microsoft.UI.Xaml.Contr
 
         return await dialog.ShowAsync();
     }
+
+    private readonly CandidateDecisionPackageComparisonService _candidateDecisionPackageComparisonService = new();
+
+    /// <summary>
+    /// Every candidate version seen in the last decision-history comparison, keyed by candidate
+    /// identity; the change cards' Browse buttons look versions up here.
+    /// </summary>
+    private readonly List<DecisionHistoryCandidateData> _decisionHistoryCandidateData = new();
+
+    /// <summary>
+    /// One saved version of a candidate and its identity key. A struct, so a lookup that finds
+    /// nothing yields a default whose Item is null.
+    /// </summary>
+    private readonly struct DecisionHistoryCandidateData
+    {
+        public DecisionHistoryCandidateData(string hash, CandidateDecisionPackageComparisonCandidate item)
+        {
+            Hash = hash;
+            Item = item;
+        }
+
+        public string Hash { get; }
+
+        public CandidateDecisionPackageComparisonCandidate Item { get; }
+
+        public List<CandidateDecisionPackageComparisonClaim> Claims => Item.Claims;
+
+        public bool TrySelectClaimsFromPackages(IEnumerable<CandidateDecisionHistoryStoredPackage> packages) =>
+            Item.TrySelectClaimsFromPackages(packages);
+    }
+
+    private const string CurrentRunSnapshotSourcePrefix = CandidateDecisionPackageComparisonService.CurrentRunSourcePrefix;
+
+    private void RememberDecisionHistoryCandidates(CandidateDecisionPackageComparison comparison)
+    {
+        _decisionHistoryCandidateData.Clear();
+        foreach (var snapshot in comparison.Snapshots)
+        {
+            foreach (var candidate in snapshot.Candidates)
+            {
+                _decisionHistoryCandidateData.Add(new DecisionHistoryCandidateData(candidate.IdentityKey, candidate));
+            }
+        }
+    }
+
+    private static string BuildCandidateIdentityKey(CandidateDiscoveryItem item) =>
+        CandidateDecisionPackageComparisonService.BuildCandidateIdentityKey(
+            item.Category, item.SourceName, item.ProviderProductId, item.Manufacturer, item.Model);
+
+    private static string BuildDecisionHistoryStorageDiagnosticMessage(CandidateDecisionHistoryStorageDiagnostic diagnostic) =>
+        diagnostic.Severity == CandidateDecisionHistoryStorageDiagnosticSeverity.Error
+            ? diagnostic.Message + " No saved package could be compared. Check that the app's local data folder is readable."
+            : diagnostic.Message;
+
+    private static void AddDecisionHistoryStat(Grid grid, int column, string headline, string detail, string label)
+    {
+        var panel = new StackPanel { Spacing = 2 };
+        panel.Children.Add(new TextBlock { Text = label, FontSize = 12, Opacity = 0.7 });
+        panel.Children.Add(new TextBlock { Text = headline, FontWeight = FontWeights.SemiBold, TextWrapping = TextWrapping.Wrap });
+        panel.Children.Add(new TextBlock { Text = detail, FontSize = 12, Opacity = 0.8, TextWrapping = TextWrapping.Wrap });
+        var card = new Border
+        {
+            Padding = new Thickness(10),
+            CornerRadius = new CornerRadius(8),
+            BorderThickness = new Thickness(1),
+            BorderBrush = (Brush)Application.Current.Resources["CardStrokeColorDefaultBrush"],
+            Child = panel
+        };
+        Grid.SetColumn(card, column);
+        grid.Children.Add(card);
+    }
+
+    /// <summary>
+    /// The metric now (each candidate at its latest snapshot) and its direction over the saved
+    /// snapshot series, e.g. "3 now • rising over 4 snapshots".
+    /// </summary>
+    private static string GetLatestStatus(
+        IReadOnlyDictionary<string, CandidateDecisionPackageComparisonSnapshotGroup> groups,
+        IReadOnlyDictionary<CandidateDecisionPackageComparisonMetric, List<int>> trend,
+        CandidateDecisionPackageComparisonMetric metric)
+    {
+        var now = GetLatestMetricNumbers(groups, metric);
+        if (!trend.TryGetValue(metric, out var series) || series.Count < 2)
+        {
+            return $"{now} now • single snapshot";
+        }
+
+        var direction = series[^1] > series[0] ? "rising" : series[^1] < series[0] ? "falling" : "steady";
+        return $"{now} now • {direction} over {series.Count} snapshots";
+    }
+
+    private static string GetLatestMetricNumbers(
+        IReadOnlyDictionary<string, CandidateDecisionPackageComparisonSnapshotGroup> groups,
+        CandidateDecisionPackageComparisonMetric metric) =>
+        groups.Values.Sum(group => group.LatestMetrics.TryGetValue(metric, out var value) ? value : 0).ToString("N0");
+
+    private static UIElement CreateComparisonTriageRow(string title, string detail, int netChange, string hexColor)
+    {
+        var row = new Grid { ColumnSpacing = 8 };
+        row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        var text = new StackPanel { Spacing = 2 };
+        text.Children.Add(new TextBlock { Text = title, FontWeight = FontWeights.SemiBold });
+        text.Children.Add(new TextBlock { Text = detail, Opacity = 0.8, TextWrapping = TextWrapping.Wrap });
+        row.Children.Add(text);
+        var badge = new TextBlock
+        {
+            Text = netChange > 0 ? $"+{netChange}" : netChange == 0 ? "±0" : netChange.ToString(),
+            FontWeight = FontWeights.SemiBold,
+            VerticalAlignment = VerticalAlignment.Center,
+            Foreground = new SolidColorBrush(ParseArgbHex(hexColor))
+        };
+        Grid.SetColumn(badge, 1);
+        row.Children.Add(badge);
+        return row;
+    }
+
+    private static Windows.UI.Color ParseArgbHex(string hex)
+    {
+        var value = Convert.ToUInt32(hex.TrimStart('#'), 16);
+        return Windows.UI.Color.FromArgb((byte)(value >> 24), (byte)(value >> 16), (byte)(value >> 8), (byte)value);
+    }
+
+    private static Border CreateTransitionGroupHeader(string title, string detail, int netChange)
+    {
+        var panel = new StackPanel { Spacing = 2, Margin = new Thickness(0, 6, 0, 0) };
+        panel.Children.Add(new TextBlock
+        {
+            Text = netChange == 0 ? title : $"{title} ({(netChange > 0 ? "+" : string.Empty)}{netChange})",
+            FontWeight = FontWeights.SemiBold,
+            TextWrapping = TextWrapping.Wrap
+        });
+        if (!string.IsNullOrWhiteSpace(detail))
+        {
+            panel.Children.Add(new TextBlock { Text = detail, Opacity = 0.78, TextWrapping = TextWrapping.Wrap });
+        }
+
+        return new Border { Child = panel };
+    }
+
+    private UIElement CreateCandidateChangeCard(CandidateDecisionPackageComparisonChange change)
+    {
+        var panel = new StackPanel { Spacing = 3 };
+        panel.Children.Add(new TextBlock { Text = $"{change.Category} • {change.CandidateDisplay}", FontWeight = FontWeights.SemiBold, TextWrapping = TextWrapping.Wrap });
+        panel.Children.Add(new TextBlock
+        {
+            Text = change.OlderVerdict is null
+                ? $"Only in {change.NewerSnapshot}: {change.NewerVerdict}"
+                : $"{change.OlderVerdict} → {change.NewerVerdict} ({change.OlderSnapshot} → {change.NewerSnapshot})",
+            Opacity = 0.8,
+            TextWrapping = TextWrapping.Wrap
+        });
+        panel.Children.Add(new TextBlock
+        {
+            Text = $"Verified evidence claims: {change.OlderVerifiedClaims} → {change.NewerVerifiedClaims}",
+            Opacity = 0.72,
+            FontSize = 12
+        });
+        if (_decisionHistoryCandidateData.Any(data => string.Equals(data.Hash, change.IdentityKey, StringComparison.OrdinalIgnoreCase)))
+        {
+            var browse = new Button { Content = "Browse saved versions", Tag = change.IdentityKey, HorizontalAlignment = HorizontalAlignment.Left };
+            browse.Click += BrowseCandidateDecisionHistory_Click;
+            panel.Children.Add(browse);
+        }
+
+        return new Border
+        {
+            Padding = new Thickness(10),
+            CornerRadius = new CornerRadius(8),
+            BorderThickness = new Thickness(1),
+            BorderBrush = (Brush)Application.Current.Resources["CardStrokeColorDefaultBrush"],
+            Child = panel
+        };
+    }
+
+    private static (string Title, string Message) BuildDecisionHistoryComparisonCallout(
+        CandidateDecisionPackageComparisonCandidate candidate,
+        int timelineStep,
+        int timelineCount,
+        string timelineSource,
+        DecisionHistoryCandidateData? selectedOption,
+        CandidateDiscoveryItem? current)
+    {
+        var title = $"Version {timelineStep} of {timelineCount} • {candidate.VerdictText}";
+        var message = $"Recorded in {timelineSource}; reviewed {candidate.CheckedAt.LocalDateTime:g}.";
+        if (selectedOption is null)
+        {
+            message += " This is the only saved version of this candidate.";
+        }
+
+        message += current is null
+            ? " The candidate is not in the current discovery list."
+            : current.HasValidationResult
+                ? $" Current discovery list: {current.LatestValidationVerdict}."
+                : " The candidate is in the current discovery list but has no current review.";
+        return (title, message);
+    }
+
+    private static UIElement CreateEducationalCallout(string title, string message) =>
+        new InfoBar { Title = title, Message = message, Severity = InfoBarSeverity.Informational, IsOpen = true, IsClosable = false };
+
+    private static UIElement CreateExpandableEvidenceCard(string title, string description, UIElement content, Button action, double spacing)
+    {
+        var body = new StackPanel { Spacing = spacing };
+        body.Children.Add(new TextBlock { Text = description, Opacity = 0.78, TextWrapping = TextWrapping.Wrap });
+        body.Children.Add(content);
+        body.Children.Add(action);
+        return new Expander
+        {
+            Header = title,
+            Content = body,
+            HorizontalAlignment = HorizontalAlignment.Stretch,
+            HorizontalContentAlignment = HorizontalAlignment.Stretch
+        };
+    }
+
+    /// <summary>
+    /// Copies one historical source's confirmed claims to the clipboard, so they can be pasted as
+    /// notes into a candidate evaluation. Nothing is confirmed by this.
+    /// </summary>
+    private void HistoricalEvidencePrefillButton_Click(object sender, RoutedEventArgs e)
+    {
+        if (sender is not Button { Tag: PackageCandidateClaimClipboardData data })
+        {
+            return;
+        }
+
+        var lines = data.Claims
+            .OfType<CandidateDecisionPackageComparisonClaim>()
+            .Select(claim => $"{claim.GateDisplay}: {claim.FactDisplay} | {claim.SourceUrl} | SHA-256 {claim.EvidenceHash}")
+            .ToList();
+        if (lines.Count == 0)
+        {
+            return;
+        }
+
+        try
+        {
+            AdvisorActionService.CopyText(
+                "Historical human-confirmed evidence (re-confirm before relying on it):" + Environment.NewLine + string.Join(Environment.NewLine, lines),
+                "Historical evidence claims copied");
+            AdvisorStatusInfoBar.Severity = InfoBarSeverity.Informational;
+            AdvisorStatusInfoBar.Title = "Historical evidence copied";
+            AdvisorStatusInfoBar.Message = $"{lines.Count} claim(s) copied for use as evaluation notes. They are history, not a current confirmation.";
+            AdvisorStatusInfoBar.IsOpen = true;
+        }
+        catch (Exception ex)
+        {
+            ShowCandidateDiscoveryError(ex.Message);
+        }
+    }
+
+    private static string BuildCandidatePackageComparison(
+        CandidateDiscoveryItem? current,
+        CandidateDecisionPackageComparisonCandidate historical)
+    {
+        if (current is null)
+        {
+            return $"No candidate in the current discovery list can safely use these {historical.Claims.Count} claim(s): none matches the requirement category of {historical.Category}.";
+        }
+
+        var sameCandidate = string.Equals(BuildCandidateIdentityKey(current), historical.IdentityKey, StringComparison.OrdinalIgnoreCase);
+        return sameCandidate
+            ? $"Current list: {current.CandidateDisplay} is this same candidate. Saved verdict: {historical.VerdictText}; current: {(current.HasValidationResult ? current.LatestValidationVerdict : "not reviewed")}."
+            : $"Current list: {current.CandidateDisplay} shares the category but is a different candidate than {historical.CandidateDisplay}; its claims must be confirmed again for it.";
+    }
+
+    /// <summary>
+    /// One compatibility requirement an extracted fact could satisfy, with whether it is already
+    /// confirmed (from this source when a source context is given).
+    /// </summary>
+    private UIElement CreateExtractionNextStepRow(
+        CandidateEvidenceGate gate,
+        CandidateDiscoveryItem candidate,
+        EvidenceExtractionActionContext? context = null)
+    {
+        var confirmed = _lastResult is not null &&
+            _candidateEvidenceConfirmationService.LoadForCandidate(_lastResult, candidate).Any(confirmation =>
+                confirmation.Gate == gate &&
+                confirmation.IsCurrent &&
+                (context is null || confirmation.EvidenceItemId.Equals(context.Evidence.Id, StringComparison.OrdinalIgnoreCase)));
+        return new TextBlock
+        {
+            Text = $"• {CandidateEvidenceConfirmationService.GetGateDisplay(gate)}: {(confirmed ? "confirmed" : "open")}",
+            FontSize = 12,
+            Opacity = confirmed ? 0.6 : 0.9,
+            TextWrapping = TextWrapping.Wrap
+        };
+    }
+
+    /// <summary>
+    /// An official source is current when its address is an absolute https URL on the official
+    /// domain recorded when it was found.
+    /// </summary>
+    private static bool IsCurrentProvenance(
+        CandidateEvidenceItem evidence,
+        out Uri? sourceUri,
+        out string sourceDomain,
+        out DateTimeOffset observedAt,
+        out string callout,
+        out InfoBarSeverity calloutKind,
+        out bool isOfficialSource)
+    {
+        sourceDomain = evidence.Domain;
+        observedAt = evidence.ObservedAt;
+        isOfficialSource = evidence.IsOfficialManufacturerSource;
+        if (!Uri.TryCreate(evidence.Url?.Trim(), UriKind.Absolute, out sourceUri) || sourceUri.Scheme != Uri.UriSchemeHttps)
+        {
+            callout = "the saved source address is not a secure web address. Find official evidence again.";
+            calloutKind = InfoBarSeverity.Error;
+            return false;
+        }
+
+        if (!string.IsNullOrWhiteSpace(evidence.Domain) &&
+            !sourceUri.Host.Equals(evidence.Domain, StringComparison.OrdinalIgnoreCase) &&
+            !sourceUri.Host.EndsWith("." + evidence.Domain, StringComparison.OrdinalIgnoreCase))
+        {
+            callout = $"the source address is outside the recorded official domain {evidence.Domain}. Its facts are not offered for review.";
+            calloutKind = InfoBarSeverity.Warning;
+            return false;
+        }
+
+        callout = string.Empty;
+        calloutKind = InfoBarSeverity.Success;
+        return true;
+    }
+
+    private static Brush SourceCalloutForeground(InfoBarSeverity kind) =>
+        (Brush)Application.Current.Resources[kind == InfoBarSeverity.Error
+            ? "SystemFillColorCriticalBrush"
+            : "SystemFillColorCautionBrush"];
+}
+
+internal static class HardwareAdvisorBrushExtensions
+{
+    /// <summary>
+    /// "#AARRGGBB" of a solid brush; other brushes give mid grey.
+    /// </summary>
+    public static string ToArgbHexString(this Brush brush) =>
+        brush is SolidColorBrush solid
+            ? $"#{solid.Color.A:X2}{solid.Color.R:X2}{solid.Color.G:X2}{solid.Color.B:X2}"
+            : "#FF808080";
 }

@@ -75,6 +75,7 @@ private sealed class EvidenceExtractionActionContext
 {
     public CandidateDiscoveryItem Candidate { get; init; } = new CandidateDiscoveryItem();
     public CandidateEvidenceItem Evidence { get; init; } = new CandidateEvidenceItem();
+    public CandidateEvidenceExtraction Extraction { get; init; } = new CandidateEvidenceExtraction();
 }
 
 /// <summary>
