@@ -1,5 +1,4 @@
 using Microsoft.UI.Xaml;
-using Microsoft.UI.Xaml.Data;
 using Microsoft.UI.Xaml.Media;
 
 namespace GalnoNor.Optimizer.Models;
@@ -43,16 +42,4 @@ public static class AdvisorDisplayHelper
     public static string GetTotalStepsText(int totalSteps) => totalSteps > 0 ? totalSteps.ToString() : "–";
 
     public static Visibility GetValueVisibility(bool hasValueText) => hasValueText ? Visibility.Visible : Visibility.Collapsed;
-}
-
-/// <summary>
-/// true → Visible, anything else → Collapsed.
-/// </summary>
-public sealed class BoolToVisibilityConverter : IValueConverter
-{
-    public object Convert(object value, Type targetType, object parameter, string language) =>
-        value is true ? Visibility.Visible : Visibility.Collapsed;
-
-    public object ConvertBack(object value, Type targetType, object parameter, string language) =>
-        value is Visibility visibility && visibility == Visibility.Visible;
 }
