@@ -135,4 +135,75 @@ public sealed class HardwareAdvisorTests
         if (expected.Length == 0) Assert.Equal(string.Empty, message);
         else Assert.Contains(expected, message);
     }
+
+    private static string PackageJson(string id, DateTimeOffset createdAt, string model, string verdict, params string[] mappingStatuses) =>
+        System.Text.Json.JsonSerializer.Serialize(new CandidateDecisionPackage
+        {
+            SchemaVersion = CandidateDecisionPackageComparisonService.CanonicalSchemaVersion,
+            PackageId = id,
+            CreatedAt = createdAt,
+            HardwareFingerprint = "fp-test-001",
+            Candidate = new CandidateDecisionPackageCandidate { DiscoveryItemId = "d-" + model, Category = "Storage", Manufacturer = "Acme", Model = model },
+            FinalPhase5HReview = new CandidateDecisionPackageReview { Verdict = verdict },
+            HumanConfirmedMappings = mappingStatuses
+                .Select(status => new CandidateDecisionPackageConfirmation { Gate = "StorageFit", Status = status, SourceContentHash = "abc" })
+                .ToList()
+        });
+
+    [Fact]
+    public void PackageComparison_FollowsEachCandidateFromOldestToLatestSnapshot()
+    {
+        var t0 = DateTimeOffset.Now.AddDays(-2);
+        var older = PackageJson("p1", t0, "X1", "Needs more evidence");
+        var newer = PackageJson("p2", t0.AddDays(1), "X1", "Compatible candidate for review", "CURRENT — eligible", "STALE — source changed");
+        var rejected = PackageJson("p3", t0, "Y2", "Compatible candidate for review");
+        var current = "[" + PackageJson("now", DateTimeOffset.Now, "Y2", "Rejected") + "," + PackageJson("now2", DateTimeOffset.Now, "Z3", "Needs more evidence") + "]";
+
+        var comparison = new CandidateDecisionPackageComparisonService().BuildComparison(
+            CandidateDecisionPackageComparisonService.CurrentComparisonName,
+            new[] { newer, older, rejected, older },
+            currentSerializedPackage: current,
+            currentPackageHash: "digest",
+            currentComparisonHash: "digest");
+
+        // The repeated older package collapses; the current run comes last.
+        Assert.Equal(4, comparison.Snapshots.Count);
+        Assert.True(comparison.Snapshots[^1].IsCurrentRun);
+        var byModel = comparison.Changes.ToDictionary(change => change.CandidateDisplay, change => change.Direction);
+        Assert.Equal("Improved", byModel["Acme X1"]);
+        Assert.Equal("Declined", byModel["Acme Y2"]);
+        Assert.Equal("Only latest", byModel["Acme Z3"]);
+        Assert.Equal(0, comparison.Totals.NetChange);
+        Assert.Equal(1, comparison.Totals.RejectedCountChange);
+        // Only CURRENT mappings count as verified evidence.
+        Assert.Equal(1, comparison.Totals.VerifiedClaims);
+        Assert.Equal(CandidateDecisionPackageComparisonSchemaCompatibility.ExactCanonicalSchema, comparison.SchemaCompatibility);
+        Assert.Equal("Declined", comparison.GetGroupedChanges()[0].Title);
+    }
+
+    [Fact]
+    public void PackageHistory_LoadsThisPcsExportsAndReportsDamagedFiles()
+    {
+        var folder = Directory.CreateTempSubdirectory("hw-history").FullName;
+        var (matchService, packageService) = InTempData(folder,
+            () => (new CandidateMatchService(), new CandidateDecisionPackageService()));
+        var result = ReadyStorageResult();
+        var candidate = new CandidateDiscoveryItem { Category = "Storage", Manufacturer = "Acme", Model = "X1" };
+        var review = matchService.EvaluateStorageCandidate(result, "Acme", "X1", 1000, true, true, true, null);
+        review.DiscoveryItemId = candidate.Id;
+        matchService.SaveReview(result, review);
+        var export = packageService.Export(result, candidate);
+        var damaged = Path.Combine(Path.GetDirectoryName(export.FolderPath)!, "damaged");
+        Directory.CreateDirectory(damaged);
+        File.WriteAllText(Path.Combine(damaged, "candidate-decision-package.json"), "{ not json");
+
+        var history = packageService.LoadHistory(result);
+
+        var stored = Assert.Single(history.CompatiblePackages);
+        Assert.Contains(export.PackageId, stored.PackageJson);
+        Assert.False(history.HasMetadataMismatches);
+        Assert.Equal(CandidateDecisionHistoryStorageDiagnosticSeverity.Warning, history.StorageDiagnostic?.Severity);
+        result.VerificationProfile.HardwareFingerprint = "other-pc";
+        Assert.Empty(packageService.LoadHistory(result).CompatiblePackages);
+    }
 }
