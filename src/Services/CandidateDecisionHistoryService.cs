@@ -159,22 +159,11 @@ public sealed class CandidateDecisionHistoryService
                 // both sides carry the same non-blank provider product ID. The second rule keeps
                 // history joined when the discovery item was re-created. Two blank provider IDs
                 // never count as a match.
-                if (candidate is null)
-                {
-                    entries.Add(new CandidateDecisionHistoryEntry
-                    {
-                        Package = package,
-                        JsonPath = jsonPath,
-                        FolderPath = Path.GetDirectoryName(jsonPath) ?? string.Empty,
-                        IntegrityStatus = VerifyPackageIntegrity(jsonPath)
-                    });
-                    continue;
-                }
-
-                var sameDiscoveryItem = package.Candidate.DiscoveryItemId.Equals(candidate.Id, StringComparison.OrdinalIgnoreCase);
-                var sameProviderProduct = !string.IsNullOrWhiteSpace(candidate.ProviderProductId)
+                // Without a candidate, every package of this fingerprint is listed.
+                var sameDiscoveryItem = candidate is null || package.Candidate.DiscoveryItemId.Equals(candidate.Id, StringComparison.OrdinalIgnoreCase);
+                var sameProviderProduct = !string.IsNullOrWhiteSpace(candidate?.ProviderProductId)
                     && !string.IsNullOrWhiteSpace(package.Candidate.ProviderProductId)
-                    && package.Candidate.ProviderProductId.Equals(candidate.ProviderProductId, StringComparison.OrdinalIgnoreCase);
+                    && package.Candidate.ProviderProductId.Equals(candidate!.ProviderProductId, StringComparison.OrdinalIgnoreCase);
                 if (!sameDiscoveryItem && !sameProviderProduct)
                     continue;
 
