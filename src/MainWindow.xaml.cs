@@ -48,6 +48,7 @@ public sealed partial class MainWindow : Window
         ["RecoveryCenter"] = typeof(RecoveryCenterPage),
         ["TechnicianReview"] = typeof(TechnicianReviewPage),
         ["RemoteSupport"] = typeof(RemoteSupportPage),
+        ["HardwareUpgradeAdvisor"] = typeof(HardwareUpgradeAdvisorPage),
         ["DeveloperDiagnostics"] = typeof(DeveloperDiagnosticsPage),
         ["Upgrade"] = typeof(UpgradePage),
         ["Settings"] = typeof(SettingsPage),
