@@ -1,3 +1,4 @@
+using System.Reflection;
 using GalnoNor.Optimizer.Models;
 using GalnoNor.Optimizer.Services;
 using Xunit;
@@ -171,5 +172,90 @@ public class DriversTests
         Assert.Null(dismissed.SnoozedUntil);
         Assert.False(Item(await service.RestoreAsync("OFFER:" + key, tracking)).IsDismissed);
         await Assert.ThrowsAsync<ArgumentOutOfRangeException>(() => service.SnoozeAsync("OFFER:" + key, TimeSpan.FromMinutes(5), tracking));
+    }
+
+    // These services fix their file under LocalApplicationData when constructed; point it at a temp folder.
+    internal static T Redirect<T>(T service, string? folder = null)
+    {
+        var root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GalnoNor", "Optimizer");
+        folder ??= Directory.CreateTempSubdirectory().FullName;
+        foreach (var field in typeof(T).GetFields(BindingFlags.Instance | BindingFlags.NonPublic))
+            if (field.GetValue(service) is string path && path.StartsWith(root)) field.SetValue(service, folder + path[root.Length..]);
+        return service;
+    }
+
+    [Fact]
+    public async Task FollowUp_ValidatesDateReportsReminderResetAndClear()
+    {
+        var service = Redirect(new DriverRecommendationFollowUpService());
+        await Assert.ThrowsAsync<ArgumentOutOfRangeException>(() => service.SetFollowUpAsync("k", "", "1", "2", true, DateTimeOffset.Now.AddDays(-1)));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => service.SetMonitoringReminderOptionsAsync("k", true, 1));
+        await service.SetFollowUpAsync("k", " ", "1", "2", true, DateTimeOffset.Now.AddDays(3));
+
+        var record = Assert.Single((await service.SetMonitoringReminderOptionsAsync("k", true, 45)).Records);
+        Assert.Equal(("Driver recommendation", 30, DriverRecommendationFollowUpStatus.Upcoming, true),
+            (record.DisplayName, record.MonitoringLeadDays, record.Status, record.MonitoringTriggerReached));
+        // A reminder moved back into the future is reported so the shown warning is dropped.
+        Assert.Equal(["k"], (await service.SetMonitoringReminderOptionsAsync("k", true, 0)).MonitoringResolutionKeys);
+        Assert.False(Assert.Single((await service.EvaluateAsync(new())).Records).IsCurrentOffer);
+        Assert.Equal(["k"], (await service.ClearFollowUpAsync("k")).MonitoringResolutionKeys);
+        Assert.Null(await service.GetRecordAsync("k"));
+    }
+
+    [Fact]
+    public async Task DecisionNotes_AuditOnlyRealChangesAndClearOnBlankNote()
+    {
+        var service = Redirect(new DriverRecommendationDecisionNotesService());
+        foreach (var note in new[] { " wait ", "wait", "installed", " " }) await service.SaveNoteAsync("k", "GPU", note);
+        await Assert.ThrowsAsync<ArgumentOutOfRangeException>(() => service.SaveNoteAsync("k", "GPU", new string('x', 501)));
+
+        var record = Assert.Single((await service.EvaluateAsync(new() { Items = [new() { RecommendationKey = "k", DeviceName = " Intel GPU " }] })).Records);
+
+        Assert.Equal(("", "Intel GPU"), (record.Note, record.DisplayName));
+        Assert.Equal([DriverRecommendationDecisionAuditKind.NoteCleared, DriverRecommendationDecisionAuditKind.NoteUpdated, DriverRecommendationDecisionAuditKind.NoteAdded],
+            record.AuditTrail.Select(entry => entry.Kind));
+    }
+
+    [Theory]
+    [InlineData("v31.0.101", DriverRecommendationResolutionState.ResolutionEvidence, DriverRecommendationLifecycleState.ResolutionEvidence)]
+    [InlineData("31.0.102", DriverRecommendationResolutionState.InstalledVersionChangedOfferPresent, DriverRecommendationLifecycleState.Changed)]
+    [InlineData("", DriverRecommendationResolutionState.InstalledVersionChangedOfferPresent, DriverRecommendationLifecycleState.Changed)]
+    public void Resolution_NeedsInstalledVersionEqualToVanishedOffer(string previousOffered, DriverRecommendationResolutionState state, DriverRecommendationLifecycleState lifecycleState)
+    {
+        var tracking = new DriverRecommendationTrackingResult();
+        tracking.Changes.Add(new() { Kind = DriverRecommendationChangeKind.Baseline, Title = "A" });
+        tracking.Changes.Add(new()
+        {
+            Kind = DriverRecommendationChangeKind.OfferDisappearedAndInstalledVersionChanged,
+            Title = "Intel - Display: UHD",
+            PreviousInstalledVersion = "30.0",
+            CurrentInstalledVersion = "31.0.101",
+            PreviousOfferedVersion = previousOffered
+        });
+
+        var resolution = new DriverRecommendationResolutionService().Build(tracking);
+        var lifecycle = Assert.Single(new DriverRecommendationLifecycleService().Build(tracking).Items); // no current offers: baseline dropped
+
+        Assert.Equal(state, resolution.Items[0].State);
+        Assert.EndsWith(state == DriverRecommendationResolutionState.ResolutionEvidence ? "resolution evidence" : "item to review", resolution.StatusText);
+        Assert.Equal((lifecycleState, "UHD"), (lifecycle.State, lifecycle.DeviceName));
+    }
+
+    [Fact]
+    public async Task LifecycleArchive_RecordsBaselineSkipsRepeatsAndArchivesResolution()
+    {
+        var archive = Redirect(new DriverRecommendationLifecycleArchiveService());
+        var change = new DriverRecommendationChangeItem { Kind = DriverRecommendationChangeKind.NewOffer, Title = "UHD", OfferIdentityHash = "h1", CurrentInstalledVersion = "1.0", CurrentOfferedVersion = "2.0" };
+        var tracking = new DriverRecommendationTrackingResult { CurrentOfferCount = 1, Changes = [change] };
+
+        Assert.Equal("ARCHIVE_BASELINE", Assert.Single((await archive.EvaluateAndRecordAsync(tracking)).NewEvents).ReasonCode);
+        Assert.Equal(0, (await archive.EvaluateAndRecordAsync(tracking)).EventsAddedThisRun);
+        change.Kind = DriverRecommendationChangeKind.OfferDisappearedAndInstalledVersionChanged;
+        (change.PreviousInstalledVersion, change.CurrentInstalledVersion, change.PreviousOfferedVersion, change.CurrentOfferedVersion) = ("1.0", "2.0", "v2.0", "");
+        var resolved = await archive.EvaluateAndRecordAsync(tracking);
+
+        var added = Assert.Single(resolved.NewEvents);
+        Assert.Equal(("OFFER:h1", DriverRecommendationLifecycleState.Active, "RESOLUTION_EVIDENCE", false), (added.RecommendationKey, added.PreviousState!.Value, added.ReasonCode, added.IsCurrentOffer));
+        Assert.Equal((2, 1), (resolved.EventCount, resolved.ResolutionArchive.Count));
     }
 }
