@@ -1,3 +1,5 @@
+using System.Reflection;
+using System.Text.Json;
 using GalnoNor.Optimizer.Models;
 using GalnoNor.Optimizer.Services;
 using Xunit;
@@ -208,5 +210,44 @@ public class ScanTests
         Assert.Equal("Counters unavailable", plan.Items[2].Detail);
         Assert.Equal((1, 3, 1, 0), (plan.SafeAutomaticCount, plan.ReviewOnlyCount, plan.WaitingForRestartCount, plan.VerifiedCount));
         Assert.Equal(MaintenancePlanDisposition.Informational, Assert.Single(new MaintenanceIntelligenceService().Build(null, null, null).Items).Disposition);
+    }
+
+    [Fact]
+    public async Task AlertRetention_DropsAgedResolvedAndCapsResolvedBehindActionableAlerts()
+    {
+        var folder = TempFolder();
+        var service = DriversTests.Redirect(new ScheduledScanService(), folder);
+        await service.SaveAlertSettingsAsync(new ScheduledAlertSettings { ResolvedAlertRetentionDays = 30, MaxAlertHistoryEntries = 1 }); // cap clamps to 25
+        var now = DateTimeOffset.Now;
+        var alerts = Enumerable.Range(0, 20).Select(i => new ScheduledAlertItem { Id = "a" + i, CreatedAt = now.AddMinutes(-i), AcknowledgedAt = i % 2 == 0 ? now : null })
+            .Concat(Enumerable.Range(0, 10).Select(i => new ScheduledAlertItem { Id = "r" + i, CreatedAt = now.AddHours(-i), ResolvedAt = now }))
+            .Append(new ScheduledAlertItem { Id = "old", CreatedAt = now.AddDays(-40), ResolvedAt = now.AddDays(-31) });
+        await File.WriteAllTextAsync(Path.Combine(folder, "scheduled-alert-history.json"), JsonSerializer.Serialize(alerts));
+
+        Assert.Equal(6, await service.ApplyAlertRetentionAsync());
+        var kept = await service.GetAlertsAsync(100);
+        Assert.Equal(20, kept.Count(alert => !alert.IsResolved));
+        Assert.Equal(["r0", "r1", "r2", "r3", "r4"], kept.Where(alert => alert.IsResolved).Select(alert => alert.Id));
+    }
+
+    [Theory]
+    [InlineData("MSFT_TaskWeeklyTrigger", 1, 8, 0, true)]
+    [InlineData("MSFT_TaskWeeklyTrigger", 1, 0, 1, true)] // unread day mask, one minute drift
+    [InlineData("MSFT_TaskWeeklyTrigger", 1, 2, 0, false)]
+    [InlineData("MSFT_TaskWeeklyTrigger", 1, 8, 2, false)]
+    [InlineData("MSFT_TaskDailyTrigger", 1, 8, 0, false)]
+    [InlineData("MSFT_TaskWeeklyTrigger", 2, 8, 0, false)]
+    public void TaskHealth_TriggerMatchesSavedWeeklySchedule(string triggerClass, int triggerCount, int dayMask, int minute, bool expected)
+    {
+        var flags = BindingFlags.NonPublic | BindingFlags.Static;
+        var snapshot = Activator.CreateInstance(typeof(ScheduledScanService).GetNestedType("TaskSchedulerSnapshot", BindingFlags.NonPublic)!)!;
+        foreach (var (name, value) in new (string, object)[] { ("TriggerClass", triggerClass), ("TriggerCount", triggerCount), ("DaysOfWeekMask", dayMask), ("WeeksInterval", 1) })
+            snapshot.GetType().GetProperty(name)!.SetValue(snapshot, value);
+        var settings = new ScheduledScanSettings { Frequency = ScheduledScanFrequency.Weekly, WeeklyDay = DayOfWeek.Wednesday, TimeOfDay = new(2, 0, 0) };
+        DateTimeOffset? start = new DateTime(2026, 6, 3, 2, minute, 0, DateTimeKind.Local);
+
+        var matches = typeof(ScheduledScanService).GetMethod("DoesTriggerMatchSettings", flags)!.Invoke(null, [settings, snapshot, start]);
+
+        Assert.Equal(expected, matches);
     }
 }
