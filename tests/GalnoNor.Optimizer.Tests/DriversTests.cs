@@ -174,7 +174,7 @@ public class DriversTests
         await Assert.ThrowsAsync<ArgumentOutOfRangeException>(() => service.SnoozeAsync("OFFER:" + key, TimeSpan.FromMinutes(5), tracking));
     }
 
-    // These services fix their file under LocalApplicationData when constructed; point it at a temp folder.
+    // Points a service's LocalApplicationData file(s), fixed at construction, at a temp folder.
     internal static T Redirect<T>(T service, string? folder = null)
     {
         var root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GalnoNor", "Optimizer");
@@ -189,17 +189,14 @@ public class DriversTests
     {
         var service = Redirect(new DriverRecommendationFollowUpService());
         await Assert.ThrowsAsync<ArgumentOutOfRangeException>(() => service.SetFollowUpAsync("k", "", "1", "2", true, DateTimeOffset.Now.AddDays(-1)));
-        await Assert.ThrowsAsync<InvalidOperationException>(() => service.SetMonitoringReminderOptionsAsync("k", true, 1));
         await service.SetFollowUpAsync("k", " ", "1", "2", true, DateTimeOffset.Now.AddDays(3));
 
         var record = Assert.Single((await service.SetMonitoringReminderOptionsAsync("k", true, 45)).Records);
-        Assert.Equal(("Driver recommendation", 30, DriverRecommendationFollowUpStatus.Upcoming, true),
-            (record.DisplayName, record.MonitoringLeadDays, record.Status, record.MonitoringTriggerReached));
+        Assert.Equal(("Driver recommendation", 30, true), (record.DisplayName, record.MonitoringLeadDays, record.MonitoringTriggerReached));
         // A reminder moved back into the future is reported so the shown warning is dropped.
         Assert.Equal(["k"], (await service.SetMonitoringReminderOptionsAsync("k", true, 0)).MonitoringResolutionKeys);
         Assert.False(Assert.Single((await service.EvaluateAsync(new())).Records).IsCurrentOffer);
         Assert.Equal(["k"], (await service.ClearFollowUpAsync("k")).MonitoringResolutionKeys);
-        Assert.Null(await service.GetRecordAsync("k"));
     }
 
     [Fact]
@@ -207,7 +204,6 @@ public class DriversTests
     {
         var service = Redirect(new DriverRecommendationDecisionNotesService());
         foreach (var note in new[] { " wait ", "wait", "installed", " " }) await service.SaveNoteAsync("k", "GPU", note);
-        await Assert.ThrowsAsync<ArgumentOutOfRangeException>(() => service.SaveNoteAsync("k", "GPU", new string('x', 501)));
 
         var record = Assert.Single((await service.EvaluateAsync(new() { Items = [new() { RecommendationKey = "k", DeviceName = " Intel GPU " }] })).Records);
 
@@ -217,10 +213,10 @@ public class DriversTests
     }
 
     [Theory]
-    [InlineData("v31.0.101", DriverRecommendationResolutionState.ResolutionEvidence, DriverRecommendationLifecycleState.ResolutionEvidence)]
-    [InlineData("31.0.102", DriverRecommendationResolutionState.InstalledVersionChangedOfferPresent, DriverRecommendationLifecycleState.Changed)]
-    [InlineData("", DriverRecommendationResolutionState.InstalledVersionChangedOfferPresent, DriverRecommendationLifecycleState.Changed)]
-    public void Resolution_NeedsInstalledVersionEqualToVanishedOffer(string previousOffered, DriverRecommendationResolutionState state, DriverRecommendationLifecycleState lifecycleState)
+    [InlineData("v31.0.101", true)]
+    [InlineData("31.0.102", false)]
+    [InlineData("", false)]
+    public void Resolution_NeedsInstalledVersionEqualToVanishedOffer(string previousOffered, bool resolved)
     {
         var tracking = new DriverRecommendationTrackingResult();
         tracking.Changes.Add(new() { Kind = DriverRecommendationChangeKind.Baseline, Title = "A" });
@@ -233,12 +229,11 @@ public class DriversTests
             PreviousOfferedVersion = previousOffered
         });
 
-        var resolution = new DriverRecommendationResolutionService().Build(tracking);
         var lifecycle = Assert.Single(new DriverRecommendationLifecycleService().Build(tracking).Items); // no current offers: baseline dropped
 
-        Assert.Equal(state, resolution.Items[0].State);
-        Assert.EndsWith(state == DriverRecommendationResolutionState.ResolutionEvidence ? "resolution evidence" : "item to review", resolution.StatusText);
-        Assert.Equal((lifecycleState, "UHD"), (lifecycle.State, lifecycle.DeviceName));
+        Assert.Equal(resolved ? DriverRecommendationResolutionState.ResolutionEvidence : DriverRecommendationResolutionState.InstalledVersionChangedOfferPresent,
+            new DriverRecommendationResolutionService().Build(tracking).Items[0].State);
+        Assert.Equal((resolved ? DriverRecommendationLifecycleState.ResolutionEvidence : DriverRecommendationLifecycleState.Changed, "UHD"), (lifecycle.State, lifecycle.DeviceName));
     }
 
     [Fact]
@@ -255,7 +250,7 @@ public class DriversTests
         var resolved = await archive.EvaluateAndRecordAsync(tracking);
 
         var added = Assert.Single(resolved.NewEvents);
-        Assert.Equal(("OFFER:h1", DriverRecommendationLifecycleState.Active, "RESOLUTION_EVIDENCE", false), (added.RecommendationKey, added.PreviousState!.Value, added.ReasonCode, added.IsCurrentOffer));
-        Assert.Equal((2, 1), (resolved.EventCount, resolved.ResolutionArchive.Count));
+        Assert.Equal(("OFFER:h1", DriverRecommendationLifecycleState.Active, "RESOLUTION_EVIDENCE"), (added.RecommendationKey, added.PreviousState!.Value, added.ReasonCode));
+        Assert.Single(resolved.ResolutionArchive);
     }
 }

@@ -233,4 +233,46 @@ public sealed class HardwareAdvisorTests
         result.VerificationProfile.HardwareFingerprint = "other-pc";
         Assert.Empty(packageService.LoadHistory(result).CompatiblePackages);
     }
+
+    private static object? Invoke<T>(string method, params object[] args) =>
+        typeof(T).GetMethod(method, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.Invoke(null, args);
+
+    [Theory]
+    [InlineData(500, 40, "SSD", HardwareUpgradePriority.High)]
+    [InlineData(500, 90, "SSD", HardwareUpgradePriority.Moderate)]
+    [InlineData(500, 250, "HDD", HardwareUpgradePriority.Moderate)]
+    [InlineData(500, 250, "SSD", HardwareUpgradePriority.None)]
+    public void StorageFinding_FreeSpaceThenLoneHdd(long totalGiB, long freeGiB, string media, HardwareUpgradePriority expected)
+    {
+        var inventory = new SystemInformationResult { SystemDrive = { TotalBytes = totalGiB * GiB, FreeBytes = freeGiB * GiB } };
+        inventory.PhysicalDrives.Add(new() { MediaType = media, HealthStatus = "Healthy", OperationalStatus = "OK" });
+
+        Assert.Equal(expected, ((HardwareUpgradeFinding)Invoke<HardwareUpgradeAdvisorService>("EvaluateStorage", inventory)!).Priority);
+    }
+
+    [Fact]
+    public void CompatibilityGuidance_PlaceholderBoardLowersConfidenceAndReachesProcessorFinding()
+    {
+        var inventory = new SystemInformationResult { Manufacturer = "Acme", Model = "Book 5", BaseboardManufacturer = " To be filled by O.E.M. ", BaseboardProduct = "X570", ProcessorName = "Ryzen 5" };
+        var findings = new List<HardwareUpgradeFinding> { new() { Category = "Processor" } };
+
+        var assessments = (List<HardwareCompatibilityAssessment>)Invoke<HardwareUpgradeAdvisorService>("BuildCompatibilityAssessments", inventory)!;
+        Invoke<HardwareUpgradeAdvisorService>("ApplyCompatibilityGuidance", findings, assessments);
+
+        Assert.Equal("Moderate", assessments[0].Confidence); // system identity only
+        Assert.Equal(("Low", "Motherboard identity needed"), (findings[0].CompatibilityConfidence, findings[0].CompatibilityGuidance));
+    }
+
+    [Theory]
+    [InlineData("mail jane.doe@example.com now", "mail <redacted-email> now")]
+    [InlineData("Authorization: Bearer abc.def-1", "Authorization=<redacted> <redacted-token>")]
+    [InlineData("password: hunter2; api key=k1", "password=<redacted>; api key=<redacted>")]
+    [InlineData("t eyJhbGciOiJIUzI1NiJ9.eyJzdWIiOiIxMjM0In0.signature1 sb_secret_AbC1", "t <redacted-jwt> <redacted-supabase-key>")]
+    [InlineData("HOME/AppData/x.log", "%USERPROFILE%/AppData/x.log")]
+    public void SupportBundle_SanitizeRedactsSecretsAndProfilePath(string text, string expected)
+    {
+        text = text.Replace("HOME", Environment.GetFolderPath(Environment.SpecialFolder.UserProfile));
+
+        Assert.Equal(expected, Invoke<CandidateTechnicianSupportBundleService>("SanitizeText", text));
+    }
 }

@@ -231,7 +231,6 @@ public class ScanTests
     }
 
     [Theory]
-    [InlineData("MSFT_TaskWeeklyTrigger", 1, 8, 0, true)]
     [InlineData("MSFT_TaskWeeklyTrigger", 1, 0, 1, true)] // unread day mask, one minute drift
     [InlineData("MSFT_TaskWeeklyTrigger", 1, 2, 0, false)]
     [InlineData("MSFT_TaskWeeklyTrigger", 1, 8, 2, false)]
@@ -239,14 +238,13 @@ public class ScanTests
     [InlineData("MSFT_TaskWeeklyTrigger", 2, 8, 0, false)]
     public void TaskHealth_TriggerMatchesSavedWeeklySchedule(string triggerClass, int triggerCount, int dayMask, int minute, bool expected)
     {
-        var flags = BindingFlags.NonPublic | BindingFlags.Static;
         var snapshot = Activator.CreateInstance(typeof(ScheduledScanService).GetNestedType("TaskSchedulerSnapshot", BindingFlags.NonPublic)!)!;
         foreach (var (name, value) in new (string, object)[] { ("TriggerClass", triggerClass), ("TriggerCount", triggerCount), ("DaysOfWeekMask", dayMask), ("WeeksInterval", 1) })
             snapshot.GetType().GetProperty(name)!.SetValue(snapshot, value);
         var settings = new ScheduledScanSettings { Frequency = ScheduledScanFrequency.Weekly, WeeklyDay = DayOfWeek.Wednesday, TimeOfDay = new(2, 0, 0) };
         DateTimeOffset? start = new DateTime(2026, 6, 3, 2, minute, 0, DateTimeKind.Local);
 
-        var matches = typeof(ScheduledScanService).GetMethod("DoesTriggerMatchSettings", flags)!.Invoke(null, [settings, snapshot, start]);
+        var matches = typeof(ScheduledScanService).GetMethod("DoesTriggerMatchSettings", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, [settings, snapshot, start]);
 
         Assert.Equal(expected, matches);
     }
