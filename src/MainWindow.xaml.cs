@@ -78,7 +78,7 @@ public sealed partial class MainWindow : Window
         ["Scheduled Scans"] = "ScheduledScans",
     };
 
-    public static MainWindow? Current { get; private set; }
+    public static new MainWindow? Current { get; private set; }
 
     public MainWindow()
     {
@@ -114,8 +114,6 @@ public sealed partial class MainWindow : Window
     /// StartupPage shows its way back to Performance only for this source.
     /// </summary>
     public void NavigateToStartupFromPerformance() => Navigate("Startup", "PerformanceActionCenter");
-
-    public void NavigateToDeepProcessAnalysis(string processName) => Navigate("Performance", processName);
 
     private void RootNavigation_ItemInvoked(NavigationView sender, NavigationViewItemInvokedEventArgs args)
     {

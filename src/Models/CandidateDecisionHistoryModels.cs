@@ -49,29 +49,6 @@ public sealed class CandidateDecisionHistoryLoadResult
 }
 
 /// <summary>
-/// Thrown when a candidate decision package cannot be exported; ExportResult carries the partial
-/// export outcome when one exists.
-/// </summary>
-public sealed class CandidateDecisionPackageExportException : Exception
-{
-    public CandidateDecisionPackageExportException(string message)
-        : base(message)
-    {
-    }
-
-    public CandidateDecisionPackageExportException(
-        string message,
-        GalnoNor.Optimizer.Services.CandidateDecisionPackageExportResult? exportResult,
-        Exception? innerException = null)
-        : base(message, innerException)
-    {
-        ExportResult = exportResult;
-    }
-
-    public GalnoNor.Optimizer.Services.CandidateDecisionPackageExportResult? ExportResult { get; }
-}
-
-/// <summary>
 /// Button payload carrying the confirmed claims of one historical source for prefill.
 /// </summary>
 public sealed class PackageCandidateClaimClipboardData

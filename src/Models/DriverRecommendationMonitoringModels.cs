@@ -97,5 +97,4 @@ public sealed class DriverRecommendationMonitoringPublishResult
 public static class DriverRecommendationMonitoringActionKind
 {
     public const DriverRecommendationMonitoringAction CreateOrUpdate = DriverRecommendationMonitoringAction.Create;
-    public const DriverRecommendationMonitoringAction Resolve = DriverRecommendationMonitoringAction.Resolve;
 }
