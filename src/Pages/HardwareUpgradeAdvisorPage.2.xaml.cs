@@ -164,7 +164,7 @@ public sealed partial class HardwareUpgradeAdvisorPage : Microsoft.UI.Xaml.Contr
         scrollViewer.Content = factsList;
 
         var extractionNextStepsStack = new StackPanel { Spacing = 2, MaxWidth = 520 };
-        // Next steps come from the evidence record, not the extraction, so they are listed once
+        // Next steps come from the candidate's eligible gates, not the extraction, so they are listed once
         // below the facts rather than once per fact.
         foreach (var nextStep in CandidateEvidenceConfirmationService.GetEligibleGates(context.Candidate))
         {
@@ -362,7 +362,7 @@ public sealed partial class HardwareUpgradeAdvisorPage : Microsoft.UI.Xaml.Contr
         });
 
         var reviewableCount = 0;
-        // Only evidence records flagged usable are considered; the others contribute neither rows
+        // Only official manufacturer evidence records are considered; the others contribute neither rows
         // nor callouts.
         foreach (var item in evidence.Where(item => item.IsOfficialManufacturerSource))
         {
