@@ -1453,7 +1453,7 @@ public sealed class ScheduledScanService
             try
             {
                 var settings = await GetAlertSettingsAsync();
-                TryShowWindowsNotification(alert, settings, bypassQuietHours: false, bypassSeverityRouting: false);
+                await new GalnoNorNotificationService().TryShowScheduledAlertAsync(alert, settings);
             }
             catch
             {
