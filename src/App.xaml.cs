@@ -66,8 +66,8 @@ public partial class App : Application
     }
 
     /// <summary>
-    /// ScheduledScanService shows its notifications through AppNotificationManager, which needs the
-    /// app registered; their Open button leads to Scheduled Scans.
+    /// ScheduledScanService's test notification goes through AppNotificationManager, which needs the
+    /// app registered; its Open button leads to Scheduled Scans.
     /// </summary>
     private static void RegisterAppNotifications()
     {
