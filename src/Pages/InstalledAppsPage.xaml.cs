@@ -69,6 +69,12 @@ public sealed partial class InstalledAppsPage : Page
         AppsList.ItemsSource = (ShowAllToggle.IsOn ? _apps : _apps.Where(HasAdvice)).ToList();
     }
 
+    private async void WhyButton_Click(object sender, RoutedEventArgs e)
+    {
+        if ((sender as Button)?.Tag is not InstalledAppItem app) return;
+        await UniversalExplanationDialogService.ShowAsync(XamlRoot, UniversalExplanationService.Instance.FromInstalledApp(app));
+    }
+
     private async void AnalyzeButton_Click(object sender, RoutedEventArgs e)
     {
         if ((sender as Button)?.Tag is not InstalledAppItem app) return;
