@@ -112,9 +112,11 @@ namespace GalnoNor.Optimizer.Pages
 
             await RunAsync("Privacy setting not applied", "PrivacyCenter.Apply", async () =>
             {
-                ShowResult(await _service.ApplyFindingAsync(finding));
+                var result = await _service.ApplyFindingAsync(finding);
                 await RefreshHistoryAsync();
                 await AssessAsync();
+                // Shown after the re-assessment, which replaces the status with its own.
+                ShowResult(result);
             });
         }
 
@@ -144,9 +146,11 @@ namespace GalnoNor.Optimizer.Pages
 
             await RunAsync("Activity trace cleanup failed", "PrivacyCenter.ClearActivityTraces", async () =>
             {
-                ShowResult(await _service.ClearActivityTracesAsync());
+                var result = await _service.ClearActivityTracesAsync();
                 await RefreshHistoryAsync();
                 await AssessAsync();
+                // Shown after the re-assessment, which replaces the status with its own.
+                ShowResult(result);
             });
         }
 
