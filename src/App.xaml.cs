@@ -24,7 +24,7 @@ public partial class App : Application
         GalnoNorDiagnosticLogService.Initialize();
 
         // The Task Scheduler run shows no window: it scans, records its alerts (which reach Windows
-        // through GalnoNorNotificationService) and exits.
+        // through ScheduledScanService's own notifications) and exits.
         if (ScheduledScanService.IsScheduledScanLaunch())
         {
             _ = RunWithoutWindowAsync("ScheduledScan", () => new ScheduledScanService().RunScheduledScanAsync());
@@ -66,8 +66,8 @@ public partial class App : Application
     }
 
     /// <summary>
-    /// ScheduledScanService's test notification goes through AppNotificationManager, which needs the
-    /// app registered; its Open button leads to Scheduled Scans.
+    /// ScheduledScanService shows its notifications through AppNotificationManager, which needs the
+    /// app registered; their Open button leads to Scheduled Scans.
     /// </summary>
     private static void RegisterAppNotifications()
     {

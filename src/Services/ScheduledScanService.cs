@@ -1453,7 +1453,7 @@ public sealed class ScheduledScanService
             try
             {
                 var settings = await GetAlertSettingsAsync();
-                await new GalnoNorNotificationService().TryShowScheduledAlertAsync(alert, settings);
+                TryShowWindowsNotification(alert, settings, bypassQuietHours: false, bypassSeverityRouting: false);
             }
             catch
             {
