@@ -13,7 +13,7 @@ namespace GalnoNor.Optimizer.Services;
 /// relative to the Explorer shell, and what CPU and memory they used during the capture window.
 /// Real captures run from a current-user Run entry that starts GalnoNor with
 /// <see cref="LoginCaptureArgument"/>; test captures observe the current session and are kept out
-/// of real trends. Sessions are saved locally in login-startup-sessions.json.
+/// of real trends. Sessions are saved locally in startup-login-history.json.
 /// </summary>
 public sealed class LoginStartupMonitorService
 {
@@ -48,7 +48,7 @@ public sealed class LoginStartupMonitorService
     public LoginStartupMonitorService(string stateDirectory)
     {
         _stateDirectory = stateDirectory;
-        _sessionsPath = Path.Combine(stateDirectory, "login-startup-sessions.json");
+        _sessionsPath = Path.Combine(stateDirectory, "startup-login-history.json");
     }
 
     public static bool IsLoginCaptureLaunch()

@@ -24,12 +24,14 @@ public sealed class PerformanceBaselineService
 
     private readonly PerformanceMonitorService _monitor = new();
     private readonly string _folderPath;
-    private readonly string _filePath;
+    private readonly string _baselinePath;
+    private readonly string _historyPath;
 
     public PerformanceBaselineService(string? folderPath = null)
     {
         _folderPath = folderPath ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GalnoNor", "Optimizer");
-        _filePath = Path.Combine(_folderPath, "performance-baseline.json");
+        _baselinePath = Path.Combine(_folderPath, "performance-baseline.json");
+        _historyPath = Path.Combine(_folderPath, "performance-baseline-history.json");
     }
 
     public PerformanceBaselineComparison LoadLatestComparison()
@@ -267,13 +269,23 @@ public sealed class PerformanceBaselineService
         return samples;
     }
 
-    private BaselineStore Load()
+    /// <summary>
+    /// The baseline keeps its own file; the captures are history, which Privacy Center's
+    /// "Clear local history" deletes.
+    /// </summary>
+    private BaselineStore Load() => new()
+    {
+        Baseline = Read<PerformanceBaselineSnapshot>(_baselinePath),
+        History = Read<List<PerformanceBaselineSnapshot>>(_historyPath) ?? new()
+    };
+
+    private static T? Read<T>(string path) where T : class
     {
         try
         {
-            if (File.Exists(_filePath))
+            if (File.Exists(path))
             {
-                return JsonSerializer.Deserialize<BaselineStore>(File.ReadAllText(_filePath), JsonOptions) ?? new BaselineStore();
+                return JsonSerializer.Deserialize<T>(File.ReadAllText(path), JsonOptions);
             }
         }
         catch
@@ -281,15 +293,17 @@ public sealed class PerformanceBaselineService
             // A damaged file is treated as no saved captures.
         }
 
-        return new BaselineStore();
+        return null;
     }
 
     private void Save(BaselineStore store)
     {
         Directory.CreateDirectory(_folderPath);
-        var tempPath = _filePath + ".tmp";
-        File.WriteAllText(tempPath, JsonSerializer.Serialize(store, JsonOptions));
-        File.Move(tempPath, _filePath, overwrite: true);
+        foreach (var (path, value) in new (string, object?)[] { (_baselinePath, store.Baseline), (_historyPath, store.History) })
+        {
+            File.WriteAllText(path + ".tmp", JsonSerializer.Serialize(value, JsonOptions));
+            File.Move(path + ".tmp", path, overwrite: true);
+        }
     }
 
     private sealed class BaselineStore

@@ -27,7 +27,7 @@ public sealed class SmartScanSnapshotService
     public SmartScanSnapshotService(string? folderPath = null)
     {
         _folderPath = folderPath ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GalnoNor", "Optimizer");
-        _filePath = Path.Combine(_folderPath, "smart-scan-snapshots.json");
+        _filePath = Path.Combine(_folderPath, "smart-scan-history.json");
     }
 
     /// <summary>

@@ -236,6 +236,18 @@ public class PerformanceTests
         Assert.Equal(PerformanceBaselineChangeState.Unavailable, noDrive.Metrics.Single(m => m.Name == "System drive free").ChangeState);
     }
 
+    [Fact]
+    public void Baseline_KeepsItsOwnFileWhenCaptureHistoryIsCleared()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "galnonor-baseline-" + Guid.NewGuid().ToString("N"));
+        new PerformanceBaselineService(folder).Record(Enumerable.Range(0, 3).Select(i => BaselineSample(i, 20)).ToList(), reset: true, updateBaselineIfMissing: true);
+        File.Delete(Path.Combine(folder, "performance-baseline-history.json")); // a file Privacy Center's "Clear local history" deletes
+
+        var comparison = new PerformanceBaselineService(folder).LoadLatestComparison();
+        Assert.Equal(100, comparison.Baseline?.Score);
+        Assert.Null(comparison.Current);
+    }
+
     [Theory]
     [InlineData(90, "Excellent")]
     [InlineData(89, "Good")]

@@ -40,7 +40,7 @@ public class ScanTests
     {
         var folder = TempFolder();
         Directory.CreateDirectory(folder);
-        await File.WriteAllTextAsync(Path.Combine(folder, "smart-scan-snapshots.json"), "{ not json");
+        await File.WriteAllTextAsync(Path.Combine(folder, "smart-scan-history.json"), "{ not json");
 
         Assert.Null(await new SmartScanSnapshotService(folder).GetLatestAsync());
     }

@@ -64,7 +64,7 @@ public sealed class StartupTests : IDisposable
     [Fact]
     public void LoginMonitor_RecentSessions_NewestFirstAndUnreadableFileIsEmpty()
     {
-        var path = Path.Combine(_dir, "login-startup-sessions.json");
+        var path = Path.Combine(_dir, "startup-login-history.json");
         File.WriteAllText(path, JsonSerializer.Serialize(new[] { Session(1, 30, 10), Session(3, 20, 9), Session(2, 25, 8, test: true) }));
         var monitor = new LoginStartupMonitorService(_dir);
 
