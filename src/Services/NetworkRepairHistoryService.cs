@@ -122,7 +122,7 @@ public sealed class NetworkRepairHistoryService
 
     public async Task<string> SaveReportAsync(NetworkRepairHistoryEntry entry)
     {
-        var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "GalnoNor Reports");
+        var folder = GalnoNorDiagnosticLogService.ReportsDirectory;
         Directory.CreateDirectory(folder);
         var path = Path.Combine(folder, $"GalnoNor-Network-Repair-Report-{entry.CompletedAt.ToLocalTime():yyyyMMdd-HHmmss}.txt");
         await File.WriteAllTextAsync(path, BuildReport(entry));

@@ -113,7 +113,7 @@ public sealed class RepairHistoryService
 
     public async Task<string> SaveReportAsync(RepairHistoryEntry entry)
     {
-        var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "GalnoNor Reports");
+        var folder = GalnoNorDiagnosticLogService.ReportsDirectory;
         Directory.CreateDirectory(folder);
         var path = Path.Combine(folder, $"GalnoNor-Repair-Report-{entry.CompletedAt.ToLocalTime():yyyyMMdd-HHmmss}.txt");
         await File.WriteAllTextAsync(path, BuildReport(entry));

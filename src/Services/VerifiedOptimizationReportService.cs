@@ -46,10 +46,7 @@ public sealed class VerifiedOptimizationReportService
         CancellationToken cancellationToken = default)
     {
         cancellationToken.ThrowIfCancellationRequested();
-        var documents = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
-        var directory = string.IsNullOrWhiteSpace(documents)
-            ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GalnoNor", "Optimizer", "Reports")
-            : Path.Combine(documents, "GalnoNor Reports");
+        var directory = GalnoNorDiagnosticLogService.ReportsDirectory;
         Directory.CreateDirectory(directory);
         var path = Path.Combine(directory, $"GalnoNor-Verified-Optimization-{DateTime.Now:yyyyMMdd-HHmmss}.txt");
         await File.WriteAllTextAsync(path, BuildHistoryReport(sessions), cancellationToken);

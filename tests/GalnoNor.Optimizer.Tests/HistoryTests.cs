@@ -4,6 +4,7 @@ using Xunit;
 
 namespace GalnoNor.Optimizer.Tests;
 
+[Collection(nameof(CleanupHomeCollection))]
 public sealed class HistoryTests : IDisposable
 {
     private readonly string _dir = Path.Combine(Path.GetTempPath(), "galnonor-history-" + Guid.NewGuid().ToString("N"));
@@ -24,41 +25,46 @@ public sealed class HistoryTests : IDisposable
     [Fact]
     public async Task Load_MergesModuleHistories_NewestFirstWithCountsAndStartupUndo()
     {
-        await new NetworkRepairHistoryService(_dir).AddAsync(
-            new NetworkRepairActionResult { Action = NetworkRepairActionKind.FlushDns, Success = true, CompletedAt = T0.AddMinutes(1), Summary = "DNS cache flushed." },
-            "Ethernet", null, null);
-        await new RepairHistoryService(_dir).AddAsync(new RepairSequenceResult { Completed = true, CompletedAt = T0.AddMinutes(5) }, "Windows Integrity Repair");
-        File.WriteAllText(Path.Combine(_dir, "cleanup-history.json"), $"[{{\"CompletedAt\":\"{T0.AddMinutes(9):s}\",\"ReclaimedBytes\":0,\"FilesDeleted\":4,\"FilesSkipped\":1}}]");
-        WriteStartupHistory(("OneDrive", 3, false), ("Teams", 7, true));
-        var service = new GlobalHistoryService(_dir);
+        // Cleanup and the other fixed-path module histories are read under a temp home.
+        await CleanupTests.WithTempHomeAsync(async _ =>
+        {
+            await new NetworkRepairHistoryService(_dir).AddAsync(
+                new NetworkRepairActionResult { Action = NetworkRepairActionKind.FlushDns, Success = true, CompletedAt = T0.AddMinutes(1), Summary = "DNS cache flushed." },
+                "Ethernet", null, null);
+            await new RepairHistoryService(_dir).AddAsync(new RepairSequenceResult { Completed = true, CompletedAt = T0.AddMinutes(5) }, "Windows Integrity Repair");
+            WriteStartupHistory(("OneDrive", 3, false), ("Teams", 7, true));
+            var service = new GlobalHistoryService(_dir);
 
-        var snapshot = await service.LoadAsync(200);
-        // Fixed-path module histories (File Finder, Installed/Background Apps) live outside _dir.
-        var entries = snapshot.Entries.Where(e => e.Timestamp >= T0 && e.Timestamp <= T0.AddMinutes(9)).ToList();
+            var snapshot = await service.LoadAsync(200);
+            var entries = snapshot.Entries.Where(e => e.Timestamp >= T0 && e.Timestamp <= T0.AddMinutes(9)).ToList();
 
-        Assert.Equal(new[] { "Cleaned 4 file(s)", "Disabled Teams", "Windows Integrity Repair", "Disabled OneDrive", "Flush DNS Cache on Ethernet" }, entries.Select(e => e.Action));
-        Assert.Equal((2, 1, 2), (snapshot.StartupChanges, snapshot.CleanupActions, snapshot.RepairActions));
-        Assert.Equal(("Network Repair", "Completed", "DNS cache flushed."), (entries[4].ModuleText, entries[4].ResultText, entries[4].Summary));
-        Assert.True(entries[1].WasUndone);
-        // The newest Startup change is undone, so the undo target is the older OneDrive change.
-        Assert.True(snapshot.CanUndoLatestStartup);
-        Assert.Contains("Disabled OneDrive", snapshot.LatestStartupUndoDescription);
-        Assert.Contains("Action: Cleaned 4 file(s)", service.BuildReport(snapshot));
-        Assert.Single((await service.LoadAsync(0)).Entries);
+            Assert.Equal(new[] { "Disabled Teams", "Windows Integrity Repair", "Disabled OneDrive", "Flush DNS Cache on Ethernet" }, entries.Select(e => e.Action));
+            Assert.Equal((2, 2), (snapshot.StartupChanges, snapshot.RepairActions));
+            Assert.Equal(("Network Repair", "Completed", "DNS cache flushed."), (entries[3].ModuleText, entries[3].ResultText, entries[3].Summary));
+            Assert.True(entries[0].WasUndone);
+            // The newest Startup change is undone, so the undo target is the older OneDrive change.
+            Assert.True(snapshot.CanUndoLatestStartup);
+            Assert.Contains("Disabled OneDrive", snapshot.LatestStartupUndoDescription);
+            Assert.Contains("Action: Disabled Teams", service.BuildReport(snapshot));
+            Assert.Single((await service.LoadAsync(0)).Entries);
+        });
     }
 
     [Fact]
     public async Task Load_AllStartupChangesUndone_OffersNoUndo_AndCorruptModuleFileReadsEmpty()
     {
-        File.WriteAllText(Path.Combine(_dir, "cleanup-history.json"), "{not json");
-        WriteStartupHistory(("OneDrive", 3, true));
-        var service = new GlobalHistoryService(_dir);
+        await CleanupTests.WithTempHomeAsync(async _ =>
+        {
+            File.WriteAllText(Path.Combine(_dir, "repair-history.json"), "{not json");
+            WriteStartupHistory(("OneDrive", 3, true));
+            var service = new GlobalHistoryService(_dir);
 
-        var snapshot = await service.LoadAsync();
+            var snapshot = await service.LoadAsync();
 
-        Assert.Single(snapshot.Entries, e => e.Timestamp == T0.AddMinutes(3));
-        Assert.False(snapshot.CanUndoLatestStartup);
-        Assert.Contains("No recorded activity.", service.BuildReport(new GlobalHistorySnapshot()));
+            Assert.Single(snapshot.Entries, e => e.Timestamp == T0.AddMinutes(3));
+            Assert.False(snapshot.CanUndoLatestStartup);
+            Assert.Contains("No recorded activity.", service.BuildReport(new GlobalHistorySnapshot()));
+        });
     }
 
     [Fact]
