@@ -22,4 +22,22 @@ public sealed class MaintenancePlanItem
     public string Source { get; set; } = string.Empty;
     public MaintenancePlanDisposition Disposition { get; set; }
     public DateTimeOffset? EvidenceAt { get; set; }
+
+    /// <summary>
+    /// No item template is used for the plan list, so ToString is the displayed text: area, title
+    /// and disposition, then the detail, then source and evidence time when known.
+    /// </summary>
+    public override string ToString()
+    {
+        var disposition = Disposition switch
+        {
+            MaintenancePlanDisposition.SafeAutomatic => "Safe automatic",
+            MaintenancePlanDisposition.ReviewOnly => "Review only",
+            MaintenancePlanDisposition.WaitingForRestart => "Waiting for restart",
+            MaintenancePlanDisposition.Verified => "Verified",
+            _ => "Informational"
+        };
+        var evidence = EvidenceAt is { } at ? $" • {at.ToLocalTime():g}" : string.Empty;
+        return $"{Area} • {Title} • {disposition}\n{Detail}\n{Source}{evidence}";
+    }
 }

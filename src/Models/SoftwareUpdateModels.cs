@@ -122,6 +122,13 @@ public sealed class SoftwareUpdateHistoryEntry
     public string VersionText => string.IsNullOrWhiteSpace(AfterVersion)
         ? $"{BeforeVersion} → {TargetVersion}"
         : $"{BeforeVersion} → {AfterVersion}";
+
+    /// <summary>
+    /// The history list binds the entry itself, so ToString is the displayed text: time, name,
+    /// versions, result and, when recorded, the summary.
+    /// </summary>
+    public override string ToString() => string.Join(" • ", new[] { TimeText, Name, VersionText, ResultText, Summary }
+        .Where(part => !string.IsNullOrWhiteSpace(part)));
 }
 
 public sealed class SoftwareUpdateRegressionResult

@@ -111,6 +111,11 @@ public sealed class PhysicalDriveHealthResult
     public string SizeText => StorageFormatting.FormatBytes(SizeBytes);
 
     public string HealthSummary => HealthStatus + " • " + OperationalStatus;
+
+    /// <summary>
+    /// The System Info list uses no item template, so ToString is its displayed text.
+    /// </summary>
+    public override string ToString() => $"{FriendlyName} • {MediaType} • {SizeText} • {HealthSummary} • {BusType}";
 }
 
 public sealed class StorageAnalysisResult

@@ -133,6 +133,12 @@ public sealed class MemoryModuleInfo
     }
 
     public string ModuleSummary => $"{CapacityText} • {MemoryTypeText} • {SpeedText} • {FormFactorText} • {LocationText}";
+
+    /// <summary>
+    /// No item template is used for the list, so ToString is the displayed text: the module
+    /// summary, then manufacturer and part number.
+    /// </summary>
+    public override string ToString() => $"{ModuleSummary} • {Manufacturer} {PartNumber}".TrimEnd();
 }
 
 /// <summary>
@@ -175,6 +181,11 @@ public sealed class GraphicsAdapterInfo
     public string AdapterSummary => AdapterRamBytes > 0
         ? $"Windows-reported VRAM {MemoryText} • Driver {DriverVersion}"
         : $"Driver {DriverVersion}";
+
+    /// <summary>
+    /// No item template is used for the list, so ToString is the displayed text.
+    /// </summary>
+    public override string ToString() => $"{Name} • {AdapterSummary}";
 }
 
 /// <summary>

@@ -14,6 +14,13 @@ public sealed class DriverAndUpdateDisplayItem
     public string Detail { get; set; } = string.Empty;
     public string Meta { get; set; } = string.Empty;
     public string Badge { get; set; } = string.Empty;
+
+    /// <summary>
+    /// The page's lists use no item template, so ToString is the displayed text: title and badge,
+    /// then summary, detail and meta, each on its own line when present.
+    /// </summary>
+    public override string ToString() => string.Join("\n", new[] { string.IsNullOrWhiteSpace(Badge) ? Title : $"{Title} • {Badge}", Summary, Detail, Meta }
+        .Where(part => !string.IsNullOrWhiteSpace(part)));
 }
 
 public sealed partial class DriverAndUpdateHealthPage : Page

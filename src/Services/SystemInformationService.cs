@@ -69,7 +69,7 @@ public sealed class SystemInformationService
 
         foreach (var module in result.MemoryModules)
         {
-            builder.AppendLine($"  {module.ModuleSummary} • {module.Manufacturer} {module.PartNumber}".TrimEnd());
+            builder.AppendLine($"  {module}");
         }
 
         builder.AppendLine();
@@ -82,7 +82,7 @@ public sealed class SystemInformationService
 
         foreach (var adapter in result.GraphicsAdapters)
         {
-            builder.AppendLine($"{adapter.Name} • {adapter.AdapterSummary}");
+            builder.AppendLine(adapter.ToString());
         }
 
         builder.AppendLine();
@@ -98,7 +98,7 @@ public sealed class SystemInformationService
 
         foreach (var physical in result.PhysicalDrives)
         {
-            builder.AppendLine($"  {physical.FriendlyName} • {physical.MediaType} • {physical.SizeText} • {physical.HealthSummary} • {physical.BusType}");
+            builder.AppendLine($"  {physical}");
         }
 
         if (!string.IsNullOrWhiteSpace(result.DriveHealthNote))

@@ -206,6 +206,7 @@ public class ScanTests
 
         Assert.Equal(["cleanup.recommended-safe", "startup.high-impact", "assessment.warning:Performance"], plan.Items.Take(3).Select(i => i.Id));
         Assert.StartsWith("4 KB across 2 files.", plan.Items[0].Detail);
+        Assert.StartsWith("Cleanup • Recommended safe cleanup is available • Safe automatic\n4 KB across 2 files.", plan.Items[0].ToString());
         Assert.StartsWith("1 enabled startup item currently", plan.Items[1].Detail);
         Assert.Equal("Counters unavailable", plan.Items[2].Detail);
         Assert.Equal((1, 3, 1, 0), (plan.SafeAutomaticCount, plan.ReviewOnlyCount, plan.WaitingForRestartCount, plan.VerifiedCount));
