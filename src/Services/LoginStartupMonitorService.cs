@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Globalization;
 using System.Text.Json;
-using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using GalnoNor.Optimizer.Models;
 using Microsoft.Win32;
@@ -22,20 +21,13 @@ public sealed class LoginStartupMonitorService
 
     private const string RunPath = @"Software\Microsoft\Windows\CurrentVersion\Run";
     private const string RunValueName = "GalnoNor Login Monitor";
-    private const string ExecutionAliasName = "galnonoroptimizer.exe";
     private const int MaxStoredSessions = 100;
     // A shell that appeared more than ten minutes after boot belongs to a later sign-in (or a
     // fast-startup resume), so it is not a boot session and gets no boot-to-shell figure.
     private const double MaxBootToShellSeconds = 600;
-    // Same thresholds as StartupImpactMeasurementService.
-    private const double HighCpuMilliseconds = 1500;
-    private const double MediumCpuMilliseconds = 400;
-    private const long HighMemoryBytes = 768L * 1024L * 1024L;
-    private const long MediumMemoryBytes = 256L * 1024L * 1024L;
 
     private static readonly object Gate = new();
     private static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true, PropertyNameCaseInsensitive = true };
-    private static readonly Regex ExecutableRegex = new("(?:\"([^\"]+\\.exe)\"|([^\\s\"]+\\.exe))", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     private readonly string _stateDirectory;
     private readonly string _sessionsPath;
@@ -84,7 +76,7 @@ public sealed class LoginStartupMonitorService
                 if (key is null)
                     return StartupOperationResult.Fail(RunValueName, "Windows did not open the current-user startup settings. Nothing was changed.");
                 if (enabled)
-                    key.SetValue(RunValueName, BuildCaptureCommand(), RegistryValueKind.String);
+                    key.SetValue(RunValueName, WindowsStartupService.BuildStartupCommand(LoginCaptureArgument), RegistryValueKind.String);
                 else
                     key.DeleteValue(RunValueName, throwOnMissingValue: false);
             }
@@ -134,7 +126,7 @@ public sealed class LoginStartupMonitorService
         var enabledItems = (await new StartupManagerService().GetStartupItemsAsync(cancellationToken))
             .Where(item => item.IsEnabled)
             .ToList();
-        var trackers = enabledItems.Select(item => new AppTracker(item, BuildProcessCandidates(item))).ToList();
+        var trackers = enabledItems.Select(item => new AppTracker(item, StartupImpactMeasurementService.BuildProcessCandidates(item))).ToList();
 
         var shellStart = FindExplorerShellStart(sessionId);
         // CPU used before this reference is not charged to an app: a real capture charges what an
@@ -148,7 +140,7 @@ public sealed class LoginStartupMonitorService
                 ? $"Observing startup apps for {captureSeconds} seconds..."
                 : $"Observing startup apps... {second}/{captureSeconds} seconds");
 
-            var samples = CaptureProcessSamples(sessionId);
+            var samples = StartupImpactMeasurementService.CaptureProcessSamples().Where(sample => sample.SessionId == sessionId).ToList();
             foreach (var tracker in trackers)
                 tracker.Observe(samples);
 
@@ -228,13 +220,6 @@ public sealed class LoginStartupMonitorService
         }
     }
 
-    private static string BuildCaptureCommand()
-    {
-        var aliasPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Microsoft", "WindowsApps", ExecutionAliasName);
-        var executablePath = File.Exists(aliasPath) ? aliasPath : Environment.ProcessPath ?? aliasPath;
-        return $"\"{executablePath}\" {LoginCaptureArgument}";
-    }
-
     /// <summary>The earliest Explorer process in this Windows session marks when the shell started.</summary>
     private static DateTime? FindExplorerShellStart(int sessionId)
     {
@@ -257,53 +242,6 @@ public sealed class LoginStartupMonitorService
             }
         }
         return earliest;
-    }
-
-    private static List<ProcessSample> CaptureProcessSamples(int sessionId)
-    {
-        var samples = new List<ProcessSample>();
-        foreach (var process in Process.GetProcesses())
-        {
-            try
-            {
-                if (process.SessionId != sessionId) continue;
-                samples.Add(new ProcessSample(process.Id, process.ProcessName, process.StartTime, process.TotalProcessorTime.TotalMilliseconds, process.WorkingSet64));
-            }
-            catch
-            {
-                // Processes can exit or deny access during enumeration.
-            }
-            finally
-            {
-                process.Dispose();
-            }
-        }
-        return samples;
-    }
-
-    private static HashSet<string> BuildProcessCandidates(StartupItem item)
-    {
-        var candidates = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        AddCandidate(candidates, item.ExecutablePath);
-        foreach (Match match in ExecutableRegex.Matches(item.Command ?? string.Empty))
-            AddCandidate(candidates, match.Groups[1].Success ? match.Groups[1].Value : match.Groups[2].Value);
-        if (!string.IsNullOrWhiteSpace(item.Name) && item.Name.Length <= 80)
-            candidates.Add(Path.GetFileNameWithoutExtension(item.Name));
-        return candidates;
-    }
-
-    private static void AddCandidate(HashSet<string> candidates, string? value)
-    {
-        if (string.IsNullOrWhiteSpace(value)) return;
-        try
-        {
-            var name = Path.GetFileNameWithoutExtension(Environment.ExpandEnvironmentVariables(value).Trim().Trim('"'));
-            if (!string.IsNullOrWhiteSpace(name)) candidates.Add(name);
-        }
-        catch
-        {
-            // Malformed path.
-        }
     }
 
     /// <summary>
@@ -381,15 +319,6 @@ public sealed class LoginStartupMonitorService
         return true;
     }
 
-    private static string ClassifyImpact(double cpuMilliseconds, long peakWorkingSetBytes)
-    {
-        if (cpuMilliseconds >= HighCpuMilliseconds || peakWorkingSetBytes >= HighMemoryBytes) return "High";
-        if (cpuMilliseconds >= MediumCpuMilliseconds || peakWorkingSetBytes >= MediumMemoryBytes) return "Medium";
-        return "Low";
-    }
-
-    private sealed record ProcessSample(int ProcessId, string ProcessName, DateTime StartTime, double CpuMilliseconds, long WorkingSetBytes);
-
     private sealed class AppTracker(StartupItem item, HashSet<string> candidates)
     {
         private readonly Dictionary<int, (DateTime Start, double FirstCpu, double LastCpu)> _byProcess = [];
@@ -397,7 +326,7 @@ public sealed class LoginStartupMonitorService
         private long _peakWorkingSet;
         private int _maxProcessCount;
 
-        public void Observe(List<ProcessSample> samples)
+        public void Observe(List<StartupImpactMeasurementService.ProcessSample> samples)
         {
             if (candidates.Count == 0) return;
             var matches = samples.Where(sample => candidates.Contains(sample.ProcessName)).ToList();
@@ -439,7 +368,7 @@ public sealed class LoginStartupMonitorService
             measurement.LaunchOffsetSeconds = shellStart is null ? null : Math.Round((firstStart - shellStart.Value).TotalSeconds, 2);
             measurement.CpuMilliseconds = Math.Round(cpu, 0);
             measurement.PeakWorkingSetBytes = _peakWorkingSet;
-            measurement.ResourceImpactLevel = ClassifyImpact(cpu, _peakWorkingSet);
+            measurement.ResourceImpactLevel = StartupImpactMeasurementService.ClassifyImpact(cpu, _peakWorkingSet);
             measurement.Summary = (measurement.LaunchOffsetSeconds is null ? "Launch time relative to the shell unknown" : $"Launched {measurement.LaunchOffsetSeconds:0.0}s after the shell")
                 + $" • CPU {cpu:0} ms • peak {StorageFormatting.FormatBytes(_peakWorkingSet)} • {_maxProcessCount} process{(_maxProcessCount == 1 ? string.Empty : "es")}";
             return measurement;

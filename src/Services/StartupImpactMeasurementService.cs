@@ -207,7 +207,7 @@ public sealed class StartupImpactMeasurementService
     /// Either threshold alone raises the rating. For example, 2000 ms of CPU with 50 MB peak is
     /// High, and 100 ms with 300 MB is Medium.
     /// </summary>
-    private static string ClassifyImpact(double cpuMilliseconds, long peakWorkingSetBytes)
+    internal static string ClassifyImpact(double cpuMilliseconds, long peakWorkingSetBytes)
     {
         if (cpuMilliseconds >= HighCpuMilliseconds || peakWorkingSetBytes >= HighMemoryBytes)
         {
@@ -237,7 +237,7 @@ public sealed class StartupImpactMeasurementService
         };
     }
 
-    private static HashSet<string> BuildProcessCandidates(StartupItem item)
+    internal static HashSet<string> BuildProcessCandidates(StartupItem item)
     {
         var candidates = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         AddExecutableCandidate(candidates, item.ExecutablePath);
@@ -282,7 +282,7 @@ public sealed class StartupImpactMeasurementService
         }
     }
 
-    private static List<ProcessSample> CaptureProcessSamples()
+    internal static List<ProcessSample> CaptureProcessSamples()
     {
         var samples = new List<ProcessSample>();
 
@@ -296,6 +296,8 @@ public sealed class StartupImpactMeasurementService
                 {
                     ProcessId = process.Id,
                     ProcessName = process.ProcessName,
+                    SessionId = process.SessionId,
+                    StartTime = process.StartTime,
                     CpuMilliseconds = process.TotalProcessorTime.TotalMilliseconds,
                     WorkingSetBytes = process.WorkingSet64
                 });
@@ -455,10 +457,12 @@ public sealed class StartupImpactMeasurementService
         public double LastCpuMilliseconds { get; set; }
     }
 
-    private sealed class ProcessSample
+    internal sealed class ProcessSample
     {
         public int ProcessId { get; set; }
         public string ProcessName { get; set; } = string.Empty;
+        public int SessionId { get; set; }
+        public DateTime StartTime { get; set; }
         public double CpuMilliseconds { get; set; }
         public long WorkingSetBytes { get; set; }
     }

@@ -72,7 +72,7 @@ public sealed class WindowsStartupService
         return false;
     }
 
-    public static string BuildStartupCommand()
+    public static string BuildStartupCommand(string argument = BackgroundStartupArgument)
     {
         // The execution alias is preferred because it is a stable path under the per-user
         // WindowsApps folder. If it is missing, the current process path is used, and if that is
@@ -89,6 +89,6 @@ public sealed class WindowsStartupService
         // The path is quoted so that spaces in it survive. Example:
         // "C:\Users\x\AppData\Local\Microsoft\WindowsApps\galnonoroptimizer.exe"
         // --galnonor-startup.
-        return $"\"{executablePath}\" {BackgroundStartupArgument}";
+        return $"\"{executablePath}\" {argument}";
     }
 }
