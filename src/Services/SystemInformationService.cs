@@ -17,12 +17,6 @@ public sealed class SystemInformationService
 {
     private const string StorageNamespace = @"root\Microsoft\Windows\Storage";
 
-    /// <summary>
-    /// Free-space shares at or below which the system drive is Low or Watch.
-    /// </summary>
-    private const double LowFreePercent = 10;
-    private const double WatchFreePercent = 20;
-
     public Task<SystemInformationResult> CollectAsync(
         IProgress<string>? progress = null,
         CancellationToken cancellationToken = default)
@@ -146,25 +140,6 @@ public sealed class SystemInformationService
         return path;
     }
 
-    /// <summary>
-    /// Low at or below 10% free, Watch at or below 20%, otherwise Healthy; an unreadable total is
-    /// Unknown.
-    /// </summary>
-    public static StorageSpaceState GetSpaceState(long totalBytes, long freeBytes)
-    {
-        if (totalBytes <= 0)
-        {
-            return StorageSpaceState.Unknown;
-        }
-
-        var freePercent = freeBytes * 100.0 / totalBytes;
-        return freePercent <= LowFreePercent
-            ? StorageSpaceState.Low
-            : freePercent <= WatchFreePercent
-                ? StorageSpaceState.Watch
-                : StorageSpaceState.Healthy;
-    }
-
     private SystemInformationResult Collect(IProgress<string>? progress, CancellationToken cancellationToken)
     {
         var result = new SystemInformationResult
@@ -193,8 +168,10 @@ public sealed class SystemInformationService
         Step("Reading processor details...", "Processor", ReadProcessor);
         Step("Reading memory modules...", "Memory", ReadMemory);
         Step("Reading graphics adapters...", "Graphics", ReadGraphics);
-        Step("Reading system drive capacity...", "System drive", ReadSystemDrive);
-        Step("Reading Windows physical-drive health...", "Physical drives", ReadPhysicalDrives);
+        var storage = new StorageAnalyzerService();
+        Step("Reading system drive capacity...", "System drive", item => item.SystemDrive = storage.GetSystemDriveSummary());
+        Step("Reading Windows physical-drive health...", "Physical drives", item =>
+            (item.PhysicalDrives, item.DriveHealthNote) = storage.GetPhysicalDriveHealthAsync(cancellationToken).GetAwaiter().GetResult());
         Step("Mapping the system volume to its physical disk...", "System disk mapping", ReadSystemDiskMapping);
         Step("Reading active network adapters...", "Network", ReadNetworkAdapters);
 
@@ -347,46 +324,6 @@ public sealed class SystemInformationService
         }
     }
 
-    private static void ReadSystemDrive(SystemInformationResult result)
-    {
-        var root = Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.Windows));
-        if (string.IsNullOrWhiteSpace(root))
-        {
-            return;
-        }
-
-        var drive = new DriveInfo(root);
-        result.SystemDrive = new StorageDriveSummary
-        {
-            DriveName = drive.Name.TrimEnd('\\'),
-            FileSystem = drive.DriveFormat,
-            TotalBytes = drive.TotalSize,
-            FreeBytes = drive.AvailableFreeSpace,
-            SpaceState = GetSpaceState(drive.TotalSize, drive.AvailableFreeSpace)
-        };
-    }
-
-    private static void ReadPhysicalDrives(SystemInformationResult result)
-    {
-        var disks = Query("SELECT FriendlyName, MediaType, BusType, HealthStatus, OperationalStatus, Size FROM MSFT_PhysicalDisk", StorageNamespace);
-        foreach (var disk in disks)
-        {
-            result.PhysicalDrives.Add(new PhysicalDriveHealthResult
-            {
-                FriendlyName = Str(disk, "FriendlyName", "Physical drive"),
-                MediaType = MediaTypeText(ULong(disk, "MediaType")),
-                BusType = BusTypeText(ULong(disk, "BusType")),
-                HealthStatus = HealthStatusText(ULong(disk, "HealthStatus")),
-                OperationalStatus = OperationalStatusText(disk["OperationalStatus"]),
-                SizeBytes = (long)Math.Min(ULong(disk, "Size"), long.MaxValue)
-            });
-        }
-
-        result.DriveHealthNote = disks.Count == 0
-            ? "Windows returned no physical-drive health records."
-            : "Drive health is the Windows Storage (Get-PhysicalDisk) status, not a manufacturer diagnostic or SMART life-remaining value.";
-    }
-
     private static void ReadSystemDiskMapping(SystemInformationResult result)
     {
         var letter = result.SystemDrive.DriveName.TrimEnd(':', '\\');
@@ -514,37 +451,4 @@ public sealed class SystemInformationService
         17 => "NVMe",
         _ => "Unknown"
     };
-
-    private static string HealthStatusText(ulong code) => code switch
-    {
-        0 => "Healthy",
-        1 => "Warning",
-        2 => "Unhealthy",
-        _ => "Unknown"
-    };
-
-    /// <summary>
-    /// MSFT_PhysicalDisk reports an array of status codes; they are joined, e.g. "OK" or
-    /// "Degraded, Predictive Failure".
-    /// </summary>
-    private static string OperationalStatusText(object? value)
-    {
-        if (value is not ushort[] codes || codes.Length == 0)
-        {
-            return "Unknown";
-        }
-
-        return string.Join(", ", codes.Select(code => code switch
-        {
-            2 => "OK",
-            3 => "Degraded",
-            5 => "Predictive Failure",
-            6 => "Error",
-            10 => "Stopped",
-            11 => "In Service",
-            12 => "No Contact",
-            13 => "Lost Communication",
-            _ => $"Status {code}"
-        }));
-    }
 }

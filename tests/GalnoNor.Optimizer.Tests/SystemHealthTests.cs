@@ -180,16 +180,6 @@ public class SystemHealthTests
         Assert.Contains("No graphics adapters were reported.", report);
     }
 
-    [Theory]
-    [InlineData(0, 50, StorageSpaceState.Unknown)]
-    [InlineData(100, 10, StorageSpaceState.Low)]
-    [InlineData(100, 20, StorageSpaceState.Watch)]
-    [InlineData(100, 21, StorageSpaceState.Healthy)]
-    public void SystemDriveSpaceState_UsesInclusiveThresholds(long total, long free, StorageSpaceState expected)
-    {
-        Assert.Equal(expected, SystemInformationService.GetSpaceState(total, free));
-    }
-
     [Fact]
     public void BatteryAndDevices_DesktopWithDisabledDeviceIsObserveAndUnreadableIsUnknown()
     {
