@@ -21,17 +21,6 @@ public sealed class BatteryAndDeviceHealthService
     private const double HealthyCapacityPercent = 80;
     private const double ObserveCapacityPercent = 60;
 
-    /// <summary>
-    /// ConfigManager code 22: the device was disabled in Device Manager, a choice rather than a
-    /// fault.
-    /// </summary>
-    private const int DisabledDeviceCode = 22;
-
-    /// <summary>
-    /// ConfigManager code 45: the device is not connected, so it is not a present problem.
-    /// </summary>
-    private const int NotConnectedDeviceCode = 45;
-
     public Task<BatteryAndDeviceHealthResult> CollectAsync(
         IProgress<string>? progress = null,
         CancellationToken cancellationToken = default)
@@ -101,7 +90,7 @@ public sealed class BatteryAndDeviceHealthService
             result.DeviceState = devices.Count == 0 ? BatteryDeviceHealthState.Healthy : Worst(devices.Select(item => item.State));
             result.DeviceSummary = devices.Count == 0
                 ? "Windows reports no present devices with a problem code."
-                : $"Windows reports {result.DeviceAttentionCount} device{(result.DeviceAttentionCount == 1 ? string.Empty : "s")} needing review and {result.DeviceObserveCount} disabled device{(result.DeviceObserveCount == 1 ? string.Empty : "s")}.";
+                : $"Windows reports {result.DeviceAttentionCount} device{(result.DeviceAttentionCount == 1 ? string.Empty : "s")} needing review and {result.DeviceObserveCount} to observe.";
         }
 
         result.BatteryStatusText = GetStateText(result.BatteryState);
@@ -140,26 +129,12 @@ public sealed class BatteryAndDeviceHealthService
                 : BatteryDeviceHealthState.Attention;
     }
 
-    /// <summary>
-    /// Code 0 and code 45 (not connected) are no present problem and give null; code 22 (disabled)
-    /// is Observe; every other code is Attention.
-    /// </summary>
-    public static BatteryDeviceHealthState? RateDeviceProblemCode(int code)
-    {
-        return code switch
-        {
-            0 or NotConnectedDeviceCode => null,
-            DisabledDeviceCode => BatteryDeviceHealthState.Observe,
-            _ => BatteryDeviceHealthState.Attention
-        };
-    }
-
     private static List<BatteryHealthItem>? ReadBatteries(List<BatteryDeviceSourceStatus> sources)
     {
         List<ManagementBaseObject> batteries;
         try
         {
-            batteries = Query(@"root\cimv2", "SELECT Name, DeviceID, Status, EstimatedChargeRemaining, DesignCapacity, FullChargeCapacity FROM Win32_Battery");
+            batteries = SystemInformationService.Query("SELECT Name, DeviceID, Status, EstimatedChargeRemaining, DesignCapacity, FullChargeCapacity FROM Win32_Battery");
             sources.Add(new BatteryDeviceSourceStatus { SourceName = BatterySource, IsAvailable = true, StatusText = $"{batteries.Count} installed battery record{(batteries.Count == 1 ? string.Empty : "s")} returned." });
         }
         catch (Exception ex)
@@ -178,10 +153,10 @@ public sealed class BatteryAndDeviceHealthService
         List<ManagementBaseObject> designs = new(), fulls = new(), cycles = new();
         try
         {
-            designs = Query(@"root\wmi", "SELECT DesignedCapacity FROM BatteryStaticData");
-            fulls = Query(@"root\wmi", "SELECT FullChargedCapacity FROM BatteryFullChargedCapacity");
+            designs = SystemInformationService.Query("SELECT DesignedCapacity FROM BatteryStaticData", @"root\wmi");
+            fulls = SystemInformationService.Query("SELECT FullChargedCapacity FROM BatteryFullChargedCapacity", @"root\wmi");
             sources.Add(new BatteryDeviceSourceStatus { SourceName = BatteryCapacitySource, IsAvailable = true, StatusText = $"{Math.Min(designs.Count, fulls.Count)} capacity record{(Math.Min(designs.Count, fulls.Count) == 1 ? string.Empty : "s")} returned." });
-            cycles = Query(@"root\wmi", "SELECT CycleCount FROM BatteryCycleCount");
+            cycles = SystemInformationService.Query("SELECT CycleCount FROM BatteryCycleCount", @"root\wmi");
         }
         catch (Exception ex)
         {
@@ -204,13 +179,13 @@ public sealed class BatteryAndDeviceHealthService
 
             items.Add(new BatteryHealthItem
             {
-                Name = Str(battery, "Name", Str(battery, "DeviceID", "System battery")),
+                Name = SystemInformationService.Str(battery, "Name", SystemInformationService.Str(battery, "DeviceID", "System battery")),
                 State = state,
                 CapacitySummary = state == BatteryDeviceHealthState.Unknown
                     ? "Design and full-charge capacity were not both reported."
                     : $"Full charge {full!.Value:N0} mWh of {design!.Value:N0} mWh design • {full.Value * 100.0 / design.Value:N0}% capacity",
                 CapacitySource = state == BatteryDeviceHealthState.Unknown ? string.Empty : fromWmi ? BatteryCapacitySource : BatterySource,
-                Status = Str(battery, "Status"),
+                Status = SystemInformationService.Str(battery, "Status"),
                 EstimatedChargePercent = charge is >= 0 and <= 100 ? (int)charge.Value : null,
                 CycleCount = cycleCount is > 0 ? (int)cycleCount.Value : null
             });
@@ -223,27 +198,26 @@ public sealed class BatteryAndDeviceHealthService
     {
         try
         {
-            var devices = Query(@"root\cimv2", "SELECT Name, DeviceID, PNPClass, Manufacturer, Status, ConfigManagerErrorCode FROM Win32_PnPEntity WHERE ConfigManagerErrorCode <> 0");
+            var devices = SystemInformationService.Query("SELECT Name, DeviceID, PNPClass, Manufacturer, Status, ConfigManagerErrorCode FROM Win32_PnPEntity WHERE ConfigManagerErrorCode <> 0");
             var items = new List<DeviceProblemItem>();
             foreach (var device in devices)
             {
                 var code = (int)(Long(device, "ConfigManagerErrorCode") ?? 0);
-                if (RateDeviceProblemCode(code) is not { } state)
+                // Driver & Update Health rates the same codes; one rule serves both.
+                if (DriverAndUpdateHealthService.ClassifyProblem(code) is not { } problem)
                 {
                     continue;
                 }
 
                 items.Add(new DeviceProblemItem
                 {
-                    Name = Str(device, "Name", Str(device, "DeviceID", "Unnamed device")),
-                    State = state,
-                    Summary = state == BatteryDeviceHealthState.Observe
-                        ? "The device is disabled in Windows."
-                        : $"Windows reports Device Manager problem code {code} for this device.",
+                    Name = SystemInformationService.Str(device, "Name", SystemInformationService.Str(device, "DeviceID", "Unnamed device")),
+                    State = problem.State == DriverUpdateHealthState.Observe ? BatteryDeviceHealthState.Observe : BatteryDeviceHealthState.Attention,
+                    Summary = problem.Detail,
                     ConfigManagerErrorCode = code,
-                    DeviceClass = Str(device, "PNPClass"),
-                    Manufacturer = Str(device, "Manufacturer"),
-                    Status = Str(device, "Status")
+                    DeviceClass = SystemInformationService.Str(device, "PNPClass"),
+                    Manufacturer = SystemInformationService.Str(device, "Manufacturer"),
+                    Status = SystemInformationService.Str(device, "Status")
                 });
             }
 
@@ -277,19 +251,6 @@ public sealed class BatteryAndDeviceHealthService
         BatteryDeviceHealthState.Attention => "Attention",
         _ => "Unknown"
     };
-
-    private static List<ManagementBaseObject> Query(string scope, string query)
-    {
-        using var searcher = new ManagementObjectSearcher(scope, query);
-        using var collection = searcher.Get();
-        return collection.Cast<ManagementBaseObject>().ToList();
-    }
-
-    private static string Str(ManagementBaseObject item, string property, string fallback = "")
-    {
-        var value = item[property]?.ToString()?.Trim();
-        return string.IsNullOrWhiteSpace(value) ? fallback : value;
-    }
 
     private static long? Long(ManagementBaseObject item, string property)
     {

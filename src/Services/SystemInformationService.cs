@@ -398,14 +398,14 @@ public sealed class SystemInformationService
 
     private static string Text(string value) => string.IsNullOrWhiteSpace(value) ? "Not reported" : value.Trim();
 
-    private static List<ManagementBaseObject> Query(string query, string scope = @"root\cimv2")
+    internal static List<ManagementBaseObject> Query(string query, string scope = @"root\cimv2")
     {
         using var searcher = new ManagementObjectSearcher(scope, query);
         using var collection = searcher.Get();
         return collection.Cast<ManagementBaseObject>().ToList();
     }
 
-    private static string Str(ManagementBaseObject item, string property, string fallback = "")
+    internal static string Str(ManagementBaseObject item, string property, string fallback = "")
     {
         var value = item[property]?.ToString()?.Trim();
         return string.IsNullOrWhiteSpace(value) ? fallback : value;

@@ -80,6 +80,7 @@ public class DriversTests
     [InlineData(0, null)]
     [InlineData(45, null)]
     [InlineData(22, DriverUpdateHealthState.Observe)]
+    [InlineData(14, DriverUpdateHealthState.Observe)]
     [InlineData(43, DriverUpdateHealthState.Attention)]
     [InlineData(99, DriverUpdateHealthState.Attention)]
     public void ProblemCodes_MapToState(int code, DriverUpdateHealthState? expected)

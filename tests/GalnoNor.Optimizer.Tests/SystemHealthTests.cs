@@ -203,16 +203,6 @@ public class SystemHealthTests
         Assert.Equal(expected, BatteryAndDeviceHealthService.RateBatteryCapacity(design, full));
     }
 
-    [Theory]
-    [InlineData(0, null)]
-    [InlineData(45, null)]
-    [InlineData(22, BatteryDeviceHealthState.Observe)]
-    [InlineData(28, BatteryDeviceHealthState.Attention)]
-    public void DeviceProblemCodes_AreRated(int code, BatteryDeviceHealthState? expected)
-    {
-        Assert.Equal(expected, BatteryAndDeviceHealthService.RateDeviceProblemCode(code));
-    }
-
     [Fact]
     public void EvidenceIntelligence_RatesFreshnessConfidencePersistenceAndRestart()
     {
