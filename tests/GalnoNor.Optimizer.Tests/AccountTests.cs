@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Text.Json;
 using GalnoNor.Optimizer.Models;
@@ -8,6 +9,7 @@ using Xunit;
 
 namespace GalnoNor.Optimizer.Tests;
 
+[Collection(nameof(ProcessEnvironmentCollection))]
 public class AccountTests
 {
     private sealed class Handler(Func<HttpRequestMessage, string, HttpResponseMessage> answer) : HttpMessageHandler
@@ -93,8 +95,11 @@ public class AccountTests
         var state = SupabaseSubscriptionSyncService.ParseServerState(json, "u-1", "a@b.c");
 
         Assert.Equal((tier, status), (state.Tier, state.Status));
-        Assert.Throws<JsonException>(() => SupabaseSubscriptionSyncService.ParseServerState("""{"tier":"pro"}""", "u-1", ""));
     }
+
+    [Fact]
+    public void SyncedPlan_AnswerThatIsNotAListThrows()
+        => Assert.Throws<JsonException>(() => SupabaseSubscriptionSyncService.ParseServerState("""{"tier":"pro"}""", "u-1", ""));
 
     [Fact]
     public void CacheIntegrity_RejectsTamperedOrUnsignedState()
@@ -121,7 +126,10 @@ public class AccountTests
     [Fact]
     public async Task Onboarding_ShowsUntilCompleted_AndIsStored()
     {
+        // The app-wide instance keeps the file path it read at construction; point it at a temp folder.
         var preferences = UserPreferenceService.Instance;
+        var file = Path.Combine(Directory.CreateTempSubdirectory("galnonor-preferences").FullName, "user-preferences.json");
+        typeof(UserPreferenceService).GetField("_path", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(preferences, file);
         await preferences.ResetOnboardingAsync();
         Assert.True(preferences.ShouldShowOnboarding);
 
@@ -129,7 +137,6 @@ public class AccountTests
 
         Assert.False(preferences.ShouldShowOnboarding);
         Assert.Equal("1.0.3", preferences.Current.OnboardingVersion);
-        var file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GalnoNor", "Optimizer", "user-preferences.json");
         Assert.True(JsonDocument.Parse(File.ReadAllText(file)).RootElement.GetProperty("OnboardingCompleted").GetBoolean());
     }
 

@@ -5,14 +5,10 @@ using Xunit;
 namespace GalnoNor.Optimizer.Tests;
 
 /// <summary>
-/// These tests point the user folders (HOME, XDG dirs, TMPDIR) at a temp folder, so they run
-/// alone, after the parallel collections. On Linux .NET resolves the special folders from these
-/// variables; elsewhere the tests return early.
+/// These tests point the user folders (HOME, XDG dirs, TMPDIR) at a temp folder. On Linux .NET
+/// resolves the special folders from these variables; elsewhere the tests return early.
 /// </summary>
-[CollectionDefinition(nameof(CleanupHomeCollection), DisableParallelization = true)]
-public sealed class CleanupHomeCollection;
-
-[Collection(nameof(CleanupHomeCollection))]
+[Collection(nameof(ProcessEnvironmentCollection))]
 public class CleanupTests
 {
     private const long GiB = 1024L * 1024 * 1024;

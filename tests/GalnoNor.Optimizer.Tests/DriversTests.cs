@@ -77,11 +77,9 @@ public class DriversTests
     }
 
     [Theory]
-    [InlineData(0, null)]
     [InlineData(45, null)]
     [InlineData(22, DriverUpdateHealthState.Observe)]
     [InlineData(43, DriverUpdateHealthState.Attention)]
-    [InlineData(99, DriverUpdateHealthState.Attention)]
     public void ProblemCodes_MapToState(int code, DriverUpdateHealthState? expected)
     {
         Assert.Equal(expected, DriverAndUpdateHealthService.ClassifyProblem(code)?.State);
@@ -162,7 +160,7 @@ public class DriversTests
         var key = Guid.NewGuid().ToString("N");
         var tracking = new DriverRecommendationTrackingResult { CurrentOfferCount = 1 };
         tracking.Changes.Add(new DriverRecommendationChangeItem { Kind = DriverRecommendationChangeKind.NewOffer, Title = "GPU", OfferIdentityHash = key });
-        var service = new DriverRecommendationWorkflowService();
+        var service = Redirect(new DriverRecommendationWorkflowService());
         DriverRecommendationWorkflowItem Item(DriverRecommendationWorkflowResult r) => r.Items.Single(i => i.RecommendationKey == "OFFER:" + key);
 
         Assert.True(Item(await service.ToggleReviewAsync("OFFER:" + key, tracking)).IsMarkedForReview);

@@ -6,6 +6,7 @@ using Xunit;
 
 namespace GalnoNor.Optimizer.Tests;
 
+[Collection(nameof(ProcessEnvironmentCollection))]
 public sealed class HardwareAdvisorTests
 {
     private const long GiB = 1024L * 1024 * 1024;
@@ -96,18 +97,20 @@ public sealed class HardwareAdvisorTests
         Assert.StartsWith(expectedHash, File.ReadAllText(export.HashPath), StringComparison.OrdinalIgnoreCase);
     }
 
+    // Each row also fails every later check, so the message shows which check comes first.
     [Theory]
-    [InlineData(false, true, true, "Sign in")]
-    [InlineData(true, false, true, "requires GalnoNor Pro")]
-    [InlineData(true, true, true, "")]
+    [InlineData(false, false, false, "slow", "Sign in")]
+    [InlineData(true, false, false, "slow", "requires GalnoNor Pro")]
+    [InlineData(true, true, false, "  slow   ", "at least 10")]
+    [InlineData(true, true, false, "Laptop freezes after login", "Confirm that you understand")]
+    [InlineData(true, true, true, "Laptop freezes after login", "")]
     public void RemoteSupportRequest_ChecksSignInThenPlanThenDescriptionThenConsent(
-        bool signedIn, bool pro, bool consent, string expected)
+        bool signedIn, bool pro, bool consent, string summary, string expected)
     {
-        var message = RemoteSupportService.ValidateRequest(signedIn, pro, consent, "Laptop freezes after login");
+        var message = RemoteSupportService.ValidateRequest(signedIn, pro, consent, summary);
 
         if (expected.Length == 0) Assert.Equal(string.Empty, message);
         else Assert.Contains(expected, message);
-        Assert.Contains("at least 10", RemoteSupportService.ValidateRequest(true, true, true, "  slow   "));
     }
 
     [Theory]

@@ -14,11 +14,13 @@ public sealed class HistoryTests : IDisposable
 
     private static readonly DateTime T0 = new(2026, 3, 1, 10, 0, 0);
 
-    private void WriteStartupHistory(params (string Name, int Minute, bool Undone)[] records)
+    private void WriteStartupHistory(params (string Name, int Minute, bool Undone)[] records) => WriteStartupHistory(_dir, records);
+
+    private static void WriteStartupHistory(string folder, params (string Name, int Minute, bool Undone)[] records)
     {
         var json = "[" + string.Join(",", records.Select(r =>
             $"{{\"OperationId\":\"{Guid.NewGuid()}\",\"Timestamp\":\"{T0.AddMinutes(r.Minute):s}\",\"ItemId\":\"{r.Name}\",\"Name\":\"{r.Name}\",\"PreviousEnabled\":true,\"NewEnabled\":false,\"Undone\":{(r.Undone ? "true" : "false")}}}")) + "]";
-        File.WriteAllText(Path.Combine(_dir, "startup-history.json"), json);
+        File.WriteAllText(Path.Combine(folder, "startup-history.json"), json);
     }
 
     [Fact]
@@ -118,16 +120,21 @@ public sealed class HistoryTests : IDisposable
         Assert.Equal(expected, new UnifiedHistoryQueryService().Filter(events, search, source, type, "All time").Count);
     }
 
-    [Theory]
-    [InlineData(RecoveryAvailability.DirectUndo, "UNDO AVAILABLE", true)]
-    [InlineData(RecoveryAvailability.GuidedRecovery, "RECOVERY PATH", true)]
-    [InlineData(RecoveryAvailability.ReviewOnly, "REVIEW ONLY", false)]
-    [InlineData(RecoveryAvailability.NotReversible, "NOT REVERSIBLE", false)]
-    [InlineData(RecoveryAvailability.AlreadyUndone, "UNDONE", false)]
-    public void RecoveryItem_AvailabilityDecidesBadgeAndRecoverable(RecoveryAvailability availability, string badge, bool recoverable)
+    [Fact]
+    public async Task RecoveryCenter_DirectUndoOnlyForNewestStartupChangeStillApplied()
     {
-        var item = new RecoveryCenterItem { Availability = availability };
+        // Recovery Center reads the default history folder, which only Linux test runs keep in a temp folder.
+        if (!OperatingSystem.IsLinux())
+        {
+            return;
+        }
 
-        Assert.Equal((badge, recoverable), (item.BadgeText, item.IsRecoverable));
+        var root = Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GalnoNor", "Optimizer")).FullName;
+        WriteStartupHistory(root, ("Zoom", 1, false), ("Slack", 5, false), ("Discord", 7, true));
+
+        var snapshot = await new RecoveryCenterService().LoadAsync();
+
+        Assert.Equal([RecoveryAvailability.AlreadyUndone, RecoveryAvailability.DirectUndo, RecoveryAvailability.GuidedRecovery],
+            snapshot.Items.Where(item => item.Module == GlobalHistoryModule.Startup).Select(item => item.Availability));
     }
 }

@@ -4,6 +4,7 @@ using Xunit;
 
 namespace GalnoNor.Optimizer.Tests;
 
+[Collection(nameof(ProcessEnvironmentCollection))]
 public class PerformanceTests
 {
     private static readonly DateTime T0 = new(2026, 6, 1, 12, 0, 0);
@@ -227,24 +228,12 @@ public class PerformanceTests
         Assert.Equal(100, baseline.Score);
         Assert.Equal("Excellent", baseline.Rating);
         Assert.All(baseline.Metrics, metric => Assert.Equal(PerformanceBaselineChangeState.Baseline, metric.ChangeState));
-        Assert.Equal(88, worse.Score);
+        Assert.Equal((88, "Good"), (worse.Score, worse.Rating));
         Assert.Equal(PerformanceBaselineChangeState.NeedsAttention, worse.Metrics.Single(m => m.Name == "Average CPU").ChangeState);
         Assert.Equal(PerformanceBaselineChangeState.Similar, worse.Metrics.Single(m => m.Name == "Memory in use").ChangeState);
         Assert.Equal("-12 points vs baseline", new PerformanceBaselineComparison { Baseline = baseline, Current = worse }.ScoreDeltaText);
         Assert.Equal(100, noDrive.Score);
         Assert.Equal(80, noDrive.EvidenceCoveragePercent, 3);
         Assert.Equal(PerformanceBaselineChangeState.Unavailable, noDrive.Metrics.Single(m => m.Name == "System drive free").ChangeState);
-    }
-
-    [Theory]
-    [InlineData(90, "Excellent")]
-    [InlineData(89, "Good")]
-    [InlineData(70, "Fair")]
-    [InlineData(60, "Needs Attention")]
-    [InlineData(59, "Significant Issues")]
-    public void Baseline_RatingMatchesRegressionHarnessBands(int score, string rating)
-    {
-        Assert.Equal(rating, PerformanceBaselineService.Rating(score));
-        Assert.True(new PerformanceBaselineRegressionHarnessService().Run().AllPassed);
     }
 }

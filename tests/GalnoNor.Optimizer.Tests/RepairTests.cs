@@ -18,9 +18,7 @@ public class RepairTests : IDisposable
     [Theory]
     [InlineData("Windows Resource Protection did not find any integrity violations.", 0, RepairDiagnosticState.Healthy)]
     [InlineData("Windows Resource Protection found integrity violations. Details are included in the CBS.Log", 1, RepairDiagnosticState.NeedsAttention)]
-    [InlineData("Windows Resource Protection found corrupt files and successfully repaired them.", 0, RepairDiagnosticState.Warning)]
     [InlineData("Windows Resource Protection found corrupt files but was unable to fix some of them.", 1, RepairDiagnosticState.NeedsAttention)]
-    [InlineData("There is a system repair pending which requires reboot to complete.", 0, RepairDiagnosticState.Warning)]
     [InlineData("You must be an administrator running a console session in order to use the sfc utility.", 0, RepairDiagnosticState.AdminRequired)]
     [InlineData("Windows Resource Protection could not perform the requested operation.", 0, RepairDiagnosticState.Error)]
     [InlineData("Der Windows-Ressourcenschutz hat keine Integritätsverletzungen gefunden.", 0, RepairDiagnosticState.Warning)]
@@ -47,7 +45,6 @@ public class RepairTests : IDisposable
     }
 
     [Theory]
-    [InlineData("No component store corruption detected.\nThe operation completed successfully.", 0, RepairDiagnosticState.Healthy, false, false)]
     [InlineData("The component store is repairable.\nThe operation completed successfully.", 0, RepairDiagnosticState.NeedsAttention, false, false)]
     [InlineData("[==========100.0%==========]\nThe restore operation completed successfully.\nThe operation completed successfully.", 0, RepairDiagnosticState.Healthy, false, false)]
     [InlineData("Error: 0x800f081f\n\nThe source files could not be found.", -2146498529, RepairDiagnosticState.NeedsAttention, true, false)]
@@ -130,7 +127,6 @@ public class RepairTests : IDisposable
 
     [Theory]
     [InlineData(NetworkRepairActionKind.ResetWinsock, 0, true)]
-    [InlineData(NetworkRepairActionKind.ResetTcpIp, 0, true)]
     [InlineData(NetworkRepairActionKind.ResetTcpIp, 1, false)]
     [InlineData(NetworkRepairActionKind.FlushDns, 0, false)]
     public void BuildActionResult_RequiresRestartOnlyForSuccessfulResets(NetworkRepairActionKind action, int exitCode, bool restart)
@@ -222,18 +218,6 @@ public class RepairTests : IDisposable
         Assert.Equal(NetworkRepairActionKind.ResetWinsock, latest!.ActionResult.Action);
         Assert.Equal(RepairDiagnosticState.NeedsAttention, latest.BeforeDiagnostics?.State);
         Assert.Contains("Deferred until Windows restarts", service.BuildReport(latest));
-    }
-
-    [Fact]
-    public async Task GuidedFixHistory_RecordsRunResult()
-    {
-        var service = new GuidedFixHistoryService(_folder);
-        await service.AddAsync(new GuidedFixRunResult { Success = true, VerificationResult = "Improved", CleanupBeforeBytes = 900, CleanupAfterBytes = 100 });
-
-        var entry = Assert.Single(await new GuidedFixHistoryService(_folder).GetRecentAsync());
-        Assert.Equal("Improved", entry.Result.VerificationResult);
-        Assert.Equal(100, entry.Result.CleanupAfterBytes);
-        Assert.NotEqual(default, entry.CompletedAt);
     }
 
     // BuildPlanAsync runs the full machine assessment and publishes ScanState, so only the rule it

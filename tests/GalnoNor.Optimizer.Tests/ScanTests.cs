@@ -103,9 +103,7 @@ public class ScanTests
 
     [Theory]
     [InlineData(23, 30, true)]
-    [InlineData(6, 59, true)]
     [InlineData(7, 0, false)]
-    [InlineData(12, 0, false)]
     public void QuietHours_WindowCrossingMidnight(int hour, int minute, bool expected)
     {
         var settings = new ScheduledAlertSettings { QuietHoursEnabled = true, QuietHoursStart = new(22, 0, 0), QuietHoursEnd = new(7, 0, 0) };

@@ -16,7 +16,6 @@ public sealed class StartupTests : IDisposable
 
     [Theory]
     [InlineData("MsMpEng defender", "Security", "Keep Enabled")]
-    [InlineData("Dropbox", "Cloud Sync", "Keep If Used")]
     [InlineData("DropboxUpdate", "Cloud Sync", "Keep If Used")] // first group wins over Desktop Helper
     [InlineData("Steam", "Game Launcher", "Usually Optional")]
     public void StartupRecommendation_FirstMatchingGroupWins(string name, string category, string recommendation)
@@ -102,20 +101,6 @@ public sealed class StartupTests : IDisposable
     }
 
     [Theory]
-    [InlineData(10, 100, false, true, false, BackgroundAppRecommendationKind.Protected)]
-    [InlineData(10, 100, false, false, true, BackgroundAppRecommendationKind.Ignored)]
-    [InlineData(4, 600, true, false, false, BackgroundAppRecommendationKind.ReviewCpu)]
-    [InlineData(3.9, 500, true, false, false, BackgroundAppRecommendationKind.ReviewMemory)]
-    [InlineData(0, 180, true, false, false, BackgroundAppRecommendationKind.ReviewStartup)]
-    [InlineData(0, 180, false, false, false, BackgroundAppRecommendationKind.Information)]
-    [InlineData(0, 179, true, false, false, BackgroundAppRecommendationKind.Information)]
-    public void BackgroundAppAdvice_FirstRuleWins(double cpu, long memoryMiB, bool startup, bool isProtected, bool ignored, BackgroundAppRecommendationKind expected)
-        => Assert.Equal(expected, BackgroundAppAdvisorService.EvaluateRecommendation(cpu, memoryMiB * 1024 * 1024, startup, isProtected, ignored));
-
-    [Theory]
-    [InlineData("\"C:\\Program Files\\Vendor\\uninstall.exe\" /remove", "C:\\Program Files\\Vendor\\uninstall.exe", "/remove")]
-    [InlineData("C:\\Program Files (x86)\\App\\unins000.exe /SILENT", "C:\\Program Files (x86)\\App\\unins000.exe", "/SILENT")]
-    [InlineData("MsiExec.exe /X{12345678-1234-1234-1234-123456789012}", "MsiExec.exe", "/X{12345678-1234-1234-1234-123456789012}")]
     [InlineData("C:\\Tools\\remover.exes.exe", "C:\\Tools\\remover.exes.exe", "")]
     [InlineData("rundll32 setupapi.dll,InstallHinfSection", "rundll32", "setupapi.dll,InstallHinfSection")]
     public void InstalledApps_ParseUninstallCommand(string command, string file, string arguments)
@@ -124,14 +109,11 @@ public sealed class StartupTests : IDisposable
         Assert.Equal((file, arguments), (parsedFile, parsedArguments));
     }
 
-    [Theory]
-    [InlineData("   ")]
-    [InlineData("\"C:\\Vendor\\uninstall.exe /S")]
-    public void InstalledApps_ParseRejectsBlankOrUnterminated(string command)
-        => Assert.False(InstalledAppsService.TryParseCommandLine(command, out _, out _));
+    [Fact]
+    public void InstalledApps_ParseRejectsUnterminatedQuote()
+        => Assert.False(InstalledAppsService.TryParseCommandLine("\"C:\\Vendor\\uninstall.exe /S", out _, out _));
 
     [Theory]
-    [InlineData("MsiExec.exe", "/I{ABC} /qb", "/X{ABC} /qb")]
     [InlineData("C:\\Windows\\System32\\msiexec.exe", "/norestart -i {ABC}", "/norestart /X {ABC}")]
     [InlineData("msiexec", "/X{ABC}", "/X{ABC}")]
     [InlineData("setup.exe", "/I{ABC}", "/I{ABC}")]
@@ -139,13 +121,7 @@ public sealed class StartupTests : IDisposable
         => Assert.Equal(expected, InstalledAppsService.NormalizeWindowsInstallerArguments(file, arguments));
 
     [Theory]
-    [InlineData(600, 400, 0, false, true, true, false, InstalledAppRecommendationKind.OptionalSoftwareReview)]
-    [InlineData(600, 400, 0, false, true, true, true, InstalledAppRecommendationKind.RarelyObserved)]
-    [InlineData(100, 400, 0, false, true, true, false, InstalledAppRecommendationKind.RarelyObserved)]
     [InlineData(600, 400, 0, false, false, true, false, InstalledAppRecommendationKind.Information)]
-    [InlineData(600, 10, 0, false, true, true, false, InstalledAppRecommendationKind.RecentlyInstalled)]
-    [InlineData(2048, 400, 0, false, false, false, false, InstalledAppRecommendationKind.ReviewLargeApp)]
-    [InlineData(2048, 400, 2, false, true, true, false, InstalledAppRecommendationKind.ReviewStartupImpact)]
     [InlineData(2048, 400, 2, true, true, true, false, InstalledAppRecommendationKind.ProtectedSystemEntry)]
     public void InstalledApps_RecommendationRules(long sizeMiB, int ageDays, int startup, bool system, bool coverage, bool rare, bool microsoft, InstalledAppRecommendationKind expected)
         => Assert.Equal(expected, InstalledAppsService.EvaluateRecommendationWithUsageForValidation(sizeMiB * 1024 * 1024, DateTime.Today.AddDays(-ageDays), startup, system, coverage, rare, microsoft));

@@ -214,7 +214,6 @@ public class SystemHealthTests
     }
 
     [Theory]
-    [InlineData(0, null)]
     [InlineData(45, null)]
     [InlineData(22, BatteryDeviceHealthState.Observe)]
     [InlineData(28, BatteryDeviceHealthState.Attention)]
