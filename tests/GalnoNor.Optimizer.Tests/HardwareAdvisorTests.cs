@@ -97,7 +97,7 @@ public sealed class HardwareAdvisorTests
         Assert.StartsWith(expectedHash, File.ReadAllText(export.HashPath), StringComparison.OrdinalIgnoreCase);
     }
 
-    // Each row also fails every later check, so the message shows which check comes first.
+    // A failing row also fails every check after the one it names, so the message shows which comes first.
     [Theory]
     [InlineData(false, false, false, "slow", "Sign in")]
     [InlineData(true, false, false, "slow", "requires GalnoNor Pro")]
