@@ -1,6 +1,7 @@
 using GalnoNor.Optimizer.Services;
 using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
+using Microsoft.Windows.AppLifecycle;
 using Microsoft.Windows.AppNotifications;
 
 namespace GalnoNor.Optimizer;
@@ -52,11 +53,12 @@ public partial class App : Application
         }
 
         CurrentWindow = new MainWindow();
-        RegisterAppNotifications();
         if (UserPreferenceService.Instance.ShouldShowOnboarding)
         {
             CurrentWindow.NavigateToOnboarding();
         }
+
+        RegisterAppNotifications();
 
         CurrentWindow.Activate();
         if (backgroundStart && CurrentWindow.AppWindow.Presenter is OverlappedPresenter presenter)
@@ -67,15 +69,24 @@ public partial class App : Application
 
     /// <summary>
     /// ScheduledScanService's test notification goes through AppNotificationManager, which needs the
-    /// app registered; its Open button leads to Scheduled Scans.
+    /// app registered; its Open button leads to Scheduled Scans, whether the app is running (brought
+    /// back from the notification area) or Windows starts it from the notification.
     /// </summary>
     private static void RegisterAppNotifications()
     {
         try
         {
             AppNotificationManager.Default.NotificationInvoked += (_, _) =>
-                CurrentWindow?.DispatcherQueue.TryEnqueue(() => CurrentWindow.NavigateToScheduledScans());
+                CurrentWindow?.DispatcherQueue.TryEnqueue(() =>
+                {
+                    CurrentWindow.ShowFromTray();
+                    CurrentWindow.NavigateToScheduledScans();
+                });
             AppNotificationManager.Default.Register();
+            if (AppInstance.GetCurrent().GetActivatedEventArgs().Kind == ExtendedActivationKind.AppNotification)
+            {
+                CurrentWindow?.NavigateToScheduledScans();
+            }
         }
         catch (Exception ex)
         {

@@ -1,4 +1,7 @@
 using GalnoNor.Optimizer.Pages;
+using GalnoNor.Optimizer.Services;
+using H.NotifyIcon.Core;
+using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 
@@ -16,7 +19,7 @@ public sealed partial class MainWindow : Window
     private static readonly Dictionary<string, Type> Routes = new(StringComparer.OrdinalIgnoreCase)
     {
         ["Dashboard"] = typeof(DashboardPage),
-        ["SmartScan"] = typeof(SmartScanPage),
+        ["SmartScan"] = typeof(GuidedFixPage),
         ["SmartScanDetails"] = typeof(SmartScanPage),
         ["FixOptimize"] = typeof(FixOptimizePage),
         ["PcInsights"] = typeof(PcInsightsPage),
@@ -80,11 +83,91 @@ public sealed partial class MainWindow : Window
 
     public static new MainWindow? Current { get; private set; }
 
+    private readonly DispatcherTimer _shellRefreshTimer = new();
+    private TrayIconWithContextMenu? _trayIcon;
+    private System.Drawing.Icon? _trayIconImage;
+    private bool _exiting;
+
     public MainWindow()
     {
         InitializeComponent();
         Current = this;
         NavigateToDashboard();
+        AppWindow.Closing += AppWindow_Closing;
+        _shellRefreshTimer.Interval = TrayLifecyclePolicyService.ForegroundTrayRefreshInterval;
+        _shellRefreshTimer.Tick += ShellRefreshTimer_Tick;
+        _shellRefreshTimer.Start();
+    }
+
+    /// <summary>
+    /// Brings the window back from the notification area (the icon's Open, an app notification).
+    /// </summary>
+    public void ShowFromTray()
+    {
+        _shellRefreshTimer.Interval = TrayLifecyclePolicyService.ForegroundTrayRefreshInterval;
+        AppWindow.Show();
+        Activate();
+    }
+
+    /// <summary>
+    /// Closing the window hides it to the notification-area icon while the tray policy allows;
+    /// the icon's Exit ends the app.
+    /// </summary>
+    private void AppWindow_Closing(AppWindow sender, AppWindowClosingEventArgs args)
+    {
+        if (_exiting || !TrayLifecyclePolicyService.CloseToTrayEnabled)
+        {
+            return;
+        }
+
+        args.Cancel = true;
+        if (_trayIcon is null)
+        {
+            // The icon's clicks arrive on its own message thread, so each is queued onto the UI thread.
+            _trayIconImage = System.Drawing.Icon.ExtractAssociatedIcon(Environment.ProcessPath!);
+            _trayIcon = new TrayIconWithContextMenu("GalnoNor Optimizer")
+            {
+                Icon = _trayIconImage?.Handle ?? 0,
+                ToolTip = Title,
+                ContextMenu = new PopupMenu
+                {
+                    Items =
+                    {
+                        new PopupMenuItem("Open", (_, _) => DispatcherQueue.TryEnqueue(ShowFromTray)),
+                        new PopupMenuItem("Exit", (_, _) => DispatcherQueue.TryEnqueue(ExitFromTray)),
+                    },
+                },
+            };
+            _trayIcon.MessageWindow.MouseEventReceived += (_, e) =>
+            {
+                if (e.MouseEvent == MouseEvent.IconLeftMouseUp)
+                {
+                    DispatcherQueue.TryEnqueue(ShowFromTray);
+                }
+            };
+            _trayIcon.Create();
+        }
+
+        (ContentFrame.Content as PerformancePage)?.SuspendForTray();
+        _shellRefreshTimer.Interval = TrayLifecyclePolicyService.BackgroundTrayRefreshInterval;
+        AppWindow.Hide();
+    }
+
+    private void ExitFromTray()
+    {
+        _exiting = true;
+        _shellRefreshTimer.Stop();
+        _trayIcon?.Dispose();
+        Application.Current.Exit();
+    }
+
+    /// <summary>
+    /// Refreshes the shown Monitoring or Scheduled Scans page on the tray policy's interval.
+    /// </summary>
+    private void ShellRefreshTimer_Tick(object? sender, object e)
+    {
+        _ = (ContentFrame.Content as MonitoringPage)?.RefreshFromShellAsync();
+        _ = (ContentFrame.Content as ScheduledScansPage)?.RefreshFromShellAsync();
     }
 
     public void NavigateToAdvancedTool(string route) => Navigate(route);
