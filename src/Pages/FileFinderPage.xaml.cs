@@ -188,6 +188,13 @@ public sealed partial class FileFinderPage : Page
             // Avoid showing files that were moved or changed after the review.
             await ScanAsync();
         }
+        catch (Exception ex)
+        {
+            StatusInfoBar.IsOpen = true;
+            StatusInfoBar.Severity = InfoBarSeverity.Error;
+            StatusInfoBar.Title = "Files could not be moved to the Recycle Bin";
+            StatusInfoBar.Message = ex.Message;
+        }
         finally
         {
             // Runs after the nested ScanAsync has already cleared the busy state, so this second
