@@ -335,17 +335,23 @@ public sealed partial class HardwareUpgradeAdvisorPage : Microsoft.UI.Xaml.Contr
                 row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
                 row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
-                row.Children.Add(new TextBlock
+                var statusText = new TextBlock
                 {
                     Text = $"{confirmation.GateDisplay}: {confirmation.ClaimDisplay}",
                     TextWrapping = TextWrapping.Wrap
-                });
+                };
+                row.Children.Add(statusText);
 
                 var clearButton = new Button
                 {
                     Content = "Clear",
-                    Tag = confirmation.Id,
                     HorizontalAlignment = HorizontalAlignment.Right
+                };
+                clearButton.Tag = new ClearEvidenceConfirmationActionContext
+                {
+                    Confirmation = confirmation,
+                    StatusText = statusText,
+                    ClearButton = clearButton
                 };
                 clearButton.Click += ClearEvidenceConfirmation_Click;
                 Grid.SetColumn(clearButton, 1);
@@ -799,7 +805,9 @@ public sealed partial class HardwareUpgradeAdvisorPage : Microsoft.UI.Xaml.Contr
                     $"{group.Title} • {group.ChangeCount} change{(group.ChangeCount == 1 ? string.Empty : "s")}",
                     string.Empty,
                     0);
-                changes.Children.Add((UIElement)header.Child);
+                var headerContent = (UIElement)header.Child;
+                header.Child = null;
+                changes.Children.Add(headerContent);
 
                 foreach (var change in group.Changes)
                 {
@@ -923,7 +931,8 @@ public sealed partial class HardwareUpgradeAdvisorPage : Microsoft.UI.Xaml.Contr
             {
                 item.Data,
                 TimelineStep = timelineIndex + 1,
-                TimelineSource = item.TimelineSource
+                TimelineSource = item.TimelineSource,
+                DisplayLabel = $"{timelineIndex + 1}. {item.TimelineSource}"
             })
             .ToList();
 
@@ -967,11 +976,11 @@ public sealed partial class HardwareUpgradeAdvisorPage : Microsoft.UI.Xaml.Contr
         // Rebuilds everything below the selector for the currently selected version.
         void UpdateDetails()
         {
-            // Index 0 is the intro text; this loop keeps the first child and drops the details
-            // from the previous selection.
-            while (dialogStack.Children.Count > 1)
+            // Index 0 is the intro text and index 1 the selector; this loop keeps both and drops
+            // the details from the previous selection.
+            while (dialogStack.Children.Count > 2)
             {
-                dialogStack.Children.RemoveAt(1);
+                dialogStack.Children.RemoveAt(2);
             }
 
             // The items are anonymous objects from this same list, so a reference comparison finds
