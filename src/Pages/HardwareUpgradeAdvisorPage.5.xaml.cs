@@ -299,7 +299,7 @@ public sealed partial class HardwareUpgradeAdvisorPage : Page
                             newer);
 
                         // The paths are stored and the follow-up buttons revealed before hashing
-                        // and the summary dialog. If hashing fails afterwards, the bundle on disk
+                        // and the summary. If hashing fails afterwards, the bundle on disk
                         // can still be opened or copied from the history dialog.
                         latestBundleOutputFolder = bundle.OutputFolder;
                         latestBundleZipPath = bundle.ZipPath;
@@ -341,25 +341,42 @@ public sealed partial class HardwareUpgradeAdvisorPage : Page
                             message.AppendLine($"  • ... and {bundle.EntryCount - preview.Count} more file(s)");
                         }
 
-                        var summaryDialog = new ContentDialog
+                        var summaryFlyout = new Flyout();
+                        var summaryOpenFolderButton = new Button
                         {
-                            XamlRoot = XamlRoot,
-                            Title = "Technician Support Bundle Created",
-                            Content = message.ToString().TrimEnd(),
-                            CloseButtonText = "Close",
-                            PrimaryButtonText = "Open Folder",
-                            DefaultButton = ContentDialogButton.Primary
+                            Content = "Open Folder"
                         };
-
-                        // The summary dialog is awaited while the history dialog is still open.
-                        var result = await summaryDialog.ShowAsync();
 
                         // Open Folder uses the stored output folder, the same target as the
                         // separate folder button.
-                        if (result == ContentDialogResult.Primary)
+                        summaryOpenFolderButton.Click += (_, _) =>
                         {
+                            summaryFlyout.Hide();
                             AdvisorActionService.OpenPath(latestBundleOutputFolder);
-                        }
+                        };
+
+                        summaryFlyout.Content = new StackPanel
+                        {
+                            Spacing = 8,
+                            MaxWidth = 480,
+                            Children =
+                            {
+                                new TextBlock
+                                {
+                                    Text = "Technician Support Bundle Created",
+                                    FontWeight = Microsoft.UI.Text.FontWeights.SemiBold
+                                },
+                                new TextBlock
+                                {
+                                    Text = message.ToString().TrimEnd(),
+                                    TextWrapping = TextWrapping.Wrap
+                                },
+                                summaryOpenFolderButton
+                            }
+                        };
+
+                        // The summary is shown as a flyout because the history dialog is still open.
+                        summaryFlyout.ShowAt(exportTechnicianBundleButton);
                     }
                     catch (Exception exception)
                     {
