@@ -34,9 +34,12 @@ namespace GalnoNor.Optimizer.Pages
             PerformanceStatusText.Text = "Live monitor enabled.";
             // The first sample is awaited before the timer starts, and forceHistory makes sure the
             // session's opening sample is saved. The capture catches its own errors, so the timer
-            // still starts even if this first sample fails.
+            // still starts even if this first sample fails, unless monitoring was stopped meanwhile.
             await CapturePerformanceAsync("Live", forceHistory: true, operationTitle: "Starting Live Monitor", showOperationSuccess: true, operationSuccessTitle: "Live Monitor started");
-            _liveTimer.Start();
+            if (_liveMonitoring)
+            {
+                _liveTimer.Start();
+            }
         }
 
         /// <summary>
