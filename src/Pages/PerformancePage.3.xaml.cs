@@ -355,6 +355,7 @@ public sealed partial class PerformancePage : Page
         }
 
         _actionCenterIntelligenceLoading = true;
+        _actionCenterIntelligence = null;
         _actionCenterIntelligenceProcessId = processId;
         _actionCenterIntelligenceProcessName = processName;
 
