@@ -5,6 +5,7 @@ using Microsoft.UI.Xaml.Media;
 using GalnoNor.Optimizer.Helpers;
 using GalnoNor.Optimizer.Models;
 using GalnoNor.Optimizer.Services;
+using System.Linq;
 using System.Threading.Tasks;
 using Windows.UI;
 
@@ -199,12 +200,15 @@ public sealed partial class PerformancePage : Page
         detailChildren.Add(detailGrid);
 
         // The limitations are joined with "; ". For example, the entries ["a", "b"] become "a; b".
-        detailChildren.Add(new TextBlock
+        if (intelligence.Limitations.Any())
         {
-            Text = $"Process intelligence not available: {string.Join("; ", intelligence.Limitations)}",
-            Opacity = 0.78,
-            TextWrapping = TextWrapping.WrapWholeWords
-        });
+            detailChildren.Add(new TextBlock
+            {
+                Text = $"Process intelligence not available: {string.Join("; ", intelligence.Limitations)}",
+                Opacity = 0.78,
+                TextWrapping = TextWrapping.WrapWholeWords
+            });
+        }
 
         // The related-group card is added only when the service reports relationships. Otherwise
         // the dialog ends with the limitations line or the impact card.
