@@ -14,7 +14,7 @@ public sealed class AutomaticMaintenanceService
 {
     /// <summary>
     /// One static gate serializes every settings and history file access across all instances in
-    /// this process; the named mutex covers other processes.
+    /// this process; the named semaphore covers other processes.
     /// </summary>
     private static readonly SemaphoreSlim FileGate = new(1, 1);
     private static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true };
@@ -31,10 +31,10 @@ public sealed class AutomaticMaintenanceService
     /// </summary>
     private const int MaxHistoryEntries = 50;
     /// <summary>
-    /// The Local\ prefix scopes the mutex to the current session, so manual and scheduled runs in
+    /// The Local\ prefix scopes the semaphore to the current session, so manual and scheduled runs in
     /// the same session exclude each other.
     /// </summary>
-    private const string MaintenanceMutexName = @"Local\GalnoNor-PC-Optimizer-Automatic-Maintenance";
+    private const string MaintenanceSemaphoreName = @"Local\GalnoNor-PC-Optimizer-Automatic-Maintenance";
 
     public AutomaticMaintenanceService()
     {
@@ -131,28 +131,28 @@ public sealed class AutomaticMaintenanceService
             };
         }
 
-        Mutex? maintenanceMutex = null;
-        var ownsMaintenanceMutex = false;
+        Semaphore? maintenanceSemaphore = null;
+        var ownsMaintenanceSemaphore = false;
         var run = new AutomaticMaintenanceRunResult { StartedAt = DateTimeOffset.Now };
         try
         {
-            maintenanceMutex = new Mutex(false, MaintenanceMutexName);
+            maintenanceSemaphore = new Semaphore(1, 1, MaintenanceSemaphoreName);
             try
             {
                 // A zero timeout means a second run fails immediately instead of queuing behind
                 // the first.
-                ownsMaintenanceMutex = maintenanceMutex.WaitOne(0);
+                ownsMaintenanceSemaphore = maintenanceSemaphore.WaitOne(0);
             }
             catch (AbandonedMutexException)
             {
                 // A prior process exited without releasing the mutex; GalnoNor can
                 // safely use data protected by that mutex after taking ownership.
-                ownsMaintenanceMutex = true;
+                ownsMaintenanceSemaphore = true;
             }
 
             // The refused run is still recorded in history so the user can see that an overlap was
             // blocked.
-            if (!ownsMaintenanceMutex)
+            if (!ownsMaintenanceSemaphore)
             {
                 run.CompletedAt = DateTimeOffset.Now;
                 run.Success = false;
@@ -306,14 +306,14 @@ public sealed class AutomaticMaintenanceService
         }
         finally
         {
-            // Release only when ownership was taken; releasing an unowned mutex throws, and any
-            // release error is swallowed so Dispose still runs.
-            if (ownsMaintenanceMutex && maintenanceMutex is not null)
+            // Release only when ownership was taken; releasing an untaken semaphore would free a
+            // slot another run holds, and any release error is swallowed so Dispose still runs.
+            if (ownsMaintenanceSemaphore && maintenanceSemaphore is not null)
             {
-                try { maintenanceMutex.ReleaseMutex(); }
+                try { maintenanceSemaphore.Release(); }
                 catch { }
             }
-            maintenanceMutex?.Dispose();
+            maintenanceSemaphore?.Dispose();
         }
     }
 
