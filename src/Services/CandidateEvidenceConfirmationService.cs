@@ -399,7 +399,7 @@ public sealed class CandidateEvidenceConfirmationService
 
     private void SaveConfirmation(string fingerprint, CandidateEvidenceGateConfirmation confirmation)
     {
-        var store = LoadStore();
+        var store = LoadStore(forWrite: true);
         if (!string.Equals(store.HardwareFingerprint, fingerprint, StringComparison.Ordinal))
             store = new CandidateEvidenceConfirmationStore { HardwareFingerprint = fingerprint, UpdatedAt = DateTimeOffset.Now, Confirmations = new List<CandidateEvidenceGateConfirmation>() };
 
@@ -416,17 +416,18 @@ public sealed class CandidateEvidenceConfirmationService
         WriteStore(store);
     }
 
-    private CandidateEvidenceConfirmationStore LoadStore()
+    private CandidateEvidenceConfirmationStore LoadStore(bool forWrite = false)
     {
         try
         {
             // A missing file, an unreadable file or JSON that fails to parse all load as an empty
-            // store.
+            // store, except that an unreadable file is thrown before a write so the saved
+            // confirmations are not overwritten.
             if (!File.Exists(_filePath)) return new CandidateEvidenceConfirmationStore();
             var json = File.ReadAllText(_filePath, Encoding.UTF8);
             return JsonSerializer.Deserialize<CandidateEvidenceConfirmationStore>(json, JsonOptions) ?? new CandidateEvidenceConfirmationStore();
         }
-        catch
+        catch (Exception ex) when (!forWrite || ex is JsonException)
         {
             return new CandidateEvidenceConfirmationStore();
         }
