@@ -11,8 +11,8 @@ namespace GalnoNor.Optimizer.Services;
 public sealed class CandidateMatchService
 {
     /// <summary>
-    /// Sizes are compared in GiB against the system drive's byte count; 500 GB entered is compared
-    /// with TotalBytes / 1073741824, so a 500 GiB volume reads as 500.
+    /// Sizes are compared in GiB against the system drive's byte count; 500 GB entered is converted
+    /// to GiB and compared with TotalBytes / 1073741824, so a 500 GiB volume reads as 500.
     /// </summary>
     private const double BytesPerGiB = 1024.0 * 1024.0 * 1024.0;
     /// <summary>
@@ -80,8 +80,8 @@ public sealed class CandidateMatchService
             throw new ArgumentException("Candidate capacity must be greater than 0 GB.");
         }
 
-        // The number entered as GB is compared directly with this GiB figure without conversion;
-        // 256 entered against a 256.0 GiB volume is rejected as not larger.
+        // The number entered as GB is converted to GiB before it is compared with this GiB figure;
+        // a candidate of the same marketed GB size as the current volume is rejected as not larger.
         var currentCapacityGiB = result.Inventory.SystemDrive.TotalBytes / BytesPerGiB;
         var review = new CandidateMatchReview
         {
@@ -97,7 +97,7 @@ public sealed class CandidateMatchService
         };
 
         // Equal capacity also rejects, because the requirement is for a strictly larger drive.
-        if (capacityGb <= currentCapacityGiB)
+        if (capacityGb * 1_000_000_000.0 / BytesPerGiB <= currentCapacityGiB)
         {
             review.Verdict = CandidateMatchVerdict.Rejected;
             review.DecisionSummary = $"Candidate capacity {capacityGb:0.#} GB is not larger than the current Windows system volume ({currentCapacityGiB:0.#} GiB).";
