@@ -148,8 +148,7 @@ public sealed class CandidateSearchPackageService
 
     /// <summary>
     /// Category strings must match these literals exactly, with case, even though readiness lookup
-    /// elsewhere ignores case. Memory and Graphics items get no SearchInstruction from these
-    /// helpers.
+    /// elsewhere ignores case. Each helper sets the item's SearchInstruction.
     /// </summary>
     private static CandidateSearchPackageItem BuildPackageItem(
         ExactPartCandidateRequirement requirement,
@@ -193,6 +192,7 @@ public sealed class CandidateSearchPackageService
         item.VerificationEvidence.Add("Supported DIMM organization/timing requirements verified.");
         item.VerificationEvidence.Add("Target module compatibility verified against manufacturer guidance.");
         item.VerificationNotes = verification.Notes;
+        item.SearchInstruction = "Find memory module candidates only within the verified motherboard/OEM memory support limits, DIMM organization, and timing requirements. Reject candidates that conflict with any verified capacity, organization, timing, or manufacturer compatibility requirement.";
     }
 
     private static void AddStorageVerification(CandidateSearchPackageItem item, StorageVerification verification)
@@ -222,6 +222,7 @@ public sealed class CandidateSearchPackageService
         item.VerificationEvidence.Add($"Maximum verified card length: {verification.MaxCardLengthMm} mm");
         item.VerificationEvidence.Add("Motherboard slot layout/slot width verified.");
         item.VerificationNotes = verification.Notes;
+        item.SearchInstruction = "Find graphics card candidates that fit within the verified PSU capacity, PCIe power connectors, maximum card length, and motherboard slot layout/slot width. Reject candidates that conflict with any verified power, fit, or slot requirement.";
     }
 
     private static void WriteAtomically(string path, string content)
