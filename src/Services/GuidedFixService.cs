@@ -27,9 +27,9 @@ public sealed class GuidedFixService
         // Keeps one finding per non-cleanup category, the most severe, so each category yields at
         // most one review action; cleanup findings are covered by the single safe-cleanup action.
         var reviewGroups=scan.Findings.Where(f=>f.IsActionable && f.Category!=SmartScanFindingCategory.Cleanup).GroupBy(f=>f.Category).Select(g=>g.OrderByDescending(f=>f.Severity).First()).ToList();
-        // When a storage finding exists, any capacity finding matched by id or title is dropped
-        // too, even if it was the only storage entry left.
-        if (reviewGroups.Any(f=>f.Category==SmartScanFindingCategory.Storage)) reviewGroups.RemoveAll(IsDuplicateStorageCapacityFinding);
+        // When a non-capacity storage finding exists, any capacity finding matched by id or title
+        // is dropped; a capacity finding that is the only storage entry is kept.
+        if (reviewGroups.Any(f=>f.Category==SmartScanFindingCategory.Storage && !IsDuplicateStorageCapacityFinding(f))) reviewGroups.RemoveAll(IsDuplicateStorageCapacityFinding);
         foreach(var r in reviewGroups) actions.Add(new GuidedFixAction{ Id=$"review-{r.Category}", Title=r.Title, Summary=r.Summary, Detail=r.Detail, ReviewTarget=r.ReviewTarget, EvidenceSource=r.EvidenceSource, Kind=GuidedFixActionKind.Review, State=GuidedFixActionState.ReviewRequired, IsSelected=false });
         // Counts are fixed at build time; later changes to Actions or IsSelected do not update
         // them.
