@@ -51,10 +51,10 @@ public sealed class HealthEvidenceIntelligenceService
         result.TrendLabel = $"{trend.WindowDays}-day evidence • {trend.OverallDirectionText}";
         result.EvidenceChangedSinceLastScan = comparison.HasComparison && comparison.Changes.Count > 0;
         // Three snapshots alone are not enough: they must span at least 6 hours, otherwise 3+
-        // snapshots fall through to "No saved history".
+        // snapshots are reported as a comparison with confidence still developing.
         result.ConfidenceLabel = trend.SnapshotCount >= 3 && trend.HistorySpan >= TimeSpan.FromHours(6)
             ? $"Established evidence: {trend.SnapshotCount} snapshots"
-            : trend.SnapshotCount == 2
+            : trend.SnapshotCount >= 2
                 ? "Comparison available; long-term confidence still developing"
                 : trend.SnapshotCount == 1
                     ? "Baseline only"
