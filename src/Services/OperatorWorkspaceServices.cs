@@ -557,7 +557,7 @@ public sealed class CandidateDiscoveryService
 
     private void SaveImportedItems(string fingerprint, IReadOnlyList<CandidateDiscoveryItem> imported)
     {
-        var store = LoadStore();
+        var store = LoadStore(forWrite: true);
         // The store holds items for one hardware fingerprint only. Importing for a different
         // machine starts a fresh store, and the previous machine's items are dropped on the next
         // write.
@@ -617,17 +617,18 @@ public sealed class CandidateDiscoveryService
         return new string(value.Trim().ToLowerInvariant().Where(char.IsLetterOrDigit).ToArray());
     }
 
-    private CandidateDiscoveryStore LoadStore()
+    private CandidateDiscoveryStore LoadStore(bool forWrite = false)
     {
         try
         {
-            // A missing file means an empty store. Any read or parse failure in this block is also
-            // treated as an empty store, and the next write replaces the file.
+            // A missing file means an empty store. A parse failure in this block is also
+            // treated as an empty store, and the next write replaces the file; so is a read
+            // failure, except before a write, where it is thrown so the saved items stay.
             if (!File.Exists(_filePath)) return new CandidateDiscoveryStore();
             var json = File.ReadAllText(_filePath, Encoding.UTF8);
             return JsonSerializer.Deserialize<CandidateDiscoveryStore>(json, JsonOptions) ?? new CandidateDiscoveryStore();
         }
-        catch
+        catch (Exception ex) when (!forWrite || ex is JsonException)
         {
             return new CandidateDiscoveryStore();
         }
