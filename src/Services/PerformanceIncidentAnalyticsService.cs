@@ -92,9 +92,9 @@ public sealed class PerformanceIncidentAnalyticsService
                      .Distinct(StringComparer.OrdinalIgnoreCase)
                      .ToList())
         {
-            var allForContributor = all.Where(incident => incident.ContributorName.Equals(contributorName, StringComparison.OrdinalIgnoreCase)).ToList();
-            var last7ForContributor = last7.Where(incident => incident.ContributorName.Equals(contributorName, StringComparison.OrdinalIgnoreCase)).ToList();
-            var last30ForContributor = last30.Where(incident => incident.ContributorName.Equals(contributorName, StringComparison.OrdinalIgnoreCase)).ToList();
+            var allForContributor = all.Where(incident => string.Equals(incident.ContributorName, contributorName, StringComparison.OrdinalIgnoreCase)).ToList();
+            var last7ForContributor = last7.Where(incident => string.Equals(incident.ContributorName, contributorName, StringComparison.OrdinalIgnoreCase)).ToList();
+            var last30ForContributor = last30.Where(incident => string.Equals(incident.ContributorName, contributorName, StringComparison.OrdinalIgnoreCase)).ToList();
             summary.Contributors.Add(new PerformanceIncidentContributorAnalytics
             {
                 ContributorName = contributorName,
