@@ -187,6 +187,11 @@ public sealed class PerformanceIncidentService
                 || contributorCpu > incident.PeakContributorCpuPercent
                 || (contributorCpu <= 0 && contributorMemory > incident.PeakContributorMemoryPercent))
             {
+                if (!contributorName.Equals(incident.ContributorName, StringComparison.OrdinalIgnoreCase))
+                {
+                    incident.PeakContributorCpuPercent = contributorCpu;
+                    incident.PeakContributorMemoryPercent = contributorMemory;
+                }
                 incident.ContributorName = contributorName;
                 changed = true;
             }
