@@ -433,7 +433,15 @@ public sealed class StartupManagerService
 
             if (recordHistory)
             {
-                AppendHistory(item, true, false);
+                // The value is already gone here, so a history write that fails must not remove
+                // the saved record; the entry stays restorable from the disabled list.
+                try
+                {
+                    AppendHistory(item, true, false);
+                }
+                catch
+                {
+                }
             }
 
             return StartupOperationResult.Ok(
@@ -564,7 +572,15 @@ public sealed class StartupManagerService
 
             if (recordHistory)
             {
-                AppendHistory(item, true, false);
+                // The file is already in the backup folder here, so a history write that fails
+                // must not remove the saved record; the entry stays restorable.
+                try
+                {
+                    AppendHistory(item, true, false);
+                }
+                catch
+                {
+                }
             }
 
             return StartupOperationResult.Ok(
