@@ -74,14 +74,18 @@ public sealed class StartupVerifiedOptimizationAdapterService
                 now)
         };
 
-        metrics.Add(NewCountMetric(
+        var enabledCountMetric = NewCountMetric(
             EnabledStartupCountKey,
             "Enabled Startup Items",
             items.Count(item => item.IsEnabled),
             "Startup Manager inventory",
-            now));
+            now);
+        metrics.Add(enabledCountMetric);
 
         AddLoginMetrics(metrics, latestLoginSession, now, "Latest pre-change login capture");
+        // Keep a single enabled-count metric per key: the current inventory count.
+        metrics.RemoveAll(metric => metric.Key == EnabledStartupCountKey
+            && !ReferenceEquals(metric, enabledCountMetric));
         return metrics;
     }
 
