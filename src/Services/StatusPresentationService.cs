@@ -113,7 +113,7 @@ public sealed class StatusPresentationService
     /// </summary>
     public IReadOnlyList<GalnoNorStatusDescriptor> GetCanonicalCatalog() =>
     [
-        HealthFromText("Healthy"), HealthFromText("Observe"), HealthFromText("Attention"), HealthFromText("Unknown"),
+        HealthFromText("Healthy"), HealthFromText("Observe"), HealthFromText("Attention"), HealthFromText("Critical"), HealthFromText("Collecting data"), HealthFromText("Unknown"),
         Priority("Recommended"), Priority("Review"), Priority("Optional"), Priority("Information"),
         Workflow("New"), Workflow("Active"), Workflow("Waiting for restart"), Workflow("Resolved"), Workflow("Snoozed"), Workflow("Dismissed"),
         EvidenceFromAge(TimeSpan.Zero), EvidenceFromAge(TimeSpan.FromMinutes(30)), EvidenceFromAge(TimeSpan.FromHours(8)), EvidenceFromAge(TimeSpan.FromDays(2)),
