@@ -45,7 +45,7 @@ public sealed class PerformanceActionCenterService
         // Matching ignores case; with no matching incident the time stays null rather than a
         // default date.
         actionCenter.LastIncidentAt = incidents
-            .Where(incident => incident.ContributorName.Equals(recurring.ContributorName, StringComparison.OrdinalIgnoreCase))
+            .Where(incident => string.Equals(incident.ContributorName, recurring.ContributorName, StringComparison.OrdinalIgnoreCase))
             .OrderByDescending(static incident => incident.StartedAt)
             .Select(static incident => (DateTime?)incident.StartedAt)
             .FirstOrDefault();
