@@ -59,6 +59,19 @@ public sealed class HardwareAdvisorTests
     }
 
     [Fact]
+    public void StorageCandidate_SameMarketedSizeAsSystemDriveIsNotLarger()
+    {
+        var folder = Directory.CreateTempSubdirectory("hw-match").FullName;
+        var service = InTempData(folder, () => new CandidateMatchService());
+        var result = ReadyStorageResult();
+        result.Inventory.SystemDrive.TotalBytes = 512_000_000_000;
+
+        var review = service.EvaluateStorageCandidate(result, "Acme", "X1", 512, true, true, true, null);
+
+        Assert.Equal(CandidateMatchVerdict.Rejected, review.Verdict);
+    }
+
+    [Fact]
     public void StorageCandidate_RefusedWhileRequirementIsNotReady()
     {
         var folder = Directory.CreateTempSubdirectory("hw-match").FullName;

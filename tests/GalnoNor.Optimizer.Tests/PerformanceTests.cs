@@ -162,6 +162,18 @@ public class PerformanceTests
         Assert.Equal("Multiple incidents — contributor pattern is mixed", summary.PatternTitle);
     }
 
+    [Fact]
+    public void Analytics_AndActionCenter_PassOverIncidentWithoutContributorName()
+    {
+        var incidents = new[] { Incident(1, "chrome"), Incident(3, null!), Incident(5, "chrome") };
+
+        var analytics = new PerformanceIncidentAnalyticsService().Analyze(incidents, T0);
+        var actionCenter = new PerformanceActionCenterService().Build(analytics, incidents, null);
+
+        Assert.Equal(2, analytics.MostFrequentContributorCount30Days);
+        Assert.Equal(T0.AddDays(-1), actionCenter.LastIncidentAt);
+    }
+
     [Theory]
     [InlineData(ProcessClassificationKind.ThirdPartyApplication, PerformanceAppTypeKind.BrowserOrWebRuntime)]
     [InlineData(ProcessClassificationKind.WindowsSystem, PerformanceAppTypeKind.WindowsSystem)]

@@ -100,6 +100,18 @@ public sealed class StartupTests : IDisposable
         Assert.Empty(await service.ProcessRealLoginCaptureAsync(Session(-1, 30, 12)));
     }
 
+    [Fact]
+    public void VerifiedStartup_BeforeMetricsHoldOneEnabledCount_FromTheInventory()
+    {
+        var items = new[] { new StartupItem { Name = "A" }, new StartupItem { Name = "B", IsEnabled = false } };
+        var login = Session(1, 30, 12);
+        login.EnabledStartupItemCount = 7;
+
+        var metrics = new StartupVerifiedOptimizationAdapterService().CaptureBeforeMetrics(items, items[0], login);
+
+        Assert.Equal(1, Assert.Single(metrics, m => m.Key == StartupVerifiedOptimizationAdapterService.EnabledStartupCountKey).NumericValue);
+    }
+
     [Theory]
     [InlineData("C:\\Tools\\remover.exes.exe", "C:\\Tools\\remover.exes.exe", "")]
     [InlineData("rundll32 setupapi.dll,InstallHinfSection", "rundll32", "setupapi.dll,InstallHinfSection")]
