@@ -10,7 +10,7 @@ namespace GalnoNor.Optimizer.Pages;
 
 /// <summary>
 /// DEBUG-build form of the page: runs the in-app regression harnesses and lists every check with
-/// its outcome. The release form (UnifiedActionCenterPage.xaml.cs) keeps the buttons switched off.
+/// its outcome. The release form (DeveloperDiagnosticsPage.Release.cs) keeps the buttons switched off.
 /// The harnesses only evaluate rules against fixed inputs; nothing on the PC is changed.
 /// </summary>
 public sealed partial class DeveloperDiagnosticsPage : Page
