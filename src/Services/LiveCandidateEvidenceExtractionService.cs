@@ -135,9 +135,9 @@ public sealed class LiveCandidateEvidenceExtractionService
                 }
             }
 
-            if (document.RootElement.TryGetProperty("message", out var message2))
+            if (document.RootElement.TryGetProperty("message", out var messageElement))
             {
-                var value = message2.GetString();
+                var value = messageElement.GetString();
                 if (!string.IsNullOrWhiteSpace(value))
                 {
                     return value;
