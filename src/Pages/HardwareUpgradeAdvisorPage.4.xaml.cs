@@ -22,9 +22,9 @@ namespace GalnoNor.Optimizer.Pages
         /// Bound to the page's "Previous Difference Runs" panel by LoadDecisionHistoryPanel. The
         /// fields are the panel's controls and the history that filled its pickers.
         /// </summary>
-        private sealed partial class acf
+        private sealed partial class HistoryPanelActions
         {
-            internal HardwareUpgradeAdvisorPage hkj = null!;
+            internal HardwareUpgradeAdvisorPage page = null!;
             internal ComboBox olderPicker = null!;
             internal ComboBox newerPicker = null!;
             internal TextBlock selectedStatus = null!;
@@ -38,7 +38,7 @@ namespace GalnoNor.Optimizer.Pages
             internal string latestBundleOutputFolder = string.Empty;
         }
 
-        private acf? _historyPanelActions;
+        private HistoryPanelActions? _historyPanelActions;
 
         private void ToggleHistoryButton_Click(object sender, RoutedEventArgs e)
         {
@@ -93,9 +93,9 @@ namespace GalnoNor.Optimizer.Pages
             ExportTechnicianBundleButton.Visibility = Visibility.Visible;
             ExportTechnicianBundleButton.IsEnabled = history.Count >= 2;
 
-            _historyPanelActions = new acf
+            _historyPanelActions = new HistoryPanelActions
             {
-                hkj = this,
+                page = this,
                 olderPicker = OlderPackageComboBox,
                 newerPicker = NewerPackageComboBox,
                 selectedStatus = ComparisonSelectedStatusTextBlock,
@@ -111,7 +111,7 @@ namespace GalnoNor.Optimizer.Pages
         /// The panel lists packages of every candidate, so the candidate a comparison or bundle is
         /// filed under is the one recorded in the newer selected package.
         /// </summary>
-        private acf? HistoryPanelActionsForSelection()
+        private HistoryPanelActions? HistoryPanelActionsForSelection()
         {
             if (_historyPanelActions is not null &&
                 NewerPackageComboBox.SelectedItem is CandidateDecisionHistoryEntry newer)
@@ -152,7 +152,7 @@ namespace GalnoNor.Optimizer.Pages
         private void CopyTechnicianBundleButton_Click(object sender, RoutedEventArgs e) =>
             _historyPanelActions?.CopySupportBundlePath(sender, e);
 
-        private sealed partial class acf
+        private sealed partial class HistoryPanelActions
         {
             internal void OpenOlderPackageFolder(
                 object sender,
@@ -232,7 +232,7 @@ namespace GalnoNor.Optimizer.Pages
                 try
                 {
                     string comparisonFolderPath =
-                        hkj._candidateDecisionHistoryService.ComparisonFolderPath;
+                        page._candidateDecisionHistoryService.ComparisonFolderPath;
 
                     // The comparisons folder is created on demand, so this button works before any
                     // comparison has been saved.
@@ -261,7 +261,7 @@ namespace GalnoNor.Optimizer.Pages
             {
                 // Without a completed analysis there is nothing to compare against, so the method
                 // returns without touching the status text.
-                if (hkj._lastResult is null)
+                if (page._lastResult is null)
                 {
                     return;
                 }
@@ -289,8 +289,8 @@ namespace GalnoNor.Optimizer.Pages
                     // The service receives the current result and the history count together with
                     // both entries. It also saves the report whose path is shown at the end.
                     CandidateDecisionHistoryComparison comparison =
-                        hkj._candidateDecisionHistoryService.CompareSelected(
-                            hkj._lastResult,
+                        page._candidateDecisionHistoryService.CompareSelected(
+                            page._lastResult,
                             item,
                             olderEntry,
                             newerEntry,
@@ -435,7 +435,7 @@ namespace GalnoNor.Optimizer.Pages
                 object sender,
                 RoutedEventArgs e)
             {
-                if (hkj._lastResult is null)
+                if (page._lastResult is null)
                 {
                     return;
                 }
@@ -471,8 +471,8 @@ namespace GalnoNor.Optimizer.Pages
                 try
                 {
                     CandidateTechnicianSupportBundleResult bundleResult =
-                        await hkj._candidateTechnicianSupportBundleService.ExportAsync(
-                            hkj._lastResult,
+                        await page._candidateTechnicianSupportBundleService.ExportAsync(
+                            page._lastResult,
                             item,
                             olderEntry,
                             newerEntry);
