@@ -147,20 +147,20 @@ public sealed partial class DriverAndUpdateHealthPage : Page
                 // Parsed as workflowItem?.IsCurrentOffer ?? (record?.IsCurrentOffer == true): a
                 // workflow value wins even when false, and a missing record yields false.
                 var currentOffer = workflowItem?.IsCurrentOffer ?? record?.IsCurrentOffer == true;
-                var result2 = await _recommendationFollowUpService.SetFollowUpAsync(
+                var setResult = await _recommendationFollowUpService.SetFollowUpAsync(
                     recommendationKey,
                     displayName,
                     installedVersion,
                     offeredVersion,
                     currentOffer,
                     selected).ConfigureAwait(true);
-                RenderRecommendationFollowUps(result2);
+                RenderRecommendationFollowUps(setResult);
                 // Monitoring is re-evaluated after both set and clear so its reminders follow the
                 // stored follow-ups.
-                await ApplyRecommendationFollowUpMonitoringAsync(result2).ConfigureAwait(true);
+                await ApplyRecommendationFollowUpMonitoringAsync(setResult).ConfigureAwait(true);
                 // A null lookup means the service dropped the record, and the banner reports that
                 // instead of claiming success.
-                var saved = result2.Records.FirstOrDefault(item => string.Equals(item.RecommendationKey, recommendationKey, StringComparison.Ordinal));
+                var saved = setResult.Records.FirstOrDefault(item => string.Equals(item.RecommendationKey, recommendationKey, StringComparison.Ordinal));
                 StatusBannerText.Text = saved is null
                     ? $"The follow-up for {displayName} was not retained."
                     : $"Saved the local follow-up for {displayName}: {saved.FollowUpDate.ToLocalTime():D}. Follow-Up Monitoring was evaluated; no driver, health, lifecycle, or Windows Update state changed.";
