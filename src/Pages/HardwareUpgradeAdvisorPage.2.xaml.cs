@@ -805,7 +805,7 @@ public sealed partial class HardwareUpgradeAdvisorPage : Microsoft.UI.Xaml.Contr
                     $"{group.Title} • {group.ChangeCount} change{(group.ChangeCount == 1 ? string.Empty : "s")}",
                     string.Empty,
                     0);
-                var headerContent = (UIElement)header.Child;
+                var headerContent = header.Child;
                 header.Child = null;
                 changes.Children.Add(headerContent);
 
