@@ -597,7 +597,7 @@ namespace GalnoNor.Optimizer.Pages
         {
             _offenderSamples.Add(snapshot);
 
-            while (_offenderSamples.Count > 8)
+            while (_offenderSamples.Count > MaxOffenderSamples)
             {
                 _offenderSamples.RemoveAt(0);
             }
