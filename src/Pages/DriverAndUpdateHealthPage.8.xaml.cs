@@ -34,12 +34,12 @@ public sealed partial class DriverAndUpdateHealthPage : Page
             var record = await _recommendationDecisionNotesService.GetRecordAsync(recommendationKey).ConfigureAwait(true);
             var noteInput = new TextBox
             {
-                Header = $"Local decision note ({500} characters maximum)",
+                Header = $"Local decision note ({DriverRecommendationDecisionNotesService.MaximumNoteLength} characters maximum)",
                 Text = record?.Note ?? string.Empty,
                 AcceptsReturn = true,
                 TextWrapping = TextWrapping.Wrap,
                 MinHeight = 120,
-                MaxLength = 500,
+                MaxLength = DriverRecommendationDecisionNotesService.MaximumNoteLength,
                 PlaceholderText = "Example: Waiting for the next maintenance window."
             };
             var local = new TextBlock
