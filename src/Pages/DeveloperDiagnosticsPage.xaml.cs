@@ -38,9 +38,9 @@ public sealed partial class DeveloperDiagnosticsPage : Page
 
     private void RunSoftwareUpdateButton_Click(object sender, RoutedEventArgs e) => RunSoftwareUpdate();
 
-    private async void RunPhase8BButton_Click(object sender, RoutedEventArgs e) => await RunPhase8BAsync();
+    private async void RunRemoteSupportButton_Click(object sender, RoutedEventArgs e) => await RunRemoteSupportAsync();
 
-    private async void RunPhase8AButton_Click(object sender, RoutedEventArgs e) => await RunPhase8AAsync();
+    private async void RunTechnicianReviewButton_Click(object sender, RoutedEventArgs e) => await RunTechnicianReviewAsync();
 
     private async void RunPreSupportButton_Click(object sender, RoutedEventArgs e) => await RunPreSupportAsync();
 
@@ -56,8 +56,8 @@ public sealed partial class DeveloperDiagnosticsPage : Page
                 ("Background Apps", RunBackgroundApps()),
                 ("Installed Apps", RunInstalledApps()),
                 ("Software Update", RunSoftwareUpdate()),
-                ("Remote Support", await RunPhase8BAsync()),
-                ("Technician Review", await RunPhase8AAsync()),
+                ("Remote Support", await RunRemoteSupportAsync()),
+                ("Technician Review", await RunTechnicianReviewAsync()),
                 ("Pre-support", await RunPreSupportAsync()),
                 ("Hard entitlement audit", await RunHardEntitlementAuditAsync())
             };
@@ -145,10 +145,10 @@ public sealed partial class DeveloperDiagnosticsPage : Page
     private (int, int) RunSoftwareUpdate() => Show(SoftwareUpdateStatus, SoftwareUpdateResults, "Software Update regression",
         Collect(() => new SoftwareUpdateRegressionHarnessService().Run().Results.Select(item => Check(item.Title, item.Passed, item.Detail)).ToList()));
 
-    private async Task<(int, int)> RunPhase8AAsync() => Show(Phase8AStatus, Phase8AResults, "Technician Review regression",
+    private async Task<(int, int)> RunTechnicianReviewAsync() => Show(TechnicianReviewStatus, TechnicianReviewResults, "Technician Review regression",
         await Task.Run(() => Collect(() => FromReport(new TechnicianReviewRegressionHarnessService().Run()))));
 
-    private async Task<(int, int)> RunPhase8BAsync() => Show(Phase8BStatus, Phase8BResults, "Remote Support regression",
+    private async Task<(int, int)> RunRemoteSupportAsync() => Show(RemoteSupportStatus, RemoteSupportResults, "Remote Support regression",
         await Task.Run(() => Collect(() => FromReport(new RemoteSupportRegressionHarnessService().Run()))));
 
     /// <summary>

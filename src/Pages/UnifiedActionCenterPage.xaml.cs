@@ -20,8 +20,8 @@ namespace GalnoNor.Optimizer.Pages
             // the empty handlers below never run.
             RunAllButton.IsEnabled = false;
             RunPreSupportButton.IsEnabled = false;
-            RunPhase8AButton.IsEnabled = false;
-            RunPhase8BButton.IsEnabled = false;
+            RunTechnicianReviewButton.IsEnabled = false;
+            RunRemoteSupportButton.IsEnabled = false;
             RunSoftwareUpdateButton.IsEnabled = false;
             RunInstalledAppsButton.IsEnabled = false;
             RunHardEntitlementAuditButton.IsEnabled = false;
@@ -36,14 +36,14 @@ namespace GalnoNor.Optimizer.Pages
             PreSupportStatus.Severity = InfoBarSeverity.Informational;
             PreSupportStatus.Title = "Developer diagnostics unavailable";
             PreSupportStatus.Message = "Pre-support regression is available only in DEBUG builds.";
-            Phase8AStatus.IsOpen = true;
-            Phase8AStatus.Severity = InfoBarSeverity.Informational;
-            Phase8AStatus.Title = "Developer diagnostics unavailable";
-            Phase8AStatus.Message = "Technician Review regression is available only in DEBUG builds.";
-            Phase8BStatus.IsOpen = true;
-            Phase8BStatus.Severity = InfoBarSeverity.Informational;
-            Phase8BStatus.Title = "Developer diagnostics unavailable";
-            Phase8BStatus.Message = "Remote Support regression is available only in DEBUG builds.";
+            TechnicianReviewStatus.IsOpen = true;
+            TechnicianReviewStatus.Severity = InfoBarSeverity.Informational;
+            TechnicianReviewStatus.Title = "Developer diagnostics unavailable";
+            TechnicianReviewStatus.Message = "Technician Review regression is available only in DEBUG builds.";
+            RemoteSupportStatus.IsOpen = true;
+            RemoteSupportStatus.Severity = InfoBarSeverity.Informational;
+            RemoteSupportStatus.Title = "Developer diagnostics unavailable";
+            RemoteSupportStatus.Message = "Remote Support regression is available only in DEBUG builds.";
             SoftwareUpdateStatus.IsOpen = true;
             SoftwareUpdateStatus.Severity = InfoBarSeverity.Informational;
             SoftwareUpdateStatus.Title = "Developer diagnostics unavailable";
@@ -65,10 +65,10 @@ namespace GalnoNor.Optimizer.Pages
 		private void RunSoftwareUpdateButton_Click(object sender, RoutedEventArgs e)
         {
         }
-private async void RunPhase8BButton_Click(object sender, RoutedEventArgs e)
+private async void RunRemoteSupportButton_Click(object sender, RoutedEventArgs e)
         {
         }
-private async void RunPhase8AButton_Click(object sender, RoutedEventArgs e)
+private async void RunTechnicianReviewButton_Click(object sender, RoutedEventArgs e)
         {
         }
 private async void RunPreSupportButton_Click(object sender, RoutedEventArgs e)
