@@ -1377,7 +1377,7 @@ public sealed partial class HistoryPage : Page
     {
     }
 
-    private void RunPhase6MTo6ORegressionButton_Click(
+    private void RunRecoveryBaselineAutomationRegressionButton_Click(
         object sender,
         RoutedEventArgs e)
     {
