@@ -6,8 +6,8 @@ using GalnoNor.Optimizer.Models;
 namespace GalnoNor.Optimizer.Services;
 
 /// <summary>
-/// Phase 5L — Formal Decision Package History / Change Comparison.
-/// Reads previously exported Phase 5K decision packages and produces a structured,
+/// Formal decision package history and change comparison.
+/// Reads previously exported decision packages and produces a structured,
 /// local comparison between an older and a newer package for the same hardware
 /// fingerprint and discovery candidate. Read/write ONLY under the app's local
 /// candidate-decision-packages folder.
@@ -93,7 +93,7 @@ public sealed class CandidateDecisionHistoryService
         CompareEvidence(older.Package, newer.Package, comparison);
         CompareFacts(older.Package, newer.Package, comparison);
         CompareConfirmations(older.Package, newer.Package, comparison);
-        ComparePhase5HReview(older.Package, newer.Package, comparison);
+        CompareFinalReview(older.Package, newer.Package, comparison);
         CompareWarnings(older.Package, newer.Package, comparison);
 
         if (!string.Equals(older.IntegrityStatus, "Verified", StringComparison.OrdinalIgnoreCase))
@@ -139,7 +139,7 @@ public sealed class CandidateDecisionHistoryService
         // to sit in its own subfolder with its .sha256.txt beside it.
         foreach (var jsonPath in Directory.EnumerateFiles(_packageRoot, "candidate-decision-package.json", SearchOption.AllDirectories))
         {
-            // Phase 5L only compares standalone Phase 5K packages, not comparison JSON files.
+            // Only standalone decision packages are compared, not comparison JSON files.
             if (jsonPath.Contains($"{Path.DirectorySeparatorChar}comparisons{Path.DirectorySeparatorChar}", StringComparison.OrdinalIgnoreCase))
                 continue;
             try
@@ -414,7 +414,7 @@ public sealed class CandidateDecisionHistoryService
         }
     }
 
-    private static void ComparePhase5HReview(
+    private static void CompareFinalReview(
         CandidateDecisionPackage older,
         CandidateDecisionPackage newer,
         CandidateDecisionHistoryComparison comparison)
