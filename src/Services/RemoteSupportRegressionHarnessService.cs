@@ -3,7 +3,7 @@ using GalnoNor.Optimizer.Models;
 namespace GalnoNor.Optimizer.Services;
 
 /// <summary>
-/// Phase 8B regression checks: the Remote Support request and Quick Assist launch gates, run
+/// Regression checks for the Remote Support request and Quick Assist launch gates, run
 /// against fixed cases. No request is sent and Quick Assist is never started.
 /// </summary>
 public sealed class RemoteSupportRegressionHarnessService

@@ -3,7 +3,7 @@ using GalnoNor.Optimizer.Models;
 namespace GalnoNor.Optimizer.Services;
 
 /// <summary>
-/// Phase 8A regression checks: the Technician Review submission gates and category rules, run
+/// Regression checks for the Technician Review submission gates and category rules, run
 /// against fixed inputs. Nothing is submitted and no account is contacted.
 /// </summary>
 public sealed class TechnicianReviewRegressionHarnessService

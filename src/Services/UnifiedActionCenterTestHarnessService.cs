@@ -15,7 +15,7 @@ public sealed class UnifiedActionCenterTestHarnessService
     private readonly UnifiedActionCenterService _actionCenterService = new();
 
     /// <summary>
-    /// Phase 6I8 deterministic validation. It feeds synthetic historical
+    /// Deterministic validation of the Unified Action Center. It feeds synthetic historical
     /// artifacts into the existing Unified Action Center adapter.
     /// </summary>
     public string Run()
