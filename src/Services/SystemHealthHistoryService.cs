@@ -55,7 +55,7 @@ public sealed class SystemHealthHistoryService
 
         lock (HistoryLock)
         {
-            var history = ReadHistoryInternal();
+            var history = ReadHistoryInternal(forWrite: true);
             // The newest entry is picked by CapturedAt rather than by list position, because the
             // file contents may not be in order.
             var latest = history.OrderByDescending(item => item.CapturedAt).FirstOrDefault();
@@ -802,10 +802,11 @@ public sealed class SystemHealthHistoryService
     }
 
     /// <summary>
-    /// A missing, blank, unreadable or malformed file is treated as empty history. The next
-    /// successful save then replaces the file with only the surviving new entries.
+    /// A missing, blank, unreadable or malformed file is treated as empty history, except that an
+    /// unreadable file is thrown before a write so the saved snapshots are not overwritten. After a
+    /// malformed file, the next successful save replaces it with only the surviving new entries.
     /// </summary>
-    private static List<SystemHealthHistorySnapshot> ReadHistoryInternal()
+    private static List<SystemHealthHistorySnapshot> ReadHistoryInternal(bool forWrite = false)
     {
         try
         {
@@ -822,7 +823,7 @@ public sealed class SystemHealthHistoryService
 
             return JsonSerializer.Deserialize<List<SystemHealthHistorySnapshot>>(json, JsonOptions) ?? [];
         }
-        catch
+        catch (Exception ex) when (!forWrite || ex is JsonException)
         {
             return [];
         }

@@ -229,4 +229,21 @@ public class SystemHealthTests
         Assert.Contains(": Storage.", result.PersistentProblemSummary);
         Assert.True(result.WaitingForRestart);
     }
+
+    [Fact]
+    public void History_AnUnreadableFileRefusesTheSnapshotInsteadOfReplacingTheSavedHistory()
+    {
+        var service = new SystemHealthHistoryService();
+        var result = new SystemHealthResult { EvaluatedAt = DateTimeOffset.Now };
+        result.Categories.Add(Category("disk", SystemHealthState.Healthy));
+        service.RecordSnapshot(result, force: true);
+        var saved = service.GetHistory().Count;
+
+        using (new FileStream(service.HistoryFilePath, FileMode.Open, FileAccess.Read, FileShare.None))
+        {
+            Assert.ThrowsAny<IOException>(() => service.RecordSnapshot(result, force: true));
+        }
+
+        Assert.Equal(saved, service.GetHistory().Count);
+    }
 }
