@@ -145,14 +145,14 @@ public sealed partial class BackgroundAppsPage : Page
     private async void IgnoreButton_Click(object sender, RoutedEventArgs e)
     {
         if ((sender as Button)?.Tag is not BackgroundAppItem app) return;
-        // Each click flips the current ignored state. The rescan that follows refreshes the counts
-        // and the filtered list to match.
+        // Each click flips the current ignored state. The rescan refreshes the counts and the
+        // filtered list to match; it writes its own status, so the preference result is shown after it.
         var result = _service.SetIgnored(app, !app.IsIgnored);
+        await ScanAsync();
         StatusInfoBar.IsOpen = true;
         StatusInfoBar.Severity = InfoBarSeverity.Success;
         StatusInfoBar.Title = "Recommendation preference updated";
         StatusInfoBar.Message = result.Summary;
-        await ScanAsync();
     }
 
     private async System.Threading.Tasks.Task RunActionAsync(Func<System.Threading.Tasks.Task<BackgroundAppActionResult>> action)
@@ -161,6 +161,11 @@ public sealed partial class BackgroundAppsPage : Page
         try
         {
             var result = await action();
+            // History is reloaded before rescanning, so the new action appears in Recent actions
+            // even if the following scan fails. ScanAsync catches its own errors and writes its own
+            // status, so the action result is shown after it.
+            await RefreshHistoryAsync();
+            await ScanAsync();
             StatusInfoBar.IsOpen = true;
             // There are three severities. Verified maps to Success. Success without verification
             // maps to Warning, since the change ran but could not be confirmed. Anything else maps
@@ -170,10 +175,6 @@ public sealed partial class BackgroundAppsPage : Page
             // The before/after text is appended only when the action succeeded. A failed action
             // shows just its summary and outcome.
             StatusInfoBar.Message = result.Summary + (result.Success ? $" {result.BeforeAfterText} Result: {result.VerificationOutcome}." : " Result: " + result.VerificationOutcome + ".");
-            // History is reloaded before rescanning, so the new action appears in Recent actions
-            // even if the following scan fails. ScanAsync catches its own errors.
-            await RefreshHistoryAsync();
-            await ScanAsync();
         }
         catch (Exception ex)
         {
