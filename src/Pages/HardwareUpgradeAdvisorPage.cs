@@ -491,13 +491,20 @@ public sealed partial class HardwareUpgradeAdvisorPage : Page
             return;
         }
 
-        _candidateDiscoveryService.ArchiveAndClearCurrent(_lastResult);
-        RenderCandidateDiscovery(_lastResult);
+        try
+        {
+            _candidateDiscoveryService.ArchiveAndClearCurrent(_lastResult);
+            RenderCandidateDiscovery(_lastResult);
 
-        AdvisorStatusInfoBar.Severity = InfoBarSeverity.Informational;
-        AdvisorStatusInfoBar.Title = "Discovery queue archived";
-        AdvisorStatusInfoBar.Message = "Prior discovery results were preserved in candidate-discovery-history before clearing the active queue.";
-        AdvisorStatusInfoBar.IsOpen = true;
+            AdvisorStatusInfoBar.Severity = InfoBarSeverity.Informational;
+            AdvisorStatusInfoBar.Title = "Discovery queue archived";
+            AdvisorStatusInfoBar.Message = "Prior discovery results were preserved in candidate-discovery-history before clearing the active queue.";
+            AdvisorStatusInfoBar.IsOpen = true;
+        }
+        catch (Exception ex)
+        {
+            ShowCandidateDiscoveryError(ex.Message);
+        }
     }
 
     private void CopyStorageDiscoveryRequestButton_Click(object sender, RoutedEventArgs e)
