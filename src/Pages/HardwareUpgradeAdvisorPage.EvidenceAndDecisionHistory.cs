@@ -98,6 +98,8 @@ public sealed partial class HardwareUpgradeAdvisorPage : Microsoft.UI.Xaml.Contr
             return;
         }
 
+        // The Review button sits inside the evidence-by-requirement dialog.
+        await CloseOpenDialogAsync();
         var candidateSummary =
             $"{context.Candidate.Manufacturer} {context.Candidate.Model}".Trim();
         // Ordered by gate, then by fact key ignoring case, so facts for the same check sit
@@ -113,6 +115,21 @@ public sealed partial class HardwareUpgradeAdvisorPage : Microsoft.UI.Xaml.Contr
             var factRow = new Grid { ColumnSpacing = 8 };
             factRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             factRow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+
+            // The recommended gate is preselected; the technician can pick another eligible one.
+            var gatePicker = new ComboBox { HorizontalAlignment = HorizontalAlignment.Stretch };
+            foreach (var gate in CandidateEvidenceConfirmationService.GetEligibleGates(context.Candidate))
+            {
+                gatePicker.Items.Add(new ComboBoxItem { Content = CandidateEvidenceConfirmationService.GetGateDisplay(gate), Tag = gate.ToString() });
+                if (gate == CandidateEvidenceConfirmationService.GetRecommendedGate(context.Candidate, fact))
+                    gatePicker.SelectedIndex = gatePicker.Items.Count - 1;
+            }
+
+            var attestationCheckBox = new CheckBox
+            {
+                Content = "I opened the official source and verified this exact fact supports the selected compatibility requirement for this exact candidate."
+            };
+            var statusText = new TextBlock { TextWrapping = TextWrapping.Wrap, Opacity = 0.78 };
 
             factRow.Children.Add(new StackPanel
             {
@@ -130,7 +147,10 @@ public sealed partial class HardwareUpgradeAdvisorPage : Microsoft.UI.Xaml.Contr
                         Text = $"{fact.ExtractionMethod} • {fact.ConfirmationDisplay}",
                         Opacity = 0.78,
                         TextWrapping = TextWrapping.Wrap
-                    }
+                    },
+                    gatePicker,
+                    attestationCheckBox,
+                    statusText
                 }
             });
 
@@ -139,14 +159,18 @@ public sealed partial class HardwareUpgradeAdvisorPage : Microsoft.UI.Xaml.Contr
             var reviewButton = new Button
             {
                 Content = "Map to Gate…",
-                Tag = new EvidenceConfirmationActionContext
-                {
-                    Candidate = context.Candidate,
-                    Claim = fact
-                },
                 Style = BadgedCompletionActionButtonStyle,
                 HorizontalAlignment = HorizontalAlignment.Right,
                 VerticalAlignment = VerticalAlignment.Center
+            };
+            reviewButton.Tag = new EvidenceConfirmationActionContext
+            {
+                Candidate = context.Candidate,
+                Claim = fact,
+                GatePicker = gatePicker,
+                AttestationCheckBox = attestationCheckBox,
+                StatusText = statusText,
+                ConfirmButton = reviewButton
             };
             reviewButton.Click += ConfirmEvidenceMapping_Click;
             Grid.SetColumn(reviewButton, 1);
@@ -866,6 +890,9 @@ public sealed partial class HardwareUpgradeAdvisorPage : Microsoft.UI.Xaml.Contr
             return;
         }
 
+        // The Browse button sits inside the decision history comparison dialog.
+        await CloseOpenDialogAsync();
+
         CandidateDecisionHistoryLoadResult loadResult;
         try
         {
@@ -1497,6 +1524,25 @@ public sealed partial class HardwareUpgradeAdvisorPage : Microsoft.UI.Xaml.Contr
         };
 
         return await dialog.ShowAsync();
+    }
+
+    /// <summary>
+    /// Only one ContentDialog may be open per XamlRoot, and ShowAsync throws while another is
+    /// showing. A button inside a dialog that opens its own dialog closes the open one first and
+    /// waits until it has closed.
+    /// </summary>
+    private async Task CloseOpenDialogAsync()
+    {
+        foreach (var popup in VisualTreeHelper.GetOpenPopupsForXamlRoot(XamlRoot))
+        {
+            if (popup.Child is ContentDialog openDialog)
+            {
+                var closed = new TaskCompletionSource();
+                openDialog.Closed += (_, _) => closed.TrySetResult();
+                openDialog.Hide();
+                await closed.Task;
+            }
+        }
     }
 
     private readonly CandidateDecisionPackageComparisonService _candidateDecisionPackageComparisonService = new();
